@@ -1,0 +1,155 @@
+// The host's part, and no more: what BepInEx and the game do around SevenUI, through the stand-ins' own entry points.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx.Bootstrap;
+using RoR2;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace SevenUI.Example;
+
+internal static class Program
+{
+    private static readonly Dictionary<string, Type> OptionalMods = new()
+    {
+        ["riskofoptions"] = typeof(RiskOfOptions.RiskOfOptionsPlugin),
+        ["lookingglass"] = typeof(LookingGlass.LookingGlassPlugin),
+        ["musicdisplay"] = typeof(MusicDisplay.MusicDisplayPlugin),
+    };
+
+    private static int Main(string[] args)
+    {
+        var plugins = new List<Type> { typeof(SevenUIPlugin) };
+        string file = null;
+        for (int i = 0; i < args.Length; i++)
+        {
+            if (args[i] != "--with") { file = args[i]; continue; }
+            foreach (string name in args[++i].Split(','))
+            {
+                if (OptionalMods.TryGetValue(name.Trim().ToLowerInvariant(), out Type mod)) plugins.Add(mod);
+                else Console.WriteLine($"error: no optional mod {name}");
+            }
+        }
+
+        BepInEx.Logging.Logger.LogWritten += Console.WriteLine;
+        Chainloader.Load(plugins.ToArray());
+        GameHost.StartRun();
+        GameHost.CreateHud();
+        Host.RunFrames(2);
+        PrintOptionsPage();
+
+        TextReader input = file == null ? Console.In : new StreamReader(file);
+        string line;
+        while ((line = input.ReadLine()) != null)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#")) continue;
+            Console.WriteLine("> " + line);
+            try { Run(line); }
+            catch (Exception e) { Console.WriteLine($"error: {e.Message}"); }
+        }
+        return 0;
+    }
+
+    private static void Run(string line)
+    {
+        string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        string rest = line.Substring(words[0].Length).Trim();
+        int Count(int index, int otherwise) => words.Length > index ? int.Parse(words[index]) : otherwise;
+        switch (words[0])
+        {
+            case "frames": Host.RunFrames(Count(1, 1)); break;
+            case "key": Host.Press(Enum.Parse<KeyCode>(words[1], true)); Host.RunFrame(); break;
+            case "set": Set(words[1], words[2]); break;
+            case "give": GameHost.GiveItem(words[1], Count(2, 1)); break;
+            case "equip": GameHost.Equip(words[1]); break;
+            case "buff": GameHost.Buff(words[1], Count(2, 1)); break;
+            case "damage": GameHost.Damage(float.Parse(words[1])); break;
+            case "heal": GameHost.Heal(float.Parse(words[1])); break;
+            case "money": GameHost.Money(uint.Parse(words[1])); break;
+            case "lunar": GameHost.Lunar(uint.Parse(words[1])); break;
+            case "ally": GameHost.AddAlly(words[1], Count(2, 1)); break;
+            case "boss": GameHost.StartBoss(words[1]); break;
+            case "countdown": GameHost.Countdown(words[1], float.Parse(words[2])); break;
+            case "charge": GameHost.Charge(float.Parse(words[1])); break;
+            case "objective": GameHost.Objective(words[1], words.Length > 2 ? words[2] : null); break;
+            case "scoreboard": GameHost.ToggleScoreboard(); break;
+            case "pause": GameHost.TogglePause(); break;
+            case "chat": GameHost.ToggleChat(); break;
+            case "dialog": GameHost.OpenDialog(); break;
+            case "hover": if (!GameHost.Hover(words[1])) Console.WriteLine($"error: {words[1]} is not in the item bar"); break;
+            case "picker": GameHost.OpenPicker(words.Skip(1).ToArray()); break;
+            case "scrapper": GameHost.OpenScrapper(); break;
+            case "look": GameHost.Look(words[1]); break;
+            case "pickup": GameHost.Pickup(words[1]); break;
+            case "music": Music(rest); break;
+            case "tree": Console.Write(Tree(rest)); break;
+            default: Console.WriteLine($"error: unknown command {words[0]}"); break;
+        }
+    }
+
+    // As the options page does: the entry's value is set, which raises its SettingChanged and saves the file.
+    private static void Set(string name, string value)
+    {
+        int dot = name.IndexOf('.');
+        var config = Chainloader.PluginInfos[SevenUIPlugin.PluginGUID].Instance.Config;
+        config[name.Substring(0, dot), name.Substring(dot + 1)].SetSerializedValue(value);
+    }
+
+    private static void Music(string track)
+    {
+        if (!Chainloader.PluginInfos.ContainsKey("com.DestroyedClone.MusicDisplay"))
+        {
+            Console.WriteLine("error: music needs Music Display (--with musicdisplay)");
+            return;
+        }
+        string[] parts = track.Split('|');
+        if (parts[0].Trim().Length == 0) MusicDisplay.MusicDisplayPlugin.Stop();
+        else MusicDisplay.MusicDisplayPlugin.Play(parts[0].Trim(), parts.Length > 1 ? parts[1].Trim() : "");
+    }
+
+    private static void PrintOptionsPage()
+    {
+        if (!RiskOfOptions.ModSettingsManager.Pages.TryGetValue(SevenUIPlugin.PluginGUID, out var page)) return;
+        Console.WriteLine($"Options page {page.Name}: {page.Description}");
+        if (page.Icon) Console.WriteLine($"  icon {page.Icon.rect.width}x{page.Icon.rect.height}");
+        foreach (var option in page.Options)
+            Console.WriteLine($"  {option.Entry.Definition.Section}.{option.Entry.Definition.Key} = {option.Entry.GetSerializedValue()}");
+    }
+
+    // The objects under a path of the HUD's root (or of a named screen), one a line, with the look of each graphic and text.
+    private static string Tree(string path)
+    {
+        string[] parts = path.Split('/', 2);
+        Transform top = GameHost.Screen(parts[0]);
+        if (top) path = parts.Length > 1 ? parts[1] : "";
+        else top = GameHost.Screen("hud");
+        Transform start = path.Length == 0 ? top : top ? top.Find(path) : null;
+        if (!start) return $"error: no object at {path}\n";
+        var output = new StringBuilder();
+        Describe(start, 0, output);
+        return output.ToString();
+    }
+
+    private static void Describe(Transform node, int depth, StringBuilder output)
+    {
+        output.Append(' ', depth * 2).Append(node.name);
+        if (!node.gameObject.activeSelf) output.Append(" (inactive)");
+        if (node is RectTransform rect) output.Append($" [{rect.rect.width:0.#}x{rect.rect.height:0.#}]");
+        foreach (Graphic graphic in node.GetComponents<Graphic>())
+        {
+            output.Append($" {graphic.GetType().Name} #{Hex(graphic.color)}");
+            if (graphic is Image image && image.sprite) output.Append($" sprite {image.sprite.name}");
+            if (graphic is RawImage raw && raw.texture) output.Append($" texture {raw.texture.name}");
+            if (graphic is TMP_Text text) output.Append($" \"{text.text?.Replace("\n", "\\n")}\" {(text.font ? text.font.name : "no font")} {text.fontSize:0.#}");
+        }
+        output.AppendLine();
+        foreach (Transform child in node) Describe(child, depth + 1, output);
+    }
+
+    private static string Hex(Color32 color) => $"{color.r:X2}{color.g:X2}{color.b:X2}{color.a:X2}";
+}

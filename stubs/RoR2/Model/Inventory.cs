@@ -1,0 +1,163 @@
+// Stand-in for the game's (Risk of Rain 2) inventory: item stacks, equipment slots and sets, the key item,
+// so SevenUI builds and runs without the game.
+using System;
+using System.Collections.Generic;
+using RoR2.Items;
+using UnityEngine;
+
+namespace RoR2
+{
+    public struct EquipmentLocation
+    {
+        public uint slot, set;
+        public EquipmentLocation(uint slot, uint set) { this.slot = slot; this.set = set; }
+    }
+
+    public struct EquipmentState
+    {
+        public static readonly EquipmentState empty = new EquipmentState(EquipmentIndex.None, 0);
+        public EquipmentIndex equipmentIndex;
+        public byte charges;
+        public EquipmentState(EquipmentIndex equipmentIndex, byte charges) { this.equipmentIndex = equipmentIndex; this.charges = charges; }
+        public EquipmentDef equipmentDef => EquipmentCatalog.GetEquipmentDef(equipmentIndex);
+    }
+
+    public partial class Inventory : MonoBehaviour
+    {
+        public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
+        public bool equipmentDisabled;
+        int[] stacks = new int[0];
+        // [slot][set]
+        EquipmentState[][] equipment = { new[] { EquipmentState.empty } };
+        EquipmentLocation active;
+
+        public event Action onInventoryChanged;
+
+        public bool inventoryDisabled { get; set; }
+        public KeyItemDef keyItem { get; private set; }
+        public KeyItemIndex keyItemIndex => keyItem ? keyItem.keyItemIndex : KeyItemIndex.None;
+        public EquipmentLocation activeEquipmentLocation => active;
+        public EquipmentLocation nextSlotEquipmentLocation => new EquipmentLocation((active.slot + 1) % (uint)equipmentSlotCount, active.set);
+        public int equipmentSlotCount => equipment.Length;
+        public int accessibleEquipmentSetCount => 1 + GetItemCountEffective(ItemCatalog.FindItemIndex("ExtraEquipment"));
+        public EquipmentState currentEquipmentState => GetEquipment(ref active);
+        public EquipmentIndex currentEquipmentIndex => currentEquipmentState.equipmentIndex;
+
+        public int GetItemCountPermanent(ItemIndex itemIndex) => (int)itemIndex >= 0 && (int)itemIndex < stacks.Length ? stacks[(int)itemIndex] : 0;
+        public int GetItemCountPermanent(ItemDef itemDef) => itemDef ? GetItemCountPermanent(itemDef.itemIndex) : 0;
+        // The stand-in has no temporary items, so the effective count is the permanent one.
+        public int GetItemCountEffective(ItemIndex itemIndex) => GetItemCountPermanent(itemIndex);
+        public int GetItemCountEffective(ItemDef itemDef) => GetItemCountPermanent(itemDef);
+
+        public int GetTotalItemCountOfTier(ItemTier itemTier)
+        {
+            int total = 0;
+            foreach (var index in itemAcquisitionOrder)
+                if (ItemCatalog.GetItemDef(index).tier == itemTier) total += stacks[(int)index];
+            return total;
+        }
+
+        public void GiveItem(ItemDef itemDef, int count = 1) => GiveItem(itemDef.itemIndex, count);
+        public void RemoveItem(ItemIndex itemIndex, int count = 1) => GiveItem(itemIndex, -count);
+
+        // A negative count removes. An item whose Void form is held turns into it; a Void item corrupts its originals.
+        public void GiveItem(ItemIndex itemIndex, int count = 1)
+        {
+            if (!ItemCatalog.GetItemDef(itemIndex) || count == 0) return;
+            var corrupted = ContagiousItemManager.GetTransformedItemIndex(itemIndex);
+            if (count > 0 && GetItemCountPermanent(corrupted) > 0)
+            {
+                Corrupt(itemIndex, corrupted, count);
+                return;
+            }
+            Add(itemIndex, count);
+            if (count > 0)
+                foreach (var info in ContagiousItemManager.transformationInfos)
+                    if (info.transformedItem == itemIndex && GetItemCountPermanent(info.originalItem) > 0)
+                    {
+                        int held = GetItemCountPermanent(info.originalItem);
+                        Add(info.originalItem, -held);
+                        Corrupt(info.originalItem, itemIndex, held);
+                    }
+            onInventoryChanged?.Invoke();
+        }
+
+        void Corrupt(ItemIndex from, ItemIndex to, int count)
+        {
+            Add(to, count);
+            var master = GetComponent<CharacterMaster>();
+            if (master) CharacterMasterNotificationQueue.PushItemTransformNotification(master, from, to);
+            onInventoryChanged?.Invoke();
+        }
+
+        void Add(ItemIndex itemIndex, int count)
+        {
+            if (stacks.Length != ItemCatalog.itemCount) Array.Resize(ref stacks, ItemCatalog.itemCount);
+            int i = (int)itemIndex, before = stacks[i];
+            stacks[i] = Math.Max(0, before + count);
+            if (before == 0 && stacks[i] > 0) itemAcquisitionOrder.Add(itemIndex);
+            else if (stacks[i] == 0) itemAcquisitionOrder.Remove(itemIndex);
+        }
+
+        public EquipmentState GetEquipment(ref EquipmentLocation location)
+            => location.slot < equipment.Length && location.set < equipment[location.slot].Length ? equipment[location.slot][location.set] : EquipmentState.empty;
+
+        public void SetEquipment(EquipmentState state, uint slot, uint set)
+        {
+            if (slot >= equipment.Length)
+            {
+                int old = equipment.Length;
+                Array.Resize(ref equipment, (int)slot + 1);
+                for (int i = old; i < equipment.Length; i++) equipment[i] = new[] { EquipmentState.empty };
+            }
+            if (set >= equipment[slot].Length)
+            {
+                int old = equipment[slot].Length;
+                Array.Resize(ref equipment[slot], (int)set + 1);
+                for (int i = old; i < equipment[slot].Length; i++) equipment[slot][i] = EquipmentState.empty;
+            }
+            equipment[slot][set] = state;
+            onInventoryChanged?.Invoke();
+        }
+
+        // Into the active slot: the first empty accessible set, else replacing the active one.
+        public void SetEquipmentIndex(EquipmentIndex equipmentIndex)
+        {
+            uint set = active.set;
+            for (uint s = 0; equipmentIndex != EquipmentIndex.None && s < accessibleEquipmentSetCount; s++)
+            {
+                var at = new EquipmentLocation(active.slot, s);
+                if (GetEquipment(ref at).equipmentIndex == EquipmentIndex.None) { set = s; break; }
+            }
+            SetEquipment(new EquipmentState(equipmentIndex, (byte)(1 + GetItemCountEffective(ItemCatalog.FindItemIndex("EquipmentMagazine")))), active.slot, set);
+        }
+
+        public void SetActiveEquipmentSlot(byte slot)
+        {
+            active.slot = Math.Min(slot, (uint)equipmentSlotCount - 1);
+            onInventoryChanged?.Invoke();
+        }
+
+        public void SetActiveEquipmentSet(uint set)
+        {
+            active.set = set % (uint)accessibleEquipmentSetCount;
+            onInventoryChanged?.Invoke();
+        }
+
+        public bool GetEquipmentDisabled() => equipmentDisabled;
+
+        // Fuel Cells take 15% each; Gesture of the Drowned halves, then 15% per extra stack.
+        public float CalculateEquipmentCooldownScale()
+        {
+            float scale = Mathf.Pow(0.85f, GetItemCountEffective(ItemCatalog.FindItemIndex("EquipmentMagazine")));
+            int gesture = GetItemCountEffective(ItemCatalog.FindItemIndex("AutoCastEquipment"));
+            return gesture > 0 ? scale * 0.5f * Mathf.Pow(0.85f, gesture - 1) : scale;
+        }
+
+        public void SetKeyItem(KeyItemDef keyItemDef)
+        {
+            keyItem = keyItemDef;
+            onInventoryChanged?.Invoke();
+        }
+    }
+}
