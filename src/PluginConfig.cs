@@ -57,7 +57,7 @@ namespace SevenUI
 			GroupAllyCards = config.Bind("Panels", "GroupAllyCards", true,
 				"Group allies of one kind into a single card with a count and a health segment each. Off shows one card per ally, as the game has it, with its own name and health bar. Only with FlatPanels on.");
 			LevelHud = config.Bind("Panels", "LevelHud", true,
-				"Keeps the game's inward lean of the HUD's corners, with everything else flat. Only with FlatPanels on.");
+				"Levels the HUD's leaning corners so they face the screen squarely. Off keeps the game's inward lean, with everything else flat. Only with FlatPanels on.");
 			ScoreboardDetailPanel = config.Bind("Panels", "ScoreboardDetailPanel", true,
 				"Describes the item, equipment or key item you point at in the scoreboard in a panel docked at the board's right, which widens the board. Off shows the game's tooltip over the pointed-at item instead. Only with FlatPanels on.");
 			ScoreboardTabs = config.Bind("Panels", "ScoreboardTabs", true,

@@ -110,7 +110,7 @@ public partial class HealthBar : MonoBehaviour
     // The numbers are rewritten only when they change (or when the caches are reset to -1).
     void Numbers(HealthComponent health)
     {
-        float current = health ? Mathf.Ceil(health.combinedHealth) : 0f, full = health ? Mathf.Ceil(health.fullCombinedHealth) : 0f;
+        float current = health ? Mathf.Ceil(health.combinedHealth) : 0f, full = health ? Mathf.Ceil(health.fullHealth) : 0f;
         if (current == displayStringCurrentHealth && full == displayStringFullHealth && current == oldHealth && full == oldFullHealth) return;
         displayStringCurrentHealth = oldHealth = current;
         displayStringFullHealth = oldFullHealth = full;

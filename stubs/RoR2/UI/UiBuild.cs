@@ -11,8 +11,6 @@ internal static partial class UiBuild
     static readonly Dictionary<string, Sprite> sprites = new();
     static TMP_FontAsset font;
 
-    static UiBuild() => Host.Resetting += () => { sprites.Clear(); font = null; playerStyle = allyStyle = null; runFormat = countdownFormat = null; };
-
     public static RectTransform Node(string name, Transform parent, params System.Type[] components)
     {
         var go = new GameObject(name, typeof(RectTransform));

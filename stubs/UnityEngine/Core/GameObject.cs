@@ -188,7 +188,7 @@ public sealed class GameObject : Object
         }
     }
 
-    internal GameObject CopyTree(Dictionary<Object, Object> map)
+    internal GameObject CopyTree(Dictionary<object, object> map)
     {
         var copy = new GameObject(name) { m_Active = m_Active, layer = layer };
         if (m_Transform is RectTransform) copy.MakeRect();

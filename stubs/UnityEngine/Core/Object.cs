@@ -83,14 +83,6 @@ public class Object
         pendingDestroy.Clear();
         holes = 0;
     }
-
-    internal virtual Object CloneShallow()
-    {
-        var copy = (Object)Activator.CreateInstance(GetType(), true);
-        Clone.CopyFields(this, copy, null);
-        copy.name = name + "(Clone)";
-        return copy;
-    }
 }
 
 // Instantiate: a GameObject tree is copied with its components, references into the original remapped to the copies;
@@ -99,19 +91,31 @@ static class Clone
 {
     static readonly Dictionary<Type, FieldInfo[]> fieldCache = new();
 
+    sealed class ByReference : IEqualityComparer<object>
+    {
+        public new bool Equals(object a, object b) => ReferenceEquals(a, b);
+        public int GetHashCode(object o) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o);
+    }
+
     internal static Object Make(Object original)
     {
         if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
+        var map = new Dictionary<object, object>(new ByReference());
         GameObject go = original as GameObject ?? (original as Component)?.gameObject;
         if (go is null)
-            return original.CloneShallow();
-        var map = new Dictionary<Object, Object>();
+        {
+            var single = (Object)Activator.CreateInstance(original.GetType(), true);
+            map[original] = single;
+            CopyFields(original, single, map);
+            single.name = original.name + "(Clone)";
+            return single;
+        }
         var copy = go.CopyTree(map);
         copy.name = go.name + "(Clone)";
-        foreach (var pair in map)
-            if (pair.Key is Component c && pair.Key is not Transform) CopyFields(c, pair.Value, map);
+        foreach (var pair in map.ToArray())
+            if (pair.Key is Component c && c is not Transform) CopyFields(c, pair.Value, map);
         copy.Activate();
-        return map[original];
+        return (Object)map[original];
     }
 
     // Fields of Object, Component, Behaviour and Transform are the engine's bookkeeping, never copied.
@@ -127,34 +131,38 @@ static class Clone
         }
     }
 
-    internal static void CopyFields(object from, object to, Dictionary<Object, Object> map)
+    static void CopyFields(object from, object to, Dictionary<object, object> map)
     {
         foreach (var f in Fields(from.GetType()))
             f.SetValue(to, Map(f.GetValue(from), map));
     }
 
-    // Objects inside the copied tree become their copies; arrays, lists and [Serializable] classes are copied; events are not.
-    static object Map(object v, Dictionary<Object, Object> map)
+    // Objects inside the copy become their copies, other Objects stay shared; arrays, lists and [Serializable]
+    // classes and structs are copied (each once, so cycles hold); events are not.
+    static object Map(object v, Dictionary<object, object> map)
     {
-        switch (v)
-        {
-            case null or string or Type: return v;
-            case Object o: return map != null && map.TryGetValue(o, out var c) ? c : o;
-            case Delegate: return null;
-            case Array a:
-                var arr = (Array)a.Clone();
-                for (int i = 0; i < arr.Length; i++) arr.SetValue(Map(arr.GetValue(i), map), i);
-                return arr;
-        }
+        if (v is null or string or Type or Delegate) return v is Delegate ? null : v;
+        if (map.TryGetValue(v, out var done)) return done;
+        if (v is Object) return v;
         var type = v.GetType();
+        object copy;
+        if (v is Array a)
+        {
+            var arr = (Array)a.Clone();
+            map[v] = arr;
+            for (int i = 0; i < arr.Length; i++) arr.SetValue(Map(arr.GetValue(i), map), i);
+            return arr;
+        }
         if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
         {
             var list = (IList)Activator.CreateInstance(type);
+            map[v] = list;
             foreach (var e in (IList)v) list.Add(Map(e, map));
             return list;
         }
-        if (!type.IsClass || !type.IsSerializable) return v;
-        var copy = Activator.CreateInstance(type, true);
+        if (!type.IsSerializable || type.IsPrimitive || type.IsEnum) return v;
+        copy = Activator.CreateInstance(type, true);
+        if (!type.IsValueType) map[v] = copy;
         CopyFields(v, copy, map);
         return copy;
     }

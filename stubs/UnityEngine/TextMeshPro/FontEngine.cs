@@ -67,7 +67,12 @@ public static class FontEngine
         return glyphIndex != 0;
     }
 
-    public static void ResetAtlasTexture(Texture2D texture) => texture.SetPixels(new Color[texture.width * texture.height]);
+    public static void ResetAtlasTexture(Texture2D texture)
+    {
+        for (var y = 0; y < texture.height; y++)
+            for (var x = 0; x < texture.width; x++)
+                texture.SetPixel(x, y, Color.clear);
+    }
 
     // Shelves from the bottom of the free area, tallest glyphs first; each box keeps `padding` empty pixels around it.
     public static bool TryAddGlyphsToTexture(List<uint> glyphIndexes, int padding, GlyphPackingMode packingMode,

@@ -18,6 +18,7 @@ static class UiLoop
     {
         Host.LayoutUpdate += () => LayoutRebuilder.Run(null);
         Host.GraphicUpdate += RebuildGraphics;
+        Host.Resetting += () => { graphics.Clear(); controllers.Clear(); selectables.Clear(); };
     }
 
     static void RebuildGraphics()
