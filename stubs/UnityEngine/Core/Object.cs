@@ -18,11 +18,17 @@ public class Object
     static int holes;
     internal static readonly List<Object> pendingDestroy = new();
 
-    readonly int id = ++nextId;
+    int id;
     string m_Name = "";
     internal bool destroyed;
 
-    public Object() => live.Add(this);
+    public Object() => Register();
+
+    internal void Register()
+    {
+        id = ++nextId;
+        live.Add(this);
+    }
 
     public virtual string name { get => m_Name; set => m_Name = value ?? ""; }
     public HideFlags hideFlags { get; set; }
@@ -104,7 +110,8 @@ static class Clone
         GameObject go = original as GameObject ?? (original as Component)?.gameObject;
         if (go is null)
         {
-            var single = (Object)Activator.CreateInstance(original.GetType(), true);
+            var single = (Object)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(original.GetType());
+            single.Register();
             map[original] = single;
             CopyFields(original, single, map);
             single.name = original.name + "(Clone)";
