@@ -63,6 +63,9 @@ namespace SevenUI
             self.Tracker = tracker;
             self.Label = label;
             recorder.Add(self);
+            // A destroyed component still runs until the frame ends, after the label got its look
+            // back, so it is stopped at once.
+            recorder.OnRestore(() => { if (self) self.enabled = false; });
 
             if (tracker.checkbox)
             {
@@ -90,16 +93,20 @@ namespace SevenUI
         private static void AddCharge(Transform row, ObjectivePanelController.ObjectiveTracker tracker, StyleRecorder recorder)
         {
             var label = tracker.label;
-            var charge = row.gameObject.AddComponent<ChargeRow>();
+            var track = UiFactory.NewImage(TrackName, row, Palette.Trough);
+            // On the track, which Restore switches off at once, so it cannot hide the game's label
+            // again in the frame its look comes back.
+            var charge = track.gameObject.AddComponent<ChargeRow>();
             charge.Zone = tracker.holdoutZone;
             charge.GameLabel = label;
             charge.Label = ChargeText(ChargeLabelName, label, label.alignment, recorder);
             charge.Label.enableWordWrapping = label.enableWordWrapping;
+            // The game's text can carry sprites, such as the teleporter's.
+            charge.Label.spriteAsset = label.spriteAsset;
             charge.Percent = ChargeText(PercentName, label, TextAlignmentOptions.Right, recorder);
             charge.Percent.fontStyle = FontStyles.Bold;
             UiFactory.KeepOnOneLine(charge.Percent);
 
-            var track = UiFactory.NewImage(TrackName, row, Palette.Trough);
             // The row may lay out its children; the track keeps its own place.
             track.gameObject.AddComponent<LayoutIgnorer>();
             UiFactory.Stretch(track.rectTransform, Vector2.zero, new Vector2(1f, 0f), Vector2.zero, new Vector2(0f, TrackHeight));
@@ -108,7 +115,6 @@ namespace SevenUI
             UiFactory.Stretch(fill.rectTransform, Vector2.zero, new Vector2(0f, 1f), Vector2.zero, Vector2.zero);
             charge.Fill = fill.rectTransform;
 
-            recorder.Add(charge);
             recorder.Add(track.gameObject);
         }
 

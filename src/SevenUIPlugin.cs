@@ -55,7 +55,7 @@ namespace SevenUI
         private void Update()
         {
             // The dump key does nothing unless debug logging is on.
-            if (!Settings.DebugLogging.Value) return;
+/*BRK*/
             if (Settings.DumpKey.Value.IsDown()) Dump();
         }
 

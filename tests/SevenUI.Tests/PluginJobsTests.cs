@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using RiskOfOptions;
 using RiskOfOptions.Options;
@@ -19,7 +20,7 @@ public class PluginJobsTests
     {
         Game.Start(null, typeof(RiskOfOptionsPlugin));
 
-        var config = BepInEx.Bootstrap.Chainloader.PluginInfos[SevenUIPlugin.PluginGUID].Instance.Config;
+        var config = Chainloader.PluginInfos[SevenUIPlugin.PluginGUID].Instance.Config;
         var bound = new List<(string, string)>();
         string section = null;
         foreach (string line in File.ReadLines(Game.ConfigFile))
@@ -39,6 +40,10 @@ public class PluginJobsTests
     public void DumpKeyLogsTheHudAndEveryStylerOnlyWithDebugLogging()
     {
         Game.Start();
+        GameHost.OpenPicker("Syringe", "Bear");
+        GameHost.AddAlly("Drone1Body");
+        GameHost.OpenScrapper();
+        Host.RunFrames(2);
         Host.Press(KeyCode.F8);
         Host.RunFrame();
         Assert.DoesNotContain(Logger.Lines, l => l.Contains("SevenUI dump"));
@@ -48,6 +53,64 @@ public class PluginJobsTests
         Host.RunFrame();
 
         string dump = Assert.Single(Logger.Lines, l => l.Contains("SevenUI dump"));
-        System.Console.WriteLine(dump);
+        Assert.Contains($"HUD {Game.Hud.name} (target {GameHost.Player.GetBodyObject().name})", dump);
+        foreach (string styler in new[] { "x Barlow Medium / ", "leveled tilts: 1", "restyled run info values", "restyled panel values",
+            "restyled player bar values", "restyled skill slot values", "restyled top values", "restyled countdown values",
+            "restyled item icon values", "restyled ally card values", "restyled prompt and notification values", "picker OptionPickerPanel",
+            "drone scrapper DroneScrapperPickerPanel", "restyled scoreboard values", "restyled chat values", "top bars: ", "tight margins: True",
+            "music display: ", "now playing panels: ", "tooltips restyled: ", "pause menu styled: ", "monospace damage numbers: True",
+            "restyled dialog boxes: " })
+            Assert.True(dump.Contains(styler), dump);
+    }
+
+    [Fact]
+    public void HudTextsAreDrawnInBarlowBakedFromTheEmbeddedFonts()
+    {
+        Game.Start();
+
+        TMP_Text[] texts = Game.Root.GetComponentsInChildren<TMP_Text>(true);
+        Assert.DoesNotContain(texts, t => t.font.name.StartsWith("tmpBomb"));
+        TMP_Text timer = Game.Root.GetComponentInChildren<RoR2.UI.TimerText>(true).GetComponent<TMP_Text>();
+        Assert.Equal("Barlow Condensed SemiBold", timer.font.name);
+        TMP_FontAsset body = texts.Select(t => t.font).First(f => f.name == "Barlow Medium");
+        Assert.Contains(body.characterTable, c => c.unicode == 'A' && c.glyph.glyphRect.width > 0);
+        Assert.Equal("Barlow SemiBold", body.fontWeightTable[7].regularTypeface.name);
+        Assert.Contains(body.fallbackFontAssetTable, f => f.name.StartsWith("tmpBomb"));
+        Assert.Same(body.atlasTexture, texts.First(t => t.font == body).fontSharedMaterial.GetTexture("_MainTex"));
+    }
+
+    [Fact]
+    public void DamageNumbersTakeTheDigitSheetAndNarrowCellsUntilTurnedOff()
+    {
+        Game.Start();
+        var renderer = DamageNumberManager.instance.GetComponent<ParticleSystemRenderer>();
+        var particles = DamageNumberManager.instance.GetComponent<ParticleSystem>();
+
+        Assert.Equal("SevenUIDamageNumbers", renderer.sharedMaterial.GetTexture("_MainTex").name);
+        Assert.Equal(6f * DamageNumberFont.CellAspect, particles.main.startSizeXMultiplier, 4);
+        Assert.Equal(0.1f * DamageNumberFont.CellAspect, renderer.maxParticleSize, 4);
+
+        Game.Set("Text", "MonospaceDamageNumbers", "false");
+
+        Assert.Equal("texDamageNumbers", renderer.sharedMaterial.GetTexture("_MainTex").name);
+        Assert.Equal(6f, particles.main.startSizeXMultiplier, 4);
+        Assert.Equal(0.1f, renderer.maxParticleSize, 4);
+    }
+
+    [Fact]
+    public void FlatPanelsOffRestoresTheGamesPanelAtOnceAndOnRestylesIt()
+    {
+        Game.Start("[Panels]\nFlatPanels = false\n");
+        Image panel = Game.Named("ObjectivePanel").GetComponent<Image>();
+        (Sprite sprite, Color color) game = (panel.sprite, panel.color);
+
+        Game.Set("Panels", "FlatPanels", "true");
+        Assert.Equal((FlatSprite.White, Palette.Panel), (panel.sprite, panel.color));
+
+        SevenUIPlugin.Settings.FlatPanels.Value = false;
+        Assert.Equal(game, (panel.sprite, panel.color));
+
+        Game.Set("Panels", "FlatPanels", "true");
+        Assert.Equal((FlatSprite.White, Palette.Panel), (panel.sprite, panel.color));
     }
 }

@@ -38,7 +38,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => m_Transform;
-    public GameObject gameObject => this;
     public int layer { get; set; }
     public bool activeSelf => m_Active;
 
@@ -136,16 +135,12 @@ public sealed class GameObject : Object
             if (c is T t && !c.destroyed) results.Add(t);
     }
 
-    public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
-
     public T GetComponentInChildren<T>(bool includeInactive)
     {
         var list = new List<T>(1);
         m_Transform.Collect(includeInactive, list, true);
         return list.Count > 0 ? list[0] : default;
     }
-
-    public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
 
     public T[] GetComponentsInChildren<T>(bool includeInactive)
     {
@@ -224,10 +219,8 @@ public class Component : Object
     internal virtual bool Enabled => true;
 
     public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
     public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-    public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
     public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
     public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);

@@ -6,7 +6,7 @@ namespace UnityEngine;
 
 public static class Host
 {
-    public const float FrameTime = 1f / 60f;
+    internal const float FrameTime = 1f / 60f;
     public static event Action LayoutUpdate;
     public static event Action GraphicUpdate;
     public static event Action Resetting;

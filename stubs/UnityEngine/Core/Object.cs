@@ -79,13 +79,14 @@ public class Object
 
     public static T Instantiate<T>(T original) where T : Object => (T)Clone.Make(original);
 
+    // Scene objects go; assets (textures, materials, fonts, ScriptableObjects) outlive a reset, as they outlive a scene load.
     internal static void ResetAll()
     {
         var all = live.ToArray();
         foreach (var o in all)
             if (o is GameObject go && go.transform.parent is null) DestroyImmediate(go);
-        foreach (var o in all) o.MarkDestroyed();
-        live.Clear();
+        foreach (var o in all) if (o is GameObject or Component) o.MarkDestroyed();
+        live.RemoveAll(o => o.destroyed);
         pendingDestroy.Clear();
         holes = 0;
     }

@@ -192,13 +192,25 @@ public class Shader : Object
     }
 }
 
-// Properties are whatever was set on the material (or its source); HasProperty answers for those.
+// A material has its shader's properties (TextMeshPro's distance-field shaders declare the ones below) and whatever was set on it.
 public class Material : Object
 {
+    static readonly (string, object)[] DistanceField =
+    {
+        ("_MainTex", null), ("_FaceColor", Color.white), ("_FaceDilate", 0f), ("_OutlineColor", new Color(0, 0, 0, 1)), ("_OutlineWidth", 0f),
+        ("_OutlineSoftness", 0f), ("_UnderlayColor", new Color(0, 0, 0, 0.5f)), ("_UnderlayOffsetX", 0f), ("_UnderlayOffsetY", 0f),
+        ("_UnderlayDilate", 0f), ("_UnderlaySoftness", 0f), ("_GradientScale", 5f), ("_TextureWidth", 512f), ("_TextureHeight", 512f),
+    };
+
     readonly Dictionary<int, object> props = new();
     readonly HashSet<string> keywords = new();
 
-    public Material(Shader shader) => this.shader = shader;
+    public Material(Shader shader)
+    {
+        this.shader = shader;
+        if (shader && shader.name.Contains("Distance Field"))
+            foreach (var (name, value) in DistanceField) props[Shader.PropertyToID(name)] = value;
+    }
 
     public Material(Material source)
     {
