@@ -365,7 +365,7 @@ namespace SevenUI
                 }
                 else if (icon && icon.transform.parent == child)
                 {
-                    CenterInSlot(rect, NotificationSlotSize);
+                    CenterInSlot(rect, NotificationSlotSize, offset);
                     recorder.Disable(child.GetComponent<Graphic>());
                     CenterInSlot(icon.rectTransform, NotificationIconSize);
                 }

@@ -55,7 +55,7 @@ namespace SevenUI
         private void Update()
         {
             // The dump key does nothing unless debug logging is on.
-/*BRK*/
+            if (!Settings.DebugLogging.Value) return;
             if (Settings.DumpKey.Value.IsDown()) Dump();
         }
 

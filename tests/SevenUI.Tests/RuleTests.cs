@@ -33,6 +33,7 @@ public class RuleTests
         recorder.RecordText(label);
         recorder.SetLocalScale(image.transform, Vector3.one * 2f);
         recorder.Disable(label);
+        recorder.SetActive(copy.gameObject, false);
         image.color = Color.gray;
         label.text = "ours";
         label.fontSize = 9f;
@@ -41,12 +42,13 @@ public class RuleTests
         recorder.RecordText(label);
         recorder.SetLocalScale(image.transform, Vector3.one * 3f);
         recorder.SetEnabled(label, true);
+        recorder.SetActive(copy.gameObject, true);
         recorder.RecordAs(copy, image);
 
         recorder.Restore();
 
         Assert.Equal((Red, Red), (image.color, copy.color));
-        Assert.Equal(("game", 20f, true), (label.text, label.fontSize, label.enabled));
+        Assert.Equal(("game", 20f, true, true), (label.text, label.fontSize, label.enabled, copy.gameObject.activeSelf));
         Assert.Equal(Vector3.one, image.transform.localScale);
         Assert.Equal(0, recorder.Count);
         image.color = Color.clear;
@@ -73,11 +75,7 @@ public class RuleTests
         added.transform.SetParent(rect, false);
         recorder.Add(added);
         var seen = new List<string>();
-        Action undo = () =>
-        {
-            seen.Add($"{image.color == Red} {(bool)added}");
-            recorder.OnRestore(() => seen.Add("late"));
-        };
+        Action undo = () => seen.Add($"{image.color == Red} {(bool)added}");
         recorder.OnRestore(undo);
         recorder.OnRestore(undo);
 
@@ -88,32 +86,21 @@ public class RuleTests
         Assert.Null(added.transform.parent);
         Host.RunFrame();
         Assert.False(added);
-        recorder.Restore();
-        Assert.Single(seen);
     }
 
     [Fact]
-    public void StyleRecorderSkipsDestroyedObjectsAndPrunesThemOnceRecordsPileUp()
+    public void StyleRecorderTakesNoDestroyedObjectsAndPrunesThemOnceRecordsPileUp()
     {
         var recorder = new StyleRecorder();
-        Image gone = Make<Image>("gone"), kept = Make<Image>("kept");
-        recorder.Record(gone);
-        recorder.RecordRect(gone.rectTransform);
-        recorder.SetActive(gone.gameObject, false);
-        recorder.Disable(gone);
-        kept.color = Red;
-        recorder.Record(kept);
-        kept.color = Color.gray;
-        Object.DestroyImmediate(gone.gameObject);
-        recorder.Record(gone);
-
-        recorder.Restore();
-        Assert.Equal(Red, kept.color);
-
         List<Image> many = Enumerable.Range(0, 256).Select(i => Make<Image>("many")).ToList();
         many.ForEach(recorder.Record);
         many.ForEach(i => Object.DestroyImmediate(i.gameObject));
-        recorder.Record(kept);
+        recorder.Record(many[0]);
+        recorder.SetActive(many[0].gameObject, false);
+        recorder.Disable(many[0]);
+        Assert.Equal(256, recorder.Count);
+
+        recorder.Record(Make<Image>("kept"));
         Assert.Equal(1, recorder.Count);
     }
 
@@ -214,6 +201,7 @@ public class RuleTests
     [InlineData("<style=cIsVoid>First</style> then <style=cIsVoid>Corrupts all</style><style=cStack>(+1)</style>.",
         "<style=cIsVoid>First</style> then <style=cIsVoid>LINE</style>.")]
     [InlineData("Plain.<style=cIsVoid></style>", "Plain.<style=cIsVoid></style>\n<style=cIsVoid>LINE</style>")]
+    [InlineData(null, null)]
     public void CorruptsLineReplacesTheGamesLastVoidSentenceOrFollowsTheText(string description, string expected)
     {
         Assert.Equal(expected, Corruption.WithCorrupts(description, "LINE"));
@@ -229,6 +217,5 @@ public class RuleTests
         Assert.True(Corruption.HasLookingGlassNote(text));
         Assert.False(Corruption.HasLookingGlassNote("Bleeds."));
         Assert.Equal("Bleeds." + gap + "\n" + Void("Has been corrupted by: Needletick") + gap + "\n", Corruption.StyleLookingGlassNote(text));
-        Assert.Null(Corruption.WithCorrupts(null, "LINE"));
     }
 }

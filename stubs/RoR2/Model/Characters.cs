@@ -39,6 +39,8 @@ namespace RoR2
         public float regen { get; private set; }
         public float cursePenalty { get; private set; } = 1f;
         public float executeEliteHealthFraction { get; private set; }
+        // A player's first tenth of combined health is protected from a single blow.
+        public float oneShotProtectionFraction => master && master.GetComponent<PlayerCharacterMasterController>() ? 0.1f : 0f;
         public bool isElite
         {
             get
@@ -141,7 +143,7 @@ namespace RoR2
         public struct HealthBarValues
         {
             public bool hasVoidShields, hasLunarRuin, isElite;
-            public float cullFraction, healthFraction, shieldFraction, barrierFraction, curseFraction;
+            public float cullFraction, healthFraction, shieldFraction, barrierFraction, curseFraction, ospFraction;
         }
 
         const float ShieldRechargeDelay = 7f, BarrierDecayTime = 30f, LowHealthFraction = 0.25f;
@@ -172,6 +174,7 @@ namespace RoR2
                 shieldFraction = shield * share,
                 barrierFraction = fullBarrier > 0f ? barrier / fullBarrier : 0f,
                 curseFraction = curse,
+                ospFraction = (body.oneShotProtectionFraction * fullCombinedHealth - (fullCombinedHealth - combinedHealth)) * share,
             };
         }
 

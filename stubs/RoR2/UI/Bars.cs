@@ -36,7 +36,7 @@ public partial class HealthBar : MonoBehaviour
     public struct BarInfoCollection
     {
         public BarInfo trailingUnderHealthbarInfo, instantHealthbarInfo, trailingOverHealthbarInfo, shieldBarInfo, barrierBarInfo,
-            curseBarInfo, lunarRuinBarInfo;
+            curseBarInfo, ospBarInfo, lunarRuinBarInfo;
     }
 
     public HealthBarStyle _style, _allyStyle;
@@ -73,6 +73,7 @@ public partial class HealthBar : MonoBehaviour
             shieldBarInfo = Info(look.shieldBarStyle, values.healthFraction, lit),
             barrierBarInfo = Info(look.barrierBarStyle, 0f, values.barrierFraction),
             curseBarInfo = Info(look.curseBarStyle, 1f - values.curseFraction, 1f),
+            ospBarInfo = Info(look.ospStyle, 0f, values.ospFraction),
             lunarRuinBarInfo = Info(look.lunarRuinStyle, values.hasLunarRuin ? lit * 0.5f : 0f, values.hasLunarRuin ? lit : 0f),
         };
         var c = barInfoCollection;
@@ -83,6 +84,7 @@ public partial class HealthBar : MonoBehaviour
         Draw(ref n, look.shieldBarStyle, c.shieldBarInfo);
         Draw(ref n, look.curseBarStyle, c.curseBarInfo);
         Draw(ref n, look.barrierBarStyle, c.barrierBarInfo);
+        Draw(ref n, look.ospStyle, c.ospBarInfo);
         Draw(ref n, look.lunarRuinStyle, c.lunarRuinBarInfo);
         for (; n < layers.Count; n++) layers[n].enabled = false;
         Numbers(health);

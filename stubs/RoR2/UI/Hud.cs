@@ -124,8 +124,7 @@ public partial class GenericNotification : MonoBehaviour
         titleTMP.color = color;
         descriptionText.GetComponent<TMP_Text>().text = Language.GetString(pickup);
         iconImage.texture = icon ? icon.texture : null;
-        previousIconImage.transform.parent.gameObject.SetActive(previous != null);
-        if (previous != null) previousIconImage.texture = Describe(previous).icon ? Describe(previous).icon.texture : null;
+        if (previous != null && previousIconImage) previousIconImage.texture = Describe(previous).icon ? Describe(previous).icon.texture : null;
     }
 
     static (string, string, Sprite icon, Color) Describe(object data) => data switch
@@ -158,7 +157,7 @@ public partial class NotificationUIController : MonoBehaviour
         if (info == current) return;
         current = info;
         if (shown) Destroy(shown.gameObject);
-        shown = info == null ? null : UiBuild.Notification((RectTransform)transform);
+        shown = info == null ? null : UiBuild.Notification((RectTransform)transform, info.transformation != null);
         if (shown) shown.Show(info.data, info.transformation?.previousData);
     }
 }

@@ -282,7 +282,7 @@ internal static partial class UiBuild
         style.shieldBarStyle = Bar("texUIShieldBar", new Color(0.25f, 0.55f, 1f));
         style.barrierBarStyle = Bar("texUIBarrierBar", new Color(1f, 0.8f, 0.25f, 0.6f), -4f);
         style.curseBarStyle = Bar("texUICurseBar", new Color(0.3f, 0.3f, 0.35f));
-        style.ospStyle = Bar("texUIOSPBar", Color.white, 0f, false);
+        style.ospStyle = Bar("texUIOSPBar", Color.white);
         style.lunarRuinStyle = Bar("texUILunarRuinBar", new Color(0.45f, 0.7f, 1f));
         return style;
     }
@@ -520,7 +520,7 @@ internal static partial class UiBuild
         return card;
     }
 
-    internal static GenericNotification Notification(RectTransform area)
+    internal static GenericNotification Notification(RectTransform area, bool transformation)
     {
         RectTransform rect = Node("GenericNotification(Clone)", area).Stretch();
         GenericNotification notification = rect.Add<GenericNotification>();
@@ -532,7 +532,8 @@ internal static partial class UiBuild
         icons.Group<HorizontalLayoutGroup>(4f, false);
         icons.Sized(84f, 84f);
         notification.iconImage = Tile(icons, "IconFrame", "Icon");
-        notification.previousIconImage = Tile(icons, "PreviousIconFrame", "PreviousIcon");
+        // Only the game's transformation prefab has the tile of the icon it replaced.
+        if (transformation) notification.previousIconImage = Tile(icons, "PreviousIconFrame", "PreviousIcon");
         notification.tempPanel = Node("TempPanel", icons);
         notification.rentalPanel = Node("RentalPanel", icons);
         notification.tempPanel.gameObject.SetActive(false);

@@ -216,8 +216,8 @@ public abstract class LayoutGroup : UIBehaviour, ILayoutElement, ILayoutControll
     protected void SetChildAlongAxis(RectTransform rect, int axis, float pos, float size = -1)
     {
         if (size < 0) size = LayoutRebuilder.Get(rect.sizeDelta, axis);
-        rect.anchorMin = LayoutRebuilder.With(rect.anchorMin, axis, 1 - axis);
-        rect.anchorMax = LayoutRebuilder.With(rect.anchorMax, axis, 1 - axis);
+        rect.anchorMin = LayoutRebuilder.With(rect.anchorMin, axis, axis);
+        rect.anchorMax = LayoutRebuilder.With(rect.anchorMax, axis, axis);
         rect.sizeDelta = LayoutRebuilder.With(rect.sizeDelta, axis, size);
         float pivot = LayoutRebuilder.Get(rect.pivot, axis);
         rect.anchoredPosition = LayoutRebuilder.With(rect.anchoredPosition, axis, axis == 0 ? pos + size * pivot : -pos - size * (1 - pivot));
