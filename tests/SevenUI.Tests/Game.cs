@@ -18,6 +18,7 @@ internal static class Game
 {
     public static HUD Hud { get; private set; }
     public static Transform Root => Hud.transform.root;
+    public const string Spring = "MainContainer/MainUIArea/SpringCanvas/";
     public static string ConfigFile => Path.Combine(Paths.ConfigPath, SevenUIPlugin.PluginGUID + ".cfg");
 
     public static void Start(string config = null, params Type[] mods)
@@ -43,6 +44,14 @@ internal static class Game
         Transform found = Root.Find(path);
         Assert.True(found, "no object at " + path);
         return found;
+    }
+
+    // Where a rect lies on the screen, in pixels: the HUD's canvas is an overlay, drawn without a camera.
+    public static Rect OnScreen(Transform rect)
+    {
+        var corners = new Vector3[4];
+        ((RectTransform)rect).GetWorldCorners(corners);
+        return Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
     }
 
     // The first object of that name under the root, inactive ones included.

@@ -12,26 +12,17 @@ namespace SevenUI.Tests;
 
 public class HudPanelsTests
 {
-    const string Spring = "MainContainer/MainUIArea/SpringCanvas/";
 
     static TMP_Text Text(string name, Transform under = null) => Game.Named(name, under).GetComponent<TMP_Text>();
     static Image Img(string name, Transform under = null) => Game.Named(name, under).GetComponent<Image>();
     static string Plain(string text) => Regex.Replace(text, "<[^>]*>", "");
     static float Width(string name, Transform under = null) => ((RectTransform)Game.Named(name, under)).rect.width;
 
-    static Rect OnScreen(Transform rect)
-    {
-        var corners = new Vector3[4];
-        ((RectTransform)rect).GetWorldCorners(corners);
-        Vector2 min = RectTransformUtility.WorldToScreenPoint(null, corners[0]), max = RectTransformUtility.WorldToScreenPoint(null, corners[2]);
-        return Rect.MinMaxRect(min.x, min.y, max.x, max.y);
-    }
-
     [Fact]
     public void LevelHudLevelsTheLeaningCornersAndOffGivesTheLeanBack()
     {
         Game.Start();
-        Transform corner = Game.Find(Spring + "UpperLeftCluster");
+        Transform corner = Game.Find(Game.Spring + "UpperLeftCluster");
         Assert.True(corner.localRotation == Quaternion.identity);
 
         Game.Set("Panels", "LevelHud", "false");
@@ -249,19 +240,19 @@ public class HudPanelsTests
         Host.RunFrames(4);
         float side = 28f * 1440f / 1080f, top = 24f * 1440f / 1080f;
 
-        Rect upperLeft = OnScreen(Game.Find(Spring + "UpperLeftCluster"));
+        Rect upperLeft = Game.OnScreen(Game.Find(Game.Spring + "UpperLeftCluster"));
         Assert.Equal(side, upperLeft.xMin, 1);
         Assert.Equal(1440f - top, upperLeft.yMax, 1);
-        Rect runInfo = OnScreen(Game.Named("SevenUIRunInfoPanel"));
+        Rect runInfo = Game.OnScreen(Game.Named("SevenUIRunInfoPanel"));
         Assert.Equal(2560f - side, runInfo.xMax, 1);
         Assert.Equal(1440f - top, runInfo.yMax, 1);
-        Assert.Equal(side, OnScreen(Game.Named("BarRoots")).yMin, 1);
-        Assert.Equal(1440f - 300f * 1440f / 1080f, OnScreen(Game.Find(Spring + "LeftCluster")).yMax, 1);
-        Assert.Equal(2560f - side, OnScreen(Game.Named("DisplayRoot", Game.Named("EquipmentSlot"))).xMax, 1);
+        Assert.Equal(side, Game.OnScreen(Game.Named("BarRoots")).yMin, 1);
+        Assert.Equal(1440f - 300f * 1440f / 1080f, Game.OnScreen(Game.Find(Game.Spring + "LeftCluster")).yMax, 1);
+        Assert.Equal(2560f - side, Game.OnScreen(Game.Named("DisplayRoot", Game.Named("EquipmentSlot"))).xMax, 1);
 
         Game.Set("Panels", "TightMargins", "false");
-        Assert.Equal(new Vector2(140f, -60f), ((RectTransform)Game.Find(Spring + "UpperLeftCluster")).anchoredPosition);
-        Assert.Equal(24f * 1440f / 1080f, OnScreen(Game.Named("SpringCanvas")).xMin, 1);
+        Assert.Equal(new Vector2(140f, -60f), ((RectTransform)Game.Find(Game.Spring + "UpperLeftCluster")).anchoredPosition);
+        Assert.Equal(24f * 1440f / 1080f, Game.OnScreen(Game.Named("SpringCanvas")).xMin, 1);
     }
 
     [Theory]

@@ -11,20 +11,11 @@ namespace SevenUI.Tests;
 
 public class ItemsAndPickersTests
 {
-    private const string Spring = "MainContainer/MainUIArea/SpringCanvas/";
     private const string OneMore = "With one more stack, you will have:", Less = "With one less stack, you will have:";
-
-    private static Rect OnScreen(Transform t)
-    {
-        var corners = new Vector3[4];
-        ((RectTransform)t).GetWorldCorners(corners);
-        Vector2 min = RectTransformUtility.WorldToScreenPoint(null, corners[0]), max = RectTransformUtility.WorldToScreenPoint(null, corners[2]);
-        return Rect.MinMaxRect(min.x, min.y, max.x, max.y);
-    }
 
     private static string Text(string name, Transform under) => Game.Named(name, under).GetComponent<TMP_Text>().text;
 
-    private static ItemInventoryDisplay Bar => Game.Find(Spring + "TopCenterCluster").GetComponentInChildren<ItemInventoryDisplay>();
+    private static ItemInventoryDisplay Bar => Game.Find(Game.Spring + "TopCenterCluster").GetComponentInChildren<ItemInventoryDisplay>();
 
     private static SevenUIController Controller => Game.Hud.GetComponent<SevenUIController>();
 
@@ -61,7 +52,7 @@ public class ItemsAndPickersTests
         GameHost.GiveItem("Bear");
         Host.RunFrames(3);
 
-        Assert.Equal(1920f * 0.46875f, OnScreen(Game.Find(Spring + "TopCenterCluster")).width, 1);
+        Assert.Equal(1920f * 0.46875f, Game.OnScreen(Game.Find(Game.Spring + "TopCenterCluster")).width, 1);
 
         ItemInventoryDisplay bar = Bar;
         Vector3 scale = bar.itemIcons[1].transform.localScale;
@@ -71,22 +62,6 @@ public class ItemsAndPickersTests
         Host.RunFrames(2);
 
         Assert.Equal(scale, bar.itemIcons[0].transform.localScale);
-    }
-
-    [Fact]
-    public void TightMarginsMoveTheCornersToTheScreenEdgesAndBack()
-    {
-        Game.Start("[Panels]\nTightMargins = false\n");
-        Transform upperLeft = Game.Find(Spring + "UpperLeftCluster");
-        Rect game = OnScreen(upperLeft);
-
-        Game.Set("Panels", "TightMargins", "true");
-        Host.RunFrames(2);
-        Assert.Equal(28f, OnScreen(upperLeft).xMin, 1);
-        Assert.Equal(1080f - 24f, OnScreen(upperLeft).yMax, 1);
-
-        Game.Set("Panels", "TightMargins", "false");
-        Assert.Equal(game, OnScreen(upperLeft));
     }
 
     [Fact]
@@ -164,8 +139,8 @@ public class ItemsAndPickersTests
         Transform arrow = Game.Named(PromptsStyler.TransformationArrowName, notice);
         Assert.True(arrow.gameObject.activeInHierarchy);
         Assert.NotNull(Game.Named(PromptsStyler.TransformationStripName, notice));
-        Assert.True(OnScreen(Game.Named("PreviousIcon", notice)).xMax <= OnScreen(arrow).xMin);
-        Assert.True(OnScreen(arrow).xMax <= OnScreen(Game.Named("Icon", notice)).xMin);
+        Assert.True(Game.OnScreen(Game.Named("PreviousIcon", notice)).xMax <= Game.OnScreen(arrow).xMin);
+        Assert.True(Game.OnScreen(arrow).xMax <= Game.OnScreen(Game.Named("Icon", notice)).xMin);
     }
 
     [Fact]

@@ -22,13 +22,6 @@ public class ScreensTests
     private static Vector2 Center(RectTransform rect) =>
         RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
 
-    private static Rect OnScreen(RectTransform rect)
-    {
-        var corners = new Vector3[4];
-        rect.GetWorldCorners(corners);
-        return Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
-    }
-
     // The game stand-in starts one player; another is a master made a player, as the game's network would.
     private static CharacterMaster AddPlayer(params string[] items)
     {
@@ -59,13 +52,13 @@ public class ScreensTests
         Transform texts = row.transform.Find(ScoreboardStyler.RowTextsPath);
         Assert.Equal("Commando · Lv 1", texts.Find("Survivor").GetComponent<TMP_Text>().text);
         Assert.Contains("3 items", texts.Find("Counts").GetComponent<TMP_Text>().text);
-        Rect board = OnScreen((RectTransform)Board);
-        Assert.Equal(OnScreen((RectTransform)Game.Named("SevenUIRunInfoPanel")).xMin - board.xMax, board.xMin, 1);
+        Rect board = Game.OnScreen((RectTransform)Board);
+        Assert.Equal(Game.OnScreen((RectTransform)Game.Named("SevenUIRunInfoPanel")).xMin - board.xMax, board.xMin, 1);
 
         Game.Set("Panels", "ScoreboardBesideRunInfo", "false");
 
         Assert.Equal(new Vector2(350f, 180f), ((RectTransform)Board).offsetMin);
-        Assert.Equal(960f, OnScreen((RectTransform)Board).center.x, 1);
+        Assert.Equal(960f, Game.OnScreen((RectTransform)Board).center.x, 1);
     }
 
     [Fact]
@@ -83,7 +76,7 @@ public class ScreensTests
         RectTransform shape = itemsBoard.Tab.rectTransform;
         Vector2[] line = itemsBoard.Tab.lastMesh.vertices.Where(v => v.color.Equals((Color32)Palette.ScoreboardTabLine))
             .Select(v => (Vector2)shape.TransformPoint(v.position)).ToArray();
-        Rect open = OnScreen((RectTransform)Board.GetComponentInChildren<ScoreboardStrip>().transform);
+        Rect open = Game.OnScreen((RectTransform)Board.GetComponentInChildren<ScoreboardStrip>().transform);
         Assert.Contains(line, p => (p - new Vector2(open.xMin, open.yMax)).magnitude < 0.5f);
         Assert.Contains(line, p => (p - new Vector2(open.xMin, open.yMin)).magnitude < 0.5f);
         Assert.Contains(line, p => Mathf.Abs(p.x - open.xMax) < 0.5f && p.y < open.yMin - 50f);
@@ -237,7 +230,7 @@ public class ScreensTests
 
         Transform band = Game.Named(DialogBoxStyler.BandName, GameHost.Screen("dialog"));
         Assert.Equal(Palette.DialogBand, band.GetComponent<Image>().color);
-        Rect across = OnScreen((RectTransform)band), panel = OnScreen((RectTransform)box.headerLabel.transform.parent);
+        Rect across = Game.OnScreen((RectTransform)band), panel = Game.OnScreen((RectTransform)box.headerLabel.transform.parent);
         Assert.Equal(1920f, across.width, 1);
         Assert.True(across.yMin < panel.yMin && across.yMax > panel.yMax);
         Assert.Equal(Palette.CountLegendary, box.headerLabel.color);
