@@ -1,32 +1,26 @@
 // Stand-in for Unity's Canvas, CanvasGroup, CanvasRenderer, Camera, RectTransformUtility and UIVertex, so SevenUI builds and runs without the engine.
-using System.Collections.Generic;
+using System;
 
 namespace UnityEngine;
 
-public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+// Every canvas here is an overlay: no camera is ever made.
+public enum RenderMode { ScreenSpaceOverlay }
 
 public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
 [RequireComponent(typeof(RectTransform))]
 public sealed class Canvas : Behaviour
 {
-    public delegate void WillRenderCanvases();
-    public static event WillRenderCanvases willRenderCanvases;
-    static readonly List<Canvas> all = new();
+    public static event Action willRenderCanvases;
 
-    RenderMode m_RenderMode;
     float m_ScaleFactor = 1;
 
-    Canvas()
-    {
-        all.Add(this);
-        Drive();
-    }
+    Canvas() => Drive();
 
-    public Camera worldCamera { get; set; }
+    public Camera worldCamera { get; }
+    public RenderMode renderMode { get; set; }
 
-    // Nested canvases take the mode and scale of their root canvas, as in the engine.
-    public RenderMode renderMode { get => rootCanvas.m_RenderMode; set { m_RenderMode = value; Drive(); } }
+    // Nested canvases take the scale of their root canvas, as in the engine.
     public float scaleFactor { get => rootCanvas.m_ScaleFactor; set { m_ScaleFactor = value; Drive(); } }
 
     public Canvas rootCanvas
@@ -43,7 +37,7 @@ public sealed class Canvas : Behaviour
     // A root overlay canvas covers the screen: world units are screen pixels, origin bottom-left.
     void Drive()
     {
-        if (destroyed || m_RenderMode != RenderMode.ScreenSpaceOverlay || transform is not RectTransform rt || rootCanvas != this) return;
+        if (destroyed || transform is not RectTransform rt || rootCanvas != this) return;
         float s = m_ScaleFactor;
         var size = new Vector2(Screen.width / s, Screen.height / s);
         var half = new Vector2(0.5f, 0.5f);
@@ -59,8 +53,7 @@ public sealed class Canvas : Behaviour
 
     internal static void DriveAll()
     {
-        all.RemoveAll(c => c.destroyed);
-        foreach (var c in all) c.Drive();
+        foreach (var c in Live<Canvas>()) c.Drive();
     }
 
     internal static void RaiseWillRender() => willRenderCanvases?.Invoke();
@@ -79,34 +72,24 @@ public class CanvasRenderer : Component
 {
 }
 
-// An orthographic camera looking down its forward axis, one world unit per pixel, the screen centred on it.
+// Never made (every canvas is an overlay); src only passes the null a canvas's worldCamera gives.
 public class Camera : Behaviour
 {
     public Rect pixelRect => new(0, 0, Screen.width, Screen.height);
-
-    internal Vector2 ToScreen(Vector3 world)
-    {
-        var l = transform.InverseTransformPoint(world);
-        return new(l.x + Screen.width / 2f, l.y + Screen.height / 2f);
-    }
-
-    internal Vector3 FromScreen(Vector2 screen) => transform.TransformPoint(new Vector3(screen.x - Screen.width / 2f, screen.y - Screen.height / 2f, 0));
 }
 
+// The camera is always null: an overlay canvas, where world units are screen pixels.
 public static class RectTransformUtility
 {
-    // No camera means an overlay canvas: world units are screen pixels.
-    public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => cam ? cam.ToScreen(worldPoint) : (Vector2)worldPoint;
+    public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint) => worldPoint;
 
+    // The screen point pushed along the view axis (+z) onto the rect's plane.
     public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
     {
         worldPoint = Vector2.zero;
-        Vector3 origin = cam ? cam.FromScreen(screenPoint) : (Vector3)screenPoint;
-        Vector3 dir = cam ? cam.transform.rotation * Vector3.forward : Vector3.forward;
-        Vector3 normal = rect.rotation * Vector3.forward;
-        float denom = Vector3.Dot(normal, dir);
-        if (Mathf.Abs(denom) < 1e-6f) return false;
-        worldPoint = origin + dir * (Vector3.Dot(normal, rect.position - origin) / denom);
+        Vector3 origin = screenPoint, normal = rect.rotation * Vector3.forward;
+        if (Mathf.Abs(normal.z) < 1e-6f) return false;
+        worldPoint = origin + Vector3.forward * (Vector3.Dot(normal, rect.position - origin) / normal.z);
         return true;
     }
 
@@ -122,6 +105,5 @@ public static class RectTransformUtility
 public struct UIVertex
 {
     public Vector3 position;
-    public Vector4 uv0;
     public Color32 color;
 }

@@ -20,10 +20,6 @@ public struct Color : IEquatable<Color>
     public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
     internal static Color LerpUnclamped(Color a, Color b, float t) => new(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     public static Color operator *(Color a, Color b) => new(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-    public static Color operator *(Color a, float d) => new(a.r * d, a.g * d, a.b * d, a.a * d);
-    public static Color operator *(float d, Color a) => a * d;
-    public static Color operator +(Color a, Color b) => new(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-    public static Color operator -(Color a, Color b) => new(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
     public static bool operator ==(Color a, Color b)
     {
         float dr = a.r - b.r, dg = a.g - b.g, db = a.b - b.b, da = a.a - b.a;
@@ -67,10 +63,10 @@ public static class ColorUtility
     }
 }
 
-public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
+public enum ColorSpace { Linear = 1 }
 
 public static class QualitySettings
 {
-    // The game renders in linear space; a host may switch it to see the gamma path.
-    public static ColorSpace activeColorSpace { get; set; } = ColorSpace.Linear;
+    // The game renders in linear space.
+    public static ColorSpace activeColorSpace => ColorSpace.Linear;
 }

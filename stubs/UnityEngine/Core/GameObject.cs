@@ -6,32 +6,28 @@ using System.Reflection;
 
 namespace UnityEngine;
 
-[AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+[AttributeUsage(AttributeTargets.Class, Inherited = true)]
 public sealed class RequireComponent : Attribute
 {
-    public Type m_Type0, m_Type1, m_Type2;
+    public Type m_Type0;
     public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-    public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent) => m_Type1 = requiredComponent2;
-    public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3) : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
 }
 
 public sealed class GameObject : Object
 {
     [ThreadStatic] internal static GameObject constructing;
-    static readonly Dictionary<Type, Type[]> required = new();
+    static readonly Dictionary<Type, bool> wantsRect = new();
 
     internal readonly List<Component> components = new();
     internal Transform m_Transform;
     internal bool m_Active = true;
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, Type.EmptyTypes) { }
 
     public GameObject(string name, params Type[] components)
     {
         this.name = name;
-        bool rect = components.Any(t => typeof(RectTransform).IsAssignableFrom(t) || Required(t).Contains(typeof(RectTransform)));
-        m_Transform = (Transform)Create(rect ? typeof(RectTransform) : typeof(Transform));
+        m_Transform = (Transform)Create(components.Any(WantsRect) ? typeof(RectTransform) : typeof(Transform));
         this.components.Add(m_Transform);
         Transform.roots.Add(m_Transform);
         foreach (var t in components) AddComponent(t);
@@ -59,16 +55,15 @@ public sealed class GameObject : Object
         if (before != activeInHierarchy) m_Transform.Refresh();
     }
 
-    // Every type a component type requires, directly or through the types it requires.
-    static Type[] Required(Type type)
+    // Whether a component type is or requires a RectTransform (the only component the stand-ins require).
+    static bool WantsRect(Type type)
     {
-        lock (required)
-            if (required.TryGetValue(type, out var known)) return known;
-        var list = new List<Type>();
-        foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
-            foreach (var t in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                if (t != null && t != type && !list.Contains(t)) { list.AddRange(Required(t).Where(x => !list.Contains(x))); list.Add(t); }
-        lock (required) return required[type] = list.ToArray();
+        lock (wantsRect)
+        {
+            if (wantsRect.TryGetValue(type, out var known)) return known;
+            return wantsRect[type] = typeof(RectTransform).IsAssignableFrom(type)
+                || type.GetCustomAttributes(typeof(RequireComponent), true).Any(r => ((RequireComponent)r).m_Type0 == typeof(RectTransform));
+        }
     }
 
     Component Create(Type type)
@@ -83,14 +78,8 @@ public sealed class GameObject : Object
 
     public Component AddComponent(Type componentType)
     {
-        if (typeof(Transform).IsAssignableFrom(componentType))
-        {
-            if (componentType == typeof(RectTransform)) MakeRect();
-            return m_Transform;
-        }
-        foreach (var t in Required(componentType))
-            if (t == typeof(RectTransform)) MakeRect();
-            else if (GetComponent(t) == null) AddComponent(t);
+        if (WantsRect(componentType)) MakeRect();
+        if (typeof(Transform).IsAssignableFrom(componentType)) return m_Transform;
         var c = Create(componentType);
         components.Add(c);
         Messages.Refresh(c);
@@ -105,13 +94,6 @@ public sealed class GameObject : Object
         components[0] = m_Transform = rect;
     }
 
-    public Component GetComponent(Type type)
-    {
-        foreach (var c in components)
-            if (!c.destroyed && type.IsInstanceOfType(c)) return c;
-        return null;
-    }
-
     public T GetComponent<T>()
     {
         foreach (var c in components)
@@ -121,19 +103,7 @@ public sealed class GameObject : Object
 
     public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
 
-    public T[] GetComponents<T>()
-    {
-        var list = new List<T>();
-        GetComponents(list);
-        return list.ToArray();
-    }
-
-    public void GetComponents<T>(List<T> results)
-    {
-        results.Clear();
-        foreach (var c in components)
-            if (c is T t && !c.destroyed) results.Add(t);
-    }
+    public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
 
     public T GetComponentInChildren<T>(bool includeInactive)
     {
@@ -209,7 +179,7 @@ public sealed class GameObject : Object
 public class Component : Object
 {
     internal readonly GameObject m_GameObject;
-    internal bool awoken, running, started, listed;
+    internal bool awoken, running, listed;
 
     protected Component() => m_GameObject = GameObject.constructing ?? throw new InvalidOperationException("Components are made with GameObject.AddComponent.");
 
@@ -265,8 +235,8 @@ public class MonoBehaviour : Behaviour
 // The engine's messages, found by name on the most derived declaration and cached per type; and the frame's behaviour list.
 static class Messages
 {
-    public const int Awake = 0, OnEnable = 1, OnDisable = 2, Start = 3, Update = 4, LateUpdate = 5, OnDestroy = 6;
-    static readonly string[] names = { "Awake", "OnEnable", "OnDisable", "Start", "Update", "LateUpdate", "OnDestroy" };
+    public const int Awake = 0, OnEnable = 1, OnDisable = 2, Update = 3, LateUpdate = 4, OnDestroy = 5;
+    static readonly string[] names = { "Awake", "OnEnable", "OnDisable", "Update", "LateUpdate", "OnDestroy" };
     static readonly Dictionary<Type, Action<object>[]> cache = new();
     static readonly MethodInfo bind = typeof(Messages).GetMethod(nameof(Bind), BindingFlags.NonPublic | BindingFlags.Static);
     internal static readonly List<Component> runners = new();
@@ -281,8 +251,7 @@ static class Messages
                 for (var t = type; t != null && t != typeof(object) && handlers[i] == null; t = t.BaseType)
                 {
                     var m = t.GetMethod(names[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-                    if (m != null && !m.IsGenericMethodDefinition)
-                        handlers[i] = m.ReturnType == typeof(void) ? (Action<object>)bind.MakeGenericMethod(t).Invoke(null, new object[] { m }) : o => m.Invoke(o, null);
+                    if (m != null) handlers[i] = (Action<object>)bind.MakeGenericMethod(t).Invoke(null, new object[] { m });
                 }
             return cache[type] = handlers;
         }
@@ -314,21 +283,16 @@ static class Messages
         if (run)
         {
             var h = For(c.GetType());
-            if (!c.listed && (h[Start] ?? h[Update] ?? h[LateUpdate]) != null) { c.listed = true; runners.Add(c); }
+            if (!c.listed && (h[Update] ?? h[LateUpdate]) != null) { c.listed = true; runners.Add(c); }
             Send(c, OnEnable);
         }
         else Send(c, OnDisable);
     }
 
-    // Start, Update and LateUpdate for the behaviours enabled when the frame began.
+    // Update and LateUpdate for the behaviours enabled when the frame began.
     public static void RunFrame()
     {
         int n = runners.Count;
-        for (int i = 0; i < n; i++)
-        {
-            var c = runners[i];
-            if (c.running && !c.started) { c.started = true; Send(c, Start); }
-        }
         for (int i = 0; i < n; i++)
             if (runners[i].running) Send(runners[i], Update);
         for (int i = 0; i < n; i++)

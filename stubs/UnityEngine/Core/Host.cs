@@ -11,7 +11,7 @@ public static class Host
     public static event Action GraphicUpdate;
     public static event Action Resetting;
 
-    // One frame: Time, Start/Update/LateUpdate, the canvases' turn, then deferred destroys.
+    // One frame: Time, Update/LateUpdate, the canvases' turn, then deferred destroys.
     public static void RunFrame()
     {
         Time.Advance();
@@ -53,7 +53,6 @@ public static class Host
         Input.Reset();
         Screen.width = 1920;
         Screen.height = 1080;
-        QualitySettings.activeColorSpace = ColorSpace.Linear;
         RenderTexture.active = null;
         Canvas.ClearEvent();
         Resetting?.Invoke();
@@ -63,19 +62,13 @@ public static class Host
 public static class Time
 {
     public static int frameCount { get; private set; }
-    public static float deltaTime { get; private set; }
-    public static float time { get; private set; }
-    public static float unscaledTime { get; private set; }
+    public static float deltaTime => frameCount > 0 ? Host.FrameTime : 0;
+    // from the frame count, so the clock does not drift with float sums
+    public static float time => frameCount * Host.FrameTime;
+    public static float unscaledTime => time;
 
-    internal static void Advance()
-    {
-        frameCount++;
-        deltaTime = Host.FrameTime;
-        // from the frame count, so the clock does not drift with float sums
-        time = unscaledTime = frameCount * Host.FrameTime;
-    }
-
-    internal static void Reset() { frameCount = 0; deltaTime = time = unscaledTime = 0; }
+    internal static void Advance() => frameCount++;
+    internal static void Reset() => frameCount = 0;
 }
 
 public static class Input

@@ -37,9 +37,6 @@ namespace UnityEngine.Networking
     {
         readonly uint m_Value;
         public NetworkInstanceId(uint value) => m_Value = value;
-        public uint Value => m_Value;
-        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.m_Value == b.m_Value;
-        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.m_Value != b.m_Value;
         public bool Equals(NetworkInstanceId o) => m_Value == o.m_Value;
         public override bool Equals(object o) => o is NetworkInstanceId n && Equals(n);
         public override int GetHashCode() => (int)m_Value;

@@ -6,10 +6,10 @@ using StbImageSharp;
 namespace UnityEngine;
 
 public enum FilterMode { Point, Bilinear, Trilinear }
-public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-public enum RenderTextureReadWrite { Default, Linear, sRGB }
+public enum TextureWrapMode { Repeat, Clamp }
+public enum TextureFormat { Alpha8 = 1, RGBA32 = 4 }
+public enum RenderTextureFormat { ARGB32 = 0 }
+public enum RenderTextureReadWrite { sRGB = 2 }
 public enum SpriteMeshType { FullRect, Tight }
 
 // Pixels are kept bottom row first, as the engine indexes them.
@@ -153,7 +153,6 @@ public class Sprite : Object
     public Texture2D texture { get; private set; }
     public Rect rect { get; private set; }
     public Rect textureRect => rect;
-    public Vector2 pivot { get; private set; }
     public float pixelsPerUnit { get; private set; }
     public Vector4 border { get; private set; }
 
@@ -161,13 +160,12 @@ public class Sprite : Object
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType) => Create(texture, rect, pivot, pixelsPerUnit, extrude, meshType, Vector4.zero);
 
-    // pivot is given normalised and kept in pixels, as the engine reports it.
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
     {
         if (!texture) throw new ArgumentNullException(nameof(texture));
         if (rect.xMin < 0 || rect.yMin < 0 || rect.xMax > texture.width || rect.yMax > texture.height)
             throw new ArgumentException("Could not create sprite: the rect lies outside the texture.");
-        return new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border };
+        return new Sprite { texture = texture, rect = rect, pixelsPerUnit = pixelsPerUnit, border = border };
     }
 }
 
@@ -195,50 +193,34 @@ public class Shader : Object
 // A material has its shader's properties (TextMeshPro's distance-field shaders declare the ones below) and whatever was set on it.
 public class Material : Object
 {
-    static readonly (string, object)[] DistanceField =
-    {
-        ("_MainTex", null), ("_FaceColor", Color.white), ("_FaceDilate", 0f), ("_OutlineColor", new Color(0, 0, 0, 1)), ("_OutlineWidth", 0f),
-        ("_OutlineSoftness", 0f), ("_UnderlayColor", new Color(0, 0, 0, 0.5f)), ("_UnderlayOffsetX", 0f), ("_UnderlayOffsetY", 0f),
-        ("_UnderlayDilate", 0f), ("_UnderlaySoftness", 0f), ("_GradientScale", 5f), ("_TextureWidth", 512f), ("_TextureHeight", 512f),
-    };
+    static readonly string[] DistanceField = ("_MainTex _FaceColor _FaceDilate _OutlineColor _OutlineWidth _OutlineSoftness _UnderlayColor "
+        + "_UnderlayOffsetX _UnderlayOffsetY _UnderlayDilate _UnderlaySoftness _GradientScale _TextureWidth _TextureHeight").Split(' ');
 
     readonly Dictionary<int, object> props = new();
-    readonly HashSet<string> keywords = new();
 
     public Material(Shader shader)
     {
-        this.shader = shader;
         if (shader && shader.name.Contains("Distance Field"))
-            foreach (var (name, value) in DistanceField) props[Shader.PropertyToID(name)] = value;
+            foreach (var name in DistanceField) props[Shader.PropertyToID(name)] = null;
     }
 
     public Material(Material source)
     {
         if (source is null) return;
-        shader = source.shader;
         name = source.name;
         props = new(source.props);
-        keywords = new(source.keywords);
     }
 
-    public Shader shader { get; set; }
-
-    T Get<T>(int id) => props.TryGetValue(id, out var v) && v is T t ? t : default;
+    T Get<T>(string name) => props.TryGetValue(Shader.PropertyToID(name), out var v) && v is T t ? t : default;
     public bool HasProperty(int nameID) => props.ContainsKey(nameID);
-    public bool HasProperty(string name) => HasProperty(Shader.PropertyToID(name));
-    public Texture GetTexture(int nameID) => Get<Texture>(nameID);
-    public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
+    public Texture GetTexture(string name) => Get<Texture>(name);
     public void SetTexture(int nameID, Texture value) => props[nameID] = value;
     public void SetTexture(string name, Texture value) => SetTexture(Shader.PropertyToID(name), value);
-    public float GetFloat(int nameID) => Get<float>(nameID);
-    public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
+    public float GetFloat(string name) => Get<float>(name);
     public void SetFloat(int nameID, float value) => props[nameID] = value;
     public void SetFloat(string name, float value) => SetFloat(Shader.PropertyToID(name), value);
-    public Color GetColor(int nameID) => Get<Color>(nameID);
-    public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
     public void SetColor(int nameID, Color value) => props[nameID] = value;
-    public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-    public void EnableKeyword(string keyword) => keywords.Add(keyword);
-    public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
+    // Keywords switch shader variants, which nothing here draws or reads back.
+    public void EnableKeyword(string keyword) { }
+    public void DisableKeyword(string keyword) { }
 }

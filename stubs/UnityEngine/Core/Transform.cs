@@ -12,7 +12,6 @@ public class Transform : Component, IEnumerable
 
     internal Transform m_Parent;
     internal List<Transform> children = new();
-    int count = 1;
     internal Vector3 m_LocalPosition;
     Quaternion m_LocalRotation = Quaternion.identity;
     Vector3 m_LocalScale = Vector3.one;
@@ -32,7 +31,7 @@ public class Transform : Component, IEnumerable
     }
 
     public int childCount => children.Count;
-    public int hierarchyCount => root.count;
+    public int hierarchyCount => root.Count();
     public Transform GetChild(int index) => children[index];
     public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
@@ -89,7 +88,6 @@ public class Transform : Component, IEnumerable
         Vector3 pos = position, scale = lossyScale;
         Quaternion rot = rotation;
         bool before = m_GameObject.activeInHierarchy;
-        Detach();
         Attach(p);
         if (worldPositionStays)
         {
@@ -111,18 +109,23 @@ public class Transform : Component, IEnumerable
             return;
         }
         m_Parent.children.Remove(this);
-        for (var t = m_Parent; t is not null; t = t.m_Parent) t.count -= count;
         m_Parent = null;
     }
 
+    // Detaches, then becomes p's last child (or a root).
     internal void Attach(Transform p)
     {
-        version++;
+        Detach();
         if (p is null) { roots.Add(this); return; }
-        if (m_Parent is null) { int i = roots.LastIndexOf(this); if (i >= 0) roots.RemoveAt(i); }
         m_Parent = p;
         p.children.Add(this);
-        for (var t = p; t is not null; t = t.m_Parent) t.count += count;
+    }
+
+    int Count()
+    {
+        int n = 1;
+        foreach (var c in children) n += c.Count();
+        return n;
     }
 
     List<Transform> Siblings => m_Parent?.children ?? roots;
@@ -198,7 +201,6 @@ public class Transform : Component, IEnumerable
         list[list.IndexOf(this)] = rect;
         rect.m_Parent = m_Parent;
         rect.children = children;
-        rect.count = count;
         foreach (var c in children) c.m_Parent = rect;
         CopyTo(rect);
         MarkDestroyed();

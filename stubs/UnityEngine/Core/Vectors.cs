@@ -10,7 +10,6 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 zero => new(0, 0);
     public static Vector2 one => new(1, 1);
     public static Vector2 up => new(0, 1);
-    public static Vector2 right => new(1, 0);
     public float magnitude => (float)Math.Sqrt(x * x + y * y);
     public float sqrMagnitude => x * x + y * y;
     public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
@@ -23,7 +22,6 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
     public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-    public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
@@ -54,9 +52,7 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-    public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -71,11 +67,7 @@ public struct Vector4 : IEquatable<Vector4>
     public float x, y, z, w;
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
     public static Vector4 zero => default;
-    public static implicit operator Vector4(Vector2 v) => new(v.x, v.y, 0, 0);
-    public static implicit operator Vector2(Vector4 v) => new(v.x, v.y);
-    public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
     public static Vector4 operator -(Vector4 a, Vector4 b) => new(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static Vector4 operator *(Vector4 a, float d) => new(a.x * d, a.y * d, a.z * d, a.w * d);
     public static bool operator ==(Vector4 a, Vector4 b) { var d = a - b; return d.x * d.x + d.y * d.y + d.z * d.z + d.w * d.w < 9.99999944E-11f; }
     public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
     public bool Equals(Vector4 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z) && w.Equals(o.w);
@@ -154,23 +146,21 @@ public struct Rect : IEquatable<Rect>
 {
     float m_X, m_Y, m_Width, m_Height;
     public Rect(float x, float y, float width, float height) { m_X = x; m_Y = y; m_Width = width; m_Height = height; }
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y) { }
     public static Rect zero => default;
     public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
-    public float x { get => m_X; set => m_X = value; }
-    public float y { get => m_Y; set => m_Y = value; }
-    public float width { get => m_Width; set => m_Width = value; }
-    public float height { get => m_Height; set => m_Height = value; }
-    public float xMin { get => Math.Min(m_X, m_X + m_Width); set { float r = xMax; m_X = value; m_Width = r - value; } }
-    public float yMin { get => Math.Min(m_Y, m_Y + m_Height); set { float t = yMax; m_Y = value; m_Height = t - value; } }
-    public float xMax { get => Math.Max(m_X, m_X + m_Width); set => m_Width = value - m_X; }
-    public float yMax { get => Math.Max(m_Y, m_Y + m_Height); set => m_Height = value - m_Y; }
+    public float x { get => m_X; }
+    public float y { get => m_Y; }
+    public float width { get => m_Width; }
+    public float height { get => m_Height; }
+    public float xMin { get => Math.Min(m_X, m_X + m_Width); }
+    public float yMin { get => Math.Min(m_Y, m_Y + m_Height); }
+    public float xMax { get => Math.Max(m_X, m_X + m_Width); }
+    public float yMax { get => Math.Max(m_Y, m_Y + m_Height); }
     public Vector2 position { get => new(m_X, m_Y); set { m_X = value.x; m_Y = value.y; } }
     public Vector2 center => new(m_X + m_Width / 2, m_Y + m_Height / 2);
-    public Vector2 size { get => new(m_Width, m_Height); set { m_Width = value.x; m_Height = value.y; } }
+    public Vector2 size { get => new(m_Width, m_Height); }
     public Vector2 min => new(xMin, yMin);
     public Vector2 max => new(xMax, yMax);
-    public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
     public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
     public static bool operator ==(Rect a, Rect b) => a.m_X == b.m_X && a.m_Y == b.m_Y && a.m_Width == b.m_Width && a.m_Height == b.m_Height;
     public static bool operator !=(Rect a, Rect b) => !(a == b);
@@ -184,7 +174,7 @@ public struct Bounds : IEquatable<Bounds>
 {
     public Vector3 center, extents;
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-    public Vector3 size { get => extents * 2; set => extents = value * 0.5f; }
+    public Vector3 size { get => extents * 2; }
     public Vector3 min => center - extents;
     public Vector3 max => center + extents;
     public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
@@ -202,7 +192,6 @@ public class RectOffset
     public int bottom { get; set; }
     public RectOffset() { }
     public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
-    public int horizontal => left + right;
     public int vertical => top + bottom;
 }
 

@@ -17,7 +17,7 @@ public enum TextOverflowModes { Overflow, Ellipsis }
 public enum TextAlignmentOptions
 {
     TopLeft = 0x101, Top = 0x102, TopRight = 0x104, Left = 0x201, Center = 0x202, Right = 0x204,
-    BottomLeft = 0x401, Bottom = 0x402, BottomRight = 0x404, BaselineLeft = 0x801, Baseline = 0x802, BaselineRight = 0x804,
+    BottomLeft = 0x401, BottomRight = 0x404, BaselineLeft = 0x801, Baseline = 0x802, BaselineRight = 0x804,
     MidlineLeft = 0x1001, Midline = 0x1002, MidlineRight = 0x1004,
 }
 
@@ -84,7 +84,7 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement
     public Bounds textBounds { get; private set; }
 
     // Unwrapped width; height wrapped at the rect's width (unless it has none). With auto-sizing both are measured at fontSizeMax.
-    public float preferredWidth => GetPreferredValues(m_text, float.PositiveInfinity, float.PositiveInfinity).x;
+    public float preferredWidth => GetPreferredValues(m_text).x;
     public float preferredHeight => GetPreferredValues(m_text, rectTransform.rect.width > 0f ? rectTransform.rect.width : float.PositiveInfinity, float.PositiveInfinity).y;
     public float minWidth => 0f;
     public float flexibleWidth => -1f;
@@ -110,10 +110,10 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement
         if (ignoreActiveState || IsActive()) Generate();
     }
 
-    public override void Rebuild(CanvasUpdate executing)
+    public override void Rebuild()
     {
         Generate();
-        base.Rebuild(executing);
+        base.Rebuild();
     }
 
     protected override void OnPopulateMesh(VertexHelper vh)
@@ -125,10 +125,10 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement
             var c = textInfo.characterInfo[i];
             if (!c.isVisible) continue;
             var v = vh.currentVertCount;
-            vh.AddVert(c.bottomLeft, drawn, Vector2.zero);
-            vh.AddVert(c.topLeft, drawn, Vector2.up);
-            vh.AddVert(c.topRight, drawn, Vector2.one);
-            vh.AddVert(c.bottomRight, drawn, Vector2.right);
+            vh.AddVert(c.bottomLeft, drawn, default);
+            vh.AddVert(c.topLeft, drawn, default);
+            vh.AddVert(c.topRight, drawn, default);
+            vh.AddVert(c.bottomRight, drawn, default);
             vh.AddTriangle(v, v + 1, v + 2);
             vh.AddTriangle(v + 2, v + 3, v);
         }

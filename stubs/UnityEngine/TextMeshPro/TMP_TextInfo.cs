@@ -19,11 +19,10 @@ public struct TMP_Vertex
 // Positions are in the text's local space, from its last layout.
 public struct TMP_CharacterInfo
 {
-    public char character;
     public bool isVisible;
     public float pointSize, origin, xAdvance, baseLine;
     public Vector3 bottomLeft, topLeft, topRight, bottomRight;
-    public TMP_Vertex vertex_BL, vertex_TL, vertex_TR, vertex_BR;
+    public TMP_Vertex vertex_BL, vertex_TL;
 }
 
 public struct TMP_LinkInfo

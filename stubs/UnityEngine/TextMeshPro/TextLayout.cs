@@ -238,28 +238,21 @@ internal sealed class TextLayout
         for (var i = 0; i < items.Count; i++)
         {
             var item = items[i];
-            if (item.lineBreak)
-            {
-                lines.Add(new Line { start = start, end = i });
-                start = i + 1;
-                pen = 0f;
-                lastSpace = -1;
-                continue;
-            }
-            if (item.space)
-            {
-                if (!item.nobr && item.c != '\u00A0') lastSpace = i;
-            }
-            else if (i > start && pen + item.advance > wrapWidth + 0.001f)
+            var overflow = !item.lineBreak && !item.space && i > start && pen + item.advance > wrapWidth + 0.001f;
+            if (overflow)
             {
                 if (lastSpace >= start) i = lastSpace;
                 else { brokeWord = true; i--; }
+            }
+            if (item.lineBreak || overflow)
+            {
                 lines.Add(new Line { start = start, end = i });
                 start = i + 1;
                 pen = 0f;
                 lastSpace = -1;
                 continue;
             }
+            if (item.space && !item.nobr && item.c != '\u00A0') lastSpace = i;
             pen += item.advance;
         }
         if (start < items.Count) lines.Add(new Line { start = start, end = items.Count - 1 });
@@ -356,7 +349,7 @@ internal sealed class TextLayout
                 float top = baseLine + item.top, bottom = top - item.height, right = left + item.width;
                 info.characterInfo[index++] = new TMP_CharacterInfo
                 {
-                    character = item.c, isVisible = item.visible, pointSize = item.size,
+                    isVisible = item.visible, pointSize = item.size,
                     origin = origin, xAdvance = origin + item.advance, baseLine = baseLine,
                     bottomLeft = new Vector3(left, bottom), topLeft = new Vector3(left, top),
                     topRight = new Vector3(right, top), bottomRight = new Vector3(right, bottom),
@@ -378,8 +371,6 @@ internal sealed class TextLayout
             c.bottomRight.y += shift;
             c.vertex_BL.position = c.bottomLeft;
             c.vertex_TL.position = c.topLeft;
-            c.vertex_TR.position = c.topRight;
-            c.vertex_BR.position = c.bottomRight;
         }
         min.y += shift;
         max.y += shift;

@@ -18,44 +18,24 @@ public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(
 public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
 public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
 
-public class BaseEventData
-{
-    public BaseEventData(EventSystem eventSystem) => currentInputModule = eventSystem;
-    public EventSystem currentInputModule { get; }
-    public GameObject selectedObject => currentInputModule ? currentInputModule.currentSelectedGameObject : null;
-}
-
-public class PointerEventData : BaseEventData
-{
-    public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
-    public Vector2 position { get; set; }
-    public GameObject pointerEnter { get; set; }
-}
+// No handler reads the event data.
+public class BaseEventData { }
+public class PointerEventData : BaseEventData { }
 
 // Also plays the input module's part: the host points, clicks and presses arrow keys or Return through it.
 public class EventSystem : UIBehaviour
 {
-    static readonly List<EventSystem> systems = new();
     readonly List<GameObject> hovered = new();
     GameObject selected;
 
-    public static EventSystem current
-    {
-        get => systems.Count > 0 ? systems[0] : null;
-        set { if (value) { systems.Remove(value); systems.Insert(0, value); } }
-    }
-
     public GameObject currentSelectedGameObject => selected;
-
-    protected override void OnEnable() => systems.Add(this);
-    protected override void OnDisable() => systems.Remove(this);
 
     public void SetSelectedGameObject(GameObject target)
     {
         if (selected == target) return;
         var old = selected;
         selected = target;
-        var data = new BaseEventData(this);
+        var data = new BaseEventData();
         if (old) Send<IDeselectHandler>(old, h => h.OnDeselect(data));
         if (target) Send<ISelectHandler>(target, h => h.OnSelect(data));
     }
@@ -67,14 +47,14 @@ public class EventSystem : UIBehaviour
         var hit = Raycast(screenPoint);
         var chain = new List<GameObject>();
         for (var t = hit ? hit.transform : null; t; t = t.parent) chain.Add(t.gameObject);
-        var data = new PointerEventData(this) { position = screenPoint, pointerEnter = hit ? hit.gameObject : null };
+        var data = new PointerEventData();
         foreach (var old in hovered.ToArray())
             if (old && !chain.Contains(old)) Send<IPointerExitHandler>(old, h => h.OnPointerExit(data));
         foreach (var now in chain)
             if (!hovered.Contains(now)) Send<IPointerEnterHandler>(now, h => h.OnPointerEnter(data));
         hovered.Clear();
         hovered.AddRange(chain);
-        return data.pointerEnter;
+        return hit ? hit.gameObject : null;
     }
 
     // Stand-in only: a click at a screen pixel; the nearest interactable Button at or above the hit is selected and pressed.
@@ -108,14 +88,12 @@ public class EventSystem : UIBehaviour
     {
         Graphic best = null;
         List<int> bestOrder = null;
-        foreach (var g in Graphic.enabledGraphics)
+        foreach (var g in UiLoop.graphics)
         {
             if (!g.raycastTarget || !g.IsActive() || g.canvas is not Canvas canvas) continue;
             if (canvas.GetComponent<GraphicRaycaster>() is not GraphicRaycaster caster || !caster.isActiveAndEnabled) continue;
             if (!CanvasGroups.Allow(g.transform, group => group.blocksRaycasts)) continue;
-            var root = canvas.rootCanvas;
-            var cam = root.renderMode == RenderMode.ScreenSpaceOverlay ? null : root.worldCamera;
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(g.rectTransform, screenPoint, cam, out var p)) continue;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(g.rectTransform, screenPoint, null, out var p)) continue;
             var r = g.rectTransform.rect;
             if (p.x < r.xMin || p.x > r.xMax || p.y < r.yMin || p.y > r.yMax) continue;
             var order = DrawOrder(g.transform);

@@ -5,8 +5,6 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI;
 
-public enum CanvasUpdate { Prelayout, Layout, PostLayout, PreRender, LatePreRender }
-
 // The canvases' turn: layout on Host.LayoutUpdate, then every dirty graphic's mesh on Host.GraphicUpdate.
 static class UiLoop
 {
@@ -31,7 +29,7 @@ static class UiLoop
             if (!g.verticesDirty && rect == g.builtRect) continue;
             g.verticesDirty = false;
             g.builtRect = rect;
-            g.Rebuild(CanvasUpdate.PreRender);
+            g.Rebuild();
         }
     }
 }
@@ -43,7 +41,6 @@ public class VertexHelper
     public readonly List<int> indices = new();
 
     public int currentVertCount => vertices.Count;
-    public int currentIndexCount => indices.Count;
 
     public void Clear()
     {
@@ -52,7 +49,7 @@ public class VertexHelper
     }
 
     public void AddVert(Vector3 position, Color32 color, Vector2 uv0) =>
-        vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
+        vertices.Add(new UIVertex { position = position, color = color });
 
     public void AddTriangle(int idx0, int idx1, int idx2)
     {
@@ -64,13 +61,14 @@ public class VertexHelper
     public void PopulateUIVertex(ref UIVertex vertex, int i) => vertex = vertices[i];
     public void SetUIVertex(UIVertex vertex, int i) => vertices[i] = vertex;
 
-    internal void AddQuad(Rect position, Rect uv, Color32 color)
+    // Texture coordinates are not kept: nothing samples a texture here.
+    internal void AddQuad(Rect position, Color32 color)
     {
         int first = currentVertCount;
-        AddVert(new Vector3(position.xMin, position.yMin), color, new Vector2(uv.xMin, uv.yMin));
-        AddVert(new Vector3(position.xMin, position.yMax), color, new Vector2(uv.xMin, uv.yMax));
-        AddVert(new Vector3(position.xMax, position.yMax), color, new Vector2(uv.xMax, uv.yMax));
-        AddVert(new Vector3(position.xMax, position.yMin), color, new Vector2(uv.xMax, uv.yMin));
+        AddVert(new Vector3(position.xMin, position.yMin), color, default);
+        AddVert(new Vector3(position.xMin, position.yMax), color, default);
+        AddVert(new Vector3(position.xMax, position.yMax), color, default);
+        AddVert(new Vector3(position.xMax, position.yMin), color, default);
         AddTriangle(first, first + 1, first + 2);
         AddTriangle(first + 2, first + 3, first);
     }
@@ -89,8 +87,6 @@ public abstract class Graphic : UIBehaviour
     public readonly VertexHelper lastMesh = new();
     // Stand-in for the CanvasRenderer colour a Selectable's transition sets; drawn as color * tint.
     public Color tint = Color.white;
-
-    internal static List<Graphic> enabledGraphics => UiLoop.graphics;
 
     public virtual Color color
     {
@@ -141,9 +137,8 @@ public abstract class Graphic : UIBehaviour
         SetLayoutDirty();
     }
 
-    public virtual void Rebuild(CanvasUpdate executing)
+    public virtual void Rebuild()
     {
-        if (executing != CanvasUpdate.PreRender) return;
         lastMesh.Clear();
         OnPopulateMesh(lastMesh);
         foreach (var effect in GetComponents<BaseMeshEffect>())
@@ -153,7 +148,7 @@ public abstract class Graphic : UIBehaviour
     protected virtual void OnPopulateMesh(VertexHelper vh)
     {
         vh.Clear();
-        vh.AddQuad(rectTransform.rect, new Rect(0, 0, 1, 1), color);
+        vh.AddQuad(rectTransform.rect, color);
     }
 }
 

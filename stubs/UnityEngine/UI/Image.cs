@@ -30,31 +30,25 @@ public class Image : MaskableGraphic, ILayoutElement
     {
         vh.Clear();
         var r = rectTransform.rect;
-        var uv = new Rect(0, 0, 1, 1);
         var c = (Color32)color;
-        if (m_Sprite)
+        if (Bordered)
         {
-            var s = m_Sprite.rect;
-            var tex = m_Sprite.texture;
-            if (tex) uv = new Rect(s.x / tex.width, s.y / tex.height, s.width / tex.width, s.height / tex.height);
-            if (Bordered)
+            Sliced(vh, r, c);
+            return;
+        }
+        var s = m_Sprite ? m_Sprite.rect : default;
+        if (m_PreserveAspect && s.height > 0 && r.height > 0)
+        {
+            float aspect = s.width / s.height, pivotX = rectTransform.pivot.x, pivotY = rectTransform.pivot.y;
+            if (aspect > r.width / r.height)
             {
-                Sliced(vh, r, uv, c);
-                return;
+                float h = r.width / aspect;
+                r = new Rect(r.x, r.y + (r.height - h) * pivotY, r.width, h);
             }
-            if (m_PreserveAspect && s.height > 0 && r.height > 0)
+            else
             {
-                float aspect = s.width / s.height, pivotX = rectTransform.pivot.x, pivotY = rectTransform.pivot.y;
-                if (aspect > r.width / r.height)
-                {
-                    float h = r.width / aspect;
-                    r = new Rect(r.x, r.y + (r.height - h) * pivotY, r.width, h);
-                }
-                else
-                {
-                    float w = r.height * aspect;
-                    r = new Rect(r.x + (r.width - w) * pivotX, r.y, w, r.height);
-                }
+                float w = r.height * aspect;
+                r = new Rect(r.x + (r.width - w) * pivotX, r.y, w, r.height);
             }
         }
         if (m_Type == Type.Filled)
@@ -62,28 +56,24 @@ public class Image : MaskableGraphic, ILayoutElement
             // Horizontal fill from the left edge.
             if (m_FillAmount <= 0) return;
             r = new Rect(r.x, r.y, r.width * m_FillAmount, r.height);
-            uv = new Rect(uv.x, uv.y, uv.width * m_FillAmount, uv.height);
         }
-        vh.AddQuad(r, uv, c);
+        vh.AddQuad(r, c);
     }
 
     // Nine quads: the sprite's borders keep their size (shrunk when the rect is smaller), the middle stretches.
-    void Sliced(VertexHelper vh, Rect r, Rect uv, Color32 c)
+    void Sliced(VertexHelper vh, Rect r, Color32 c)
     {
         var border = m_Sprite.border;
         float scale = pixelsPerUnit * m_PixelsPerUnitMultiplier;
         float left = border.x / scale, bottom = border.y / scale, right = border.z / scale, top = border.w / scale;
         if (left + right > r.width && left + right > 0) { float k = r.width / (left + right); left *= k; right *= k; }
         if (bottom + top > r.height && bottom + top > 0) { float k = r.height / (bottom + top); bottom *= k; top *= k; }
-        var s = m_Sprite.rect;
         float[] xs = { r.xMin, r.xMin + left, r.xMax - right, r.xMax };
         float[] ys = { r.yMin, r.yMin + bottom, r.yMax - top, r.yMax };
-        float[] us = { uv.xMin, uv.xMin + uv.width * border.x / s.width, uv.xMax - uv.width * border.z / s.width, uv.xMax };
-        float[] vs = { uv.yMin, uv.yMin + uv.height * border.y / s.height, uv.yMax - uv.height * border.w / s.height, uv.yMax };
         for (int x = 0; x < 3; x++)
             for (int y = 0; y < 3; y++)
                 if (xs[x + 1] > xs[x] && ys[y + 1] > ys[y])
-                    vh.AddQuad(Rect.MinMaxRect(xs[x], ys[y], xs[x + 1], ys[y + 1]), Rect.MinMaxRect(us[x], vs[y], us[x + 1], vs[y + 1]), c);
+                    vh.AddQuad(Rect.MinMaxRect(xs[x], ys[y], xs[x + 1], ys[y + 1]), c);
     }
 
     public virtual void CalculateLayoutInputHorizontal() { }

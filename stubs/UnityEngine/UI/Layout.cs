@@ -49,21 +49,15 @@ public class LayoutElement : UIBehaviour, ILayoutElement, ILayoutIgnorer
 
 public static class LayoutUtility
 {
-    public static float GetMinWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.minWidth, 0);
-    public static float GetMinHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.minHeight, 0);
-    public static float GetPreferredWidth(RectTransform rect) => Mathf.Max(GetMinWidth(rect), GetLayoutProperty(rect, e => e.preferredWidth, 0));
-    public static float GetPreferredHeight(RectTransform rect) => Mathf.Max(GetMinHeight(rect), GetLayoutProperty(rect, e => e.preferredHeight, 0));
-    public static float GetFlexibleWidth(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleWidth, 0);
-    public static float GetFlexibleHeight(RectTransform rect) => GetLayoutProperty(rect, e => e.flexibleHeight, 0);
-    public static float GetMinSize(RectTransform rect, int axis) => axis == 0 ? GetMinWidth(rect) : GetMinHeight(rect);
-    public static float GetPreferredSize(RectTransform rect, int axis) => axis == 0 ? GetPreferredWidth(rect) : GetPreferredHeight(rect);
-    public static float GetFlexibleSize(RectTransform rect, int axis) => axis == 0 ? GetFlexibleWidth(rect) : GetFlexibleHeight(rect);
+    public static float GetMinSize(RectTransform rect, int axis) => GetLayoutProperty(rect, e => axis == 0 ? e.minWidth : e.minHeight);
+    public static float GetPreferredSize(RectTransform rect, int axis) =>
+        Mathf.Max(GetMinSize(rect, axis), GetLayoutProperty(rect, e => axis == 0 ? e.preferredWidth : e.preferredHeight));
+    public static float GetFlexibleSize(RectTransform rect, int axis) => GetLayoutProperty(rect, e => axis == 0 ? e.flexibleWidth : e.flexibleHeight);
 
     // The enabled layout element with the highest priority that sets the property (>= 0) wins; a tie takes the larger value.
-    public static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property, float defaultValue)
+    static float GetLayoutProperty(RectTransform rect, Func<ILayoutElement, float> property)
     {
-        if (!rect) return 0;
-        float value = defaultValue;
+        float value = 0;
         int priority = int.MinValue;
         foreach (var c in rect.GetComponents<Component>())
         {
@@ -192,7 +186,7 @@ public abstract class LayoutGroup : UIBehaviour, ILayoutElement, ILayoutControll
     public abstract void SetLayoutHorizontal();
     public abstract void SetLayoutVertical();
 
-    protected float Padding(int axis) => axis == 0 ? padding.left + padding.right : padding.top + padding.bottom;
+    protected float Padding(int axis) => axis == 0 ? padding.left + padding.right : padding.vertical;
     protected float Alignment(int axis) => axis == 0 ? (int)childAlignment % 3 * 0.5f : (int)childAlignment / 3 * 0.5f;
     protected float TotalPreferred(int axis) => totalPreferred[axis];
     protected float TotalMin(int axis) => totalMin[axis];
@@ -281,6 +275,12 @@ public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
         float size = LayoutRebuilder.Get(rectTransform.rect.size, axis);
         bool control = axis == 0 ? childControlWidth : childControlHeight;
         float alignment = Alignment(axis);
+        // A controlled child gets the size; another keeps its own, aligned within it.
+        void Put(RectTransform child, float pos, float space)
+        {
+            if (control) SetChildAlongAxis(child, axis, pos, space);
+            else SetChildAlongAxis(child, axis, pos + (space - LayoutRebuilder.Get(child.sizeDelta, axis)) * alignment);
+        }
         if (isVertical ^ (axis == 1))
         {
             float inner = size - Padding(axis);
@@ -288,9 +288,7 @@ public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
             {
                 ChildSizes(child, axis, out var min, out var preferred, out var flexible);
                 float space = Mathf.Clamp(inner, min, flexible > 0 ? size : preferred);
-                float start = GetStartOffset(axis, space);
-                if (control) SetChildAlongAxis(child, axis, start, space);
-                else SetChildAlongAxis(child, axis, start + (space - LayoutRebuilder.Get(child.sizeDelta, axis)) * alignment);
+                Put(child, GetStartOffset(axis, space), space);
             }
             return;
         }
@@ -305,8 +303,7 @@ public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
         {
             ChildSizes(child, axis, out var min, out var preferred, out var flexible);
             float childSize = min + (preferred - min) * lerp + flexible * perFlexible;
-            if (control) SetChildAlongAxis(child, axis, pos, childSize);
-            else SetChildAlongAxis(child, axis, pos + (childSize - LayoutRebuilder.Get(child.sizeDelta, axis)) * alignment);
+            Put(child, pos, childSize);
             pos += childSize + spacing;
         }
     }
@@ -340,8 +337,9 @@ public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup
 
 public class GridLayoutGroup : LayoutGroup
 {
-    public enum Corner { UpperLeft, UpperRight, LowerLeft, LowerRight }
-    public enum Axis { Horizontal, Vertical }
+    // Cells always fill rows from the upper left: nothing sets another corner or axis.
+    public enum Corner { UpperLeft }
+    public enum Axis { Horizontal }
     public enum Constraint { Flexible, FixedColumnCount, FixedRowCount }
 
     public Corner startCorner { get; set; }
@@ -398,20 +396,11 @@ public class GridLayoutGroup : LayoutGroup
         if (constraint == Constraint.FixedColumnCount) rows = Ceil(n, columns = constraintCount);
         else if (constraint == Constraint.FixedRowCount) columns = Ceil(n, rows = constraintCount);
         else (columns, rows) = (Fit(0), Fit(1));
-        bool byRows = startAxis == Axis.Horizontal;
-        int perLine = byRows ? columns : rows;
-        int usedColumns = byRows ? Mathf.Clamp(columns, 1, n) : Mathf.Clamp(columns, 1, Ceil(n, perLine));
-        int usedRows = byRows ? Mathf.Clamp(rows, 1, Ceil(n, perLine)) : Mathf.Clamp(rows, 1, n);
-        int used = axis == 0 ? usedColumns : usedRows;
+        int used = axis == 0 ? Mathf.Clamp(columns, 1, n) : Mathf.Clamp(rows, 1, Ceil(n, columns));
         float cell = LayoutRebuilder.Get(cellSize, axis), gap = LayoutRebuilder.Get(spacing, axis);
         float start = GetStartOffset(axis, used * cell + (used - 1) * gap);
-        bool flip = axis == 0 ? (int)startCorner % 2 == 1 : (int)startCorner / 2 == 1;
         for (int i = 0; i < n; i++)
-        {
-            int index = (axis == 0) == byRows ? i % perLine : i / perLine;
-            if (flip) index = used - 1 - index;
-            SetChildAlongAxis(rectChildren[i], axis, start + (cell + gap) * index, cell);
-        }
+            SetChildAlongAxis(rectChildren[i], axis, start + (cell + gap) * (axis == 0 ? i % columns : i / columns), cell);
     }
 }
 
@@ -436,34 +425,5 @@ public class ContentSizeFitter : UIBehaviour, ILayoutSelfController
     }
 }
 
-public class AspectRatioFitter : UIBehaviour, ILayoutSelfController
-{
-    public enum AspectMode { None, WidthControlsHeight, HeightControlsWidth, FitInParent, EnvelopeParent }
-
-    public AspectMode aspectMode { get; set; }
-    public float aspectRatio { get; set; } = 1;
-
-    protected override void OnEnable() => UiLoop.controllers.Add(this);
-    protected override void OnDisable() => UiLoop.controllers.Remove(this);
-
-    public void SetLayoutHorizontal()
-    {
-        var rect = (RectTransform)transform;
-        if (aspectMode == AspectMode.HeightControlsWidth) LayoutRebuilder.SetSize(rect, 0, rect.rect.height * aspectRatio);
-        if (aspectMode < AspectMode.FitInParent || rect.parent is not RectTransform parent) return;
-        // Centred in the parent, as large as fits inside it (Fit) or as small as covers it (Envelope).
-        var room = parent.rect.size;
-        bool widthBound = (room.y * aspectRatio < room.x) == (aspectMode == AspectMode.EnvelopeParent);
-        var size = widthBound ? new Vector2(room.x, room.x / aspectRatio) : new Vector2(room.y * aspectRatio, room.y);
-        rect.anchorMin = Vector2.zero;
-        rect.anchorMax = Vector2.one;
-        rect.anchoredPosition = Vector2.zero;
-        rect.sizeDelta = size - room;
-    }
-
-    public void SetLayoutVertical()
-    {
-        var rect = (RectTransform)transform;
-        if (aspectMode == AspectMode.WidthControlsHeight) LayoutRebuilder.SetSize(rect, 1, rect.rect.width / aspectRatio);
-    }
-}
+// Only type-tested: nothing adds one.
+public class AspectRatioFitter : UIBehaviour { }

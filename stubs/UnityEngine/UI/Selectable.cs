@@ -28,15 +28,13 @@ public struct ColorBlock
 
 public struct Navigation
 {
-    public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+    public enum Mode { Automatic = 3, Explicit = 4 }
 
     public Mode mode { get; set; }
     public Selectable selectOnUp { get; set; }
     public Selectable selectOnDown { get; set; }
     public Selectable selectOnLeft { get; set; }
     public Selectable selectOnRight { get; set; }
-
-    public static Navigation defaultNavigation => new() { mode = Mode.Automatic };
 }
 
 public class Selectable : UIBehaviour, IPointerEnterHandler, IPointerExitHandler, ISelectHandler, IDeselectHandler
@@ -45,7 +43,7 @@ public class Selectable : UIBehaviour, IPointerEnterHandler, IPointerExitHandler
     ColorBlock m_Colors = ColorBlock.defaultColorBlock;
     Graphic m_TargetGraphic;
 
-    public Navigation navigation { get; set; } = Navigation.defaultNavigation;
+    public Navigation navigation { get; set; } = new() { mode = Navigation.Mode.Automatic };
     public ColorBlock colors { get => m_Colors; set { m_Colors = value; Transition(); } }
     public Graphic targetGraphic { get => m_TargetGraphic; set { m_TargetGraphic = value; Transition(); } }
     public Image image { get => m_TargetGraphic as Image; set => targetGraphic = value; }
@@ -82,29 +80,22 @@ public class Selectable : UIBehaviour, IPointerEnterHandler, IPointerExitHandler
     public virtual void OnSelect(BaseEventData eventData) { hasSelection = true; Transition(); }
     public virtual void OnDeselect(BaseEventData eventData) { hasSelection = false; Transition(); }
 
-    public virtual void Select()
-    {
-        if (EventSystem.current is EventSystem events) events.SetSelectedGameObject(gameObject);
-    }
+    public virtual Selectable FindSelectableOnLeft() => Find(navigation.selectOnLeft, -1, 0);
+    public virtual Selectable FindSelectableOnRight() => Find(navigation.selectOnRight, 1, 0);
+    public virtual Selectable FindSelectableOnUp() => Find(navigation.selectOnUp, 0, 1);
+    public virtual Selectable FindSelectableOnDown() => Find(navigation.selectOnDown, 0, -1);
 
-    public virtual Selectable FindSelectableOnLeft() => Find(navigation.selectOnLeft, Navigation.Mode.Horizontal, -1, 0);
-    public virtual Selectable FindSelectableOnRight() => Find(navigation.selectOnRight, Navigation.Mode.Horizontal, 1, 0);
-    public virtual Selectable FindSelectableOnUp() => Find(navigation.selectOnUp, Navigation.Mode.Vertical, 0, 1);
-    public virtual Selectable FindSelectableOnDown() => Find(navigation.selectOnDown, Navigation.Mode.Vertical, 0, -1);
-
-    // Explicit: the set neighbour. Automatic (or the matching one-axis mode): the interactable selectable whose centre lies
+    // Explicit: the set neighbour. Automatic: the interactable selectable whose centre lies
     // most squarely and closely that way on the screen plane.
-    Selectable Find(Selectable explicitTarget, Navigation.Mode axis, float dx, float dy)
+    Selectable Find(Selectable explicitTarget, float dx, float dy)
     {
-        var mode = navigation.mode;
-        if (mode == Navigation.Mode.Explicit) return explicitTarget;
-        if ((mode & axis) == 0) return null;
+        if (navigation.mode == Navigation.Mode.Explicit) return explicitTarget;
         var from = Center(this);
         Selectable best = null;
         float bestScore = 0;
         foreach (var s in UiLoop.selectables)
         {
-            if (!s || s == this || !s.IsActive() || !s.IsInteractable() || s.navigation.mode == Navigation.Mode.None) continue;
+            if (!s || s == this || !s.IsActive() || !s.IsInteractable()) continue;
             var to = Center(s);
             float x = to.x - from.x, y = to.y - from.y, dot = x * dx + y * dy;
             if (dot <= 0) continue;
