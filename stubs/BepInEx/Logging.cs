@@ -28,5 +28,4 @@ public class ManualLogSource
     public void LogInfo(object data) => Logger.Write("Info", SourceName, data);
     public void LogWarning(object data) => Logger.Write("Warning", SourceName, data);
     public void LogError(object data) => Logger.Write("Error", SourceName, data);
-    public void LogDebug(object data) => Logger.Write("Debug", SourceName, data);
 }

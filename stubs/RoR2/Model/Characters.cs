@@ -13,12 +13,6 @@ namespace RoR2
     {
         [Flags] public enum BodyFlags : uint { None = 0, Mechanical = 1, HasEmergencyDroneUpgrade = 2 }
 
-        public partial class TimedBuff
-        {
-            public BuffIndex buffIndex;
-            public float timer, totalDuration;
-        }
-
         public BodyIndex bodyIndex = BodyIndex.None;
         public BodyFlags bodyFlags;
         public string baseNameToken, subtitleNameToken;
@@ -26,7 +20,6 @@ namespace RoR2
         public float baseMaxHealth, levelMaxHealth, baseRegen, levelRegen;
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
         public int activeBuffsListCount;
-        public readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
         int[] buffs = new int[0];
         float _level = 1f;
 
@@ -64,9 +57,6 @@ namespace RoR2
 
         public int GetBuffCount(BuffDef buffDef) => buffDef ? GetBuffCount(buffDef.buffIndex) : 0;
         public int GetBuffCount(BuffIndex buffIndex) => (int)buffIndex >= 0 && (int)buffIndex < buffs.Length ? buffs[(int)buffIndex] : 0;
-        public bool HasBuff(BuffDef buffDef) => GetBuffCount(buffDef) > 0;
-        public void AddBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef) + 1);
-        public void RemoveBuff(BuffDef buffDef) => SetBuffCount(buffDef.buffIndex, GetBuffCount(buffDef) - 1);
 
         public void SetBuffCount(BuffIndex buffIndex, int count)
         {
@@ -74,34 +64,12 @@ namespace RoR2
             if (!def) return;
             if (buffs.Length != BuffCatalog.buffDefs.Length) Array.Resize(ref buffs, BuffCatalog.buffDefs.Length);
             buffs[(int)buffIndex] = Mathf.Clamp(count, 0, def.canStack ? int.MaxValue : 1);
-            if (buffs[(int)buffIndex] == 0) timedBuffs.RemoveAll(t => t.buffIndex == buffIndex);
             var active = new List<BuffIndex>();
             for (int i = 0; i < buffs.Length; i++)
                 if (buffs[i] > 0) active.Add((BuffIndex)i);
             activeBuffsList = active.ToArray();
             activeBuffsListCount = active.Count;
             RecalculateStats();
-        }
-
-        // Each timed stack runs out on its own; a buff that cannot stack restarts its one timer.
-        public void AddTimedBuff(BuffDef buffDef, float duration)
-        {
-            var running = timedBuffs.Find(t => t.buffIndex == buffDef.buffIndex);
-            if (!buffDef.canStack && running != null) { running.timer = running.totalDuration = duration; return; }
-            timedBuffs.Add(new TimedBuff { buffIndex = buffDef.buffIndex, timer = duration, totalDuration = duration });
-            AddBuff(buffDef);
-        }
-
-        void Update()
-        {
-            for (int i = timedBuffs.Count - 1; i >= 0; i--)
-            {
-                var timed = timedBuffs[i];
-                timed.timer -= Time.deltaTime;
-                if (timed.timer > 0f) continue;
-                timedBuffs.RemoveAt(i);
-                SetBuffCount(timed.buffIndex, GetBuffCount(timed.buffIndex) - 1);
-            }
         }
 
         int Count(string item) => inventory ? inventory.GetItemCountEffective(ItemCatalog.FindItemIndex(item)) : 0;

@@ -43,7 +43,12 @@ namespace RoR2
             return def;
         }
 
-        static void En(string token, string text) => Language.english[token] = text;
+        // Gives the token its English text; returns the token.
+        static string En(string token, string text)
+        {
+            Language.english[token] = text;
+            return token;
+        }
 
         // Item rows: internal name, tier, English name, pickup line, description.
         static readonly (string name, T tier, string en, string pickup, string desc)[] ItemRows =
@@ -157,8 +162,7 @@ namespace RoR2
             {
                 var def = Def<ItemDef>(r.name);
                 string up = "ITEM_" + r.name.ToUpperInvariant();
-                def.nameToken = up + "_NAME"; def.pickupToken = up + "_PICKUP"; def.descriptionToken = up + "_DESC";
-                En(def.nameToken, r.en); En(def.pickupToken, r.pickup); En(def.descriptionToken, r.desc);
+                def.nameToken = En(up + "_NAME", r.en); def.pickupToken = En(up + "_PICKUP", r.pickup); def.descriptionToken = En(up + "_DESC", r.desc);
                 def.tier = r.tier; def.itemIndex = (ItemIndex)i;
                 def.hidden = Hidden.Contains(r.name); def.isConsumed = Consumed.Contains(r.name);
                 def.pickupIconSprite = Icon("tex" + r.name + "Icon", ColorOf(r.tier));
@@ -178,8 +182,7 @@ namespace RoR2
             {
                 var def = Def<EquipmentDef>(r.name);
                 string up = "EQUIPMENT_" + r.name.ToUpperInvariant();
-                def.nameToken = up + "_NAME"; def.pickupToken = up + "_PICKUP"; def.descriptionToken = up + "_DESC";
-                En(def.nameToken, r.en); En(def.pickupToken, r.pickup); En(def.descriptionToken, r.desc);
+                def.nameToken = En(up + "_NAME", r.en); def.pickupToken = En(up + "_PICKUP", r.pickup); def.descriptionToken = En(up + "_DESC", r.desc);
                 def.cooldown = r.cooldown; def.isLunar = r.lunar; def.isBoss = r.boss; def.equipmentIndex = (EquipmentIndex)i;
                 def.colorIndex = r.lunar ? ColorCatalog.ColorIndex.LunarItem : r.boss ? ColorCatalog.ColorIndex.BossItem : ColorCatalog.ColorIndex.Equipment;
                 def.pickupIconSprite = Icon("tex" + r.name + "Icon", def.colorIndex);
@@ -200,8 +203,7 @@ namespace RoR2
             {
                 var def = Def<KeyItemDef>(r.name);
                 string up = "KEYITEM_" + r.name.ToUpperInvariant();
-                def.nameToken = up + "_NAME"; def.descriptionToken = up + "_DESC";
-                En(def.nameToken, r.en); En(def.descriptionToken, r.desc);
+                def.nameToken = En(up + "_NAME", r.en); def.descriptionToken = En(up + "_DESC", r.desc);
                 def.keyItemIndex = (KeyItemIndex)i; def.colorIndex = ColorCatalog.ColorIndex.Interactable;
                 def.iconSprite = Icon("tex" + r.name + "Icon", def.colorIndex);
                 return def;
@@ -211,8 +213,7 @@ namespace RoR2
             {
                 var def = Def<SkillDef>(r.name);
                 string up = "SKILL_" + r.name.Replace("Command: ", "").ToUpperInvariant();
-                def.skillName = r.name; def.skillNameToken = up + "_NAME"; def.skillDescriptionToken = up + "_DESC";
-                En(def.skillNameToken, r.en); En(def.skillDescriptionToken, r.desc);
+                def.skillName = r.name; def.skillNameToken = En(up + "_NAME", r.en); def.skillDescriptionToken = En(up + "_DESC", r.desc);
                 def.baseRechargeInterval = r.cooldown; def.baseMaxStock = r.stock; def.rechargeStock = r.cooldown > 0f ? 1 : r.stock;
                 def.activationState = new EntityStates.SerializableEntityStateType(r.name == "SkullRevolver"
                     ? typeof(EntityStates.Bandit2.Weapon.PrepSidearmSkullRevolver) : typeof(SkillDef));
@@ -241,10 +242,8 @@ namespace RoR2
                 var def = Def<DroneDef>(r.body.Replace("Body", ""));
                 string up = "DRONE_" + def.name.ToUpperInvariant();
                 def.droneIndex = (DroneIndex)i; def.bodyPrefab = body.gameObject; def.canCombine = r.combine; def.tier = r.tier;
-                def.nameToken = body.baseNameToken; def.pickupToken = up + "_PICKUP"; def.descriptionToken = up + "_DESC";
-                def.skillDescriptionToken = up + "_SKILL"; def.droneTechCommandToken = r.command.Length > 0 ? up + "_COMMAND" : "";
-                En(def.pickupToken, r.pickup); En(def.descriptionToken, r.pickup + " " + r.skill); En(def.skillDescriptionToken, r.skill);
-                if (r.command.Length > 0) En(def.droneTechCommandToken, r.command);
+                def.nameToken = body.baseNameToken; def.pickupToken = En(up + "_PICKUP", r.pickup); def.descriptionToken = En(up + "_DESC", r.pickup + " " + r.skill);
+                def.skillDescriptionToken = En(up + "_SKILL", r.skill); def.droneTechCommandToken = r.command.Length > 0 ? En(up + "_COMMAND", r.command) : "";
                 def.color = r.tier > 1 ? ColorCatalog.ColorIndex.Tier2Item : ColorCatalog.ColorIndex.Tier1Item;
                 def.iconSprite = Icon("tex" + def.name + "Icon", def.color);
                 return def;
@@ -459,12 +458,6 @@ namespace RoR2.Skills
 {
     public static partial class SkillCatalog
     {
-        public static SkillDef GetSkillDef(int skillIndex)
-        {
-            Content.Ensure();
-            return ItemCatalog.Get(Content.skills, skillIndex);
-        }
-
         public static int FindSkillIndexByName(string skillName)
         {
             Content.Ensure();

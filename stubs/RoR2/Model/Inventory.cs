@@ -25,7 +25,6 @@ namespace RoR2
     public partial class Inventory : MonoBehaviour
     {
         public readonly List<ItemIndex> itemAcquisitionOrder = new List<ItemIndex>();
-        public bool equipmentDisabled;
         int[] stacks = new int[0];
         // [slot][set]
         EquipmentState[][] equipment = { new[] { EquipmentState.empty } };
@@ -33,7 +32,8 @@ namespace RoR2
 
         public event Action onInventoryChanged;
 
-        public bool inventoryDisabled { get; set; }
+        // Nothing in the stand-in blocks the inventory or the equipment.
+        public bool inventoryDisabled => false;
         public KeyItemDef keyItem { get; private set; }
         public KeyItemIndex keyItemIndex => keyItem ? keyItem.keyItemIndex : KeyItemIndex.None;
         public EquipmentLocation activeEquipmentLocation => active;
@@ -102,25 +102,7 @@ namespace RoR2
         public EquipmentState GetEquipment(ref EquipmentLocation location)
             => location.slot < equipment.Length && location.set < equipment[location.slot].Length ? equipment[location.slot][location.set] : EquipmentState.empty;
 
-        public void SetEquipment(EquipmentState state, uint slot, uint set)
-        {
-            if (slot >= equipment.Length)
-            {
-                int old = equipment.Length;
-                Array.Resize(ref equipment, (int)slot + 1);
-                for (int i = old; i < equipment.Length; i++) equipment[i] = new[] { EquipmentState.empty };
-            }
-            if (set >= equipment[slot].Length)
-            {
-                int old = equipment[slot].Length;
-                Array.Resize(ref equipment[slot], (int)set + 1);
-                for (int i = old; i < equipment[slot].Length; i++) equipment[slot][i] = EquipmentState.empty;
-            }
-            equipment[slot][set] = state;
-            onInventoryChanged?.Invoke();
-        }
-
-        // Into the active slot: the first empty accessible set, else replacing the active one.
+        // Into the active slot (the stand-in has one): the first empty accessible set, else replacing the active one.
         public void SetEquipmentIndex(EquipmentIndex equipmentIndex)
         {
             uint set = active.set;
@@ -129,12 +111,14 @@ namespace RoR2
                 var at = new EquipmentLocation(active.slot, s);
                 if (GetEquipment(ref at).equipmentIndex == EquipmentIndex.None) { set = s; break; }
             }
-            SetEquipment(new EquipmentState(equipmentIndex, (byte)(1 + GetItemCountEffective(ItemCatalog.FindItemIndex("EquipmentMagazine")))), active.slot, set);
-        }
-
-        public void SetActiveEquipmentSlot(byte slot)
-        {
-            active.slot = Math.Min(slot, (uint)equipmentSlotCount - 1);
+            ref var sets = ref equipment[active.slot];
+            if (set >= sets.Length)
+            {
+                int old = sets.Length;
+                Array.Resize(ref sets, (int)set + 1);
+                for (int i = old; i < sets.Length; i++) sets[i] = EquipmentState.empty;
+            }
+            sets[set] = new EquipmentState(equipmentIndex, (byte)(1 + GetItemCountEffective(ItemCatalog.FindItemIndex("EquipmentMagazine"))));
             onInventoryChanged?.Invoke();
         }
 
@@ -144,7 +128,7 @@ namespace RoR2
             onInventoryChanged?.Invoke();
         }
 
-        public bool GetEquipmentDisabled() => equipmentDisabled;
+        public bool GetEquipmentDisabled() => false;
 
         // Fuel Cells take 15% each; Gesture of the Drowned halves, then 15% per extra stack.
         public float CalculateEquipmentCooldownScale()

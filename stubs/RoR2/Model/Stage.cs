@@ -69,7 +69,7 @@ namespace RoR2
     {
         internal static readonly List<HoldoutZoneController> list = new List<HoldoutZoneController>();
         public static readonly ReadOnlyCollection<HoldoutZoneController> instancesList = list.AsReadOnly();
-        public string inBoundsObjectiveToken = "OBJECTIVE_CHARGE_TELEPORTER", outOfBoundsObjectiveToken = "OBJECTIVE_CHARGE_TELEPORTER_OOB";
+        public string inBoundsObjectiveToken = "OBJECTIVE_CHARGE_TELEPORTER";
         public float charge;
 
         public int displayChargePercent => Mathf.Clamp(Mathf.FloorToInt(charge * 100f), 0, 100);

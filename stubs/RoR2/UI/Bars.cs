@@ -191,7 +191,7 @@ public partial class BuffDisplay : MonoBehaviour
             changed |= buffIconDisplayData[i].buffDef != active[i];
             BuffIcon icon = buffIconDisplayData[i].buffIconComponent;
             buffIconDisplayData[i] = new BuffIconDisplayData { buffIconComponent = icon, buffDef = active[i] };
-            icon.Show(active[i], source.GetBuffCount(active[i]), source.timedBuffs.Find(t => t.buffIndex == active[i].buffIndex));
+            icon.Show(active[i], source.GetBuffCount(active[i]));
         }
         while (buffIconDisplayData.Count > active.Count)
         {
@@ -204,7 +204,7 @@ public partial class BuffDisplay : MonoBehaviour
     }
 }
 
-// One buff: its icon in the buff's colour; stackCount shows the stacks, or a timed buff's seconds left as "<size=70%>3.2</size>".
+// One buff: its icon in the buff's colour; stackCount shows the stacks.
 public partial class BuffIcon : MonoBehaviour
 {
     public BuffDef buffDef;
@@ -214,7 +214,7 @@ public partial class BuffIcon : MonoBehaviour
 
     public RectTransform rectTransform => (RectTransform)transform;
 
-    internal void Show(BuffDef def, int count, CharacterBody.TimedBuff timed)
+    internal void Show(BuffDef def, int count)
     {
         if (buffDef != def)
         {
@@ -224,8 +224,7 @@ public partial class BuffIcon : MonoBehaviour
         }
         buffCount = count;
         int shown = count + def.displayOffset;
-        string text = timed != null && !def.canStack ? "<size=70%>" + timed.timer.ToString("0.0") + "</size>"
-            : def.stackingDisplayMethod == BuffDef.StackingDisplayMethod.Percentage ? shown + "%"
+        string text = def.stackingDisplayMethod == BuffDef.StackingDisplayMethod.Percentage ? shown + "%"
             : def.canStack && shown > 1 ? shown.ToString() : "";
         if (stackCount.text != text) stackCount.text = text;
     }

@@ -142,23 +142,28 @@ internal static partial class UiBuild
         bar.Group<VerticalLayoutGroup>(8f);
         bar.Add<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
 
-        RectTransform objectives = Image("ObjectivePanel", bar, Panel).rectTransform;
-        objectives.Group<VerticalLayoutGroup>(4f).padding = new RectOffset(8, 8, 8, 8);
+        RectTransform objectives = Card("ObjectivePanel", bar, "Objective:");
         ObjectivePanelController controller = objectives.Add<ObjectivePanelController>();
-        Text("Label", objectives, "Objective:", 18f).Sized(24f);
         controller.stripContainer = Node("StripContainer", objectives);
         controller.stripContainer.Group<VerticalLayoutGroup>(2f);
 
         RectTransform artifacts = Node("ArtifactDisplayPanel", bar);
         artifacts.Group<VerticalLayoutGroup>(0f);
         var display = artifacts.Add<ArtifactDisplayPanelController>();
-        RectTransform card = Image("ArtifactPanel", artifacts, Panel).rectTransform;
-        card.Group<VerticalLayoutGroup>(4f).padding = new RectOffset(8, 8, 8, 8);
-        Text("Label", card, Language.GetString("RULE_HEADER_ARTIFACTS"), 18f).Sized(24f);
+        RectTransform card = Card("ArtifactPanel", artifacts, Language.GetString("RULE_HEADER_ARTIFACTS"));
         display.iconContainer = Node("IconContainer", card);
         display.iconContainer.Add<GridLayoutGroup>().cellSize = V(32f, 32f);
         display.iconContainer.Sized(32f);
         display.panelObject = card.gameObject;
+    }
+
+    // A panel of the right info bar: a padded column headed by its label.
+    static RectTransform Card(string name, RectTransform parent, string label)
+    {
+        RectTransform card = Image(name, parent, Panel).rectTransform;
+        card.Group<VerticalLayoutGroup>(4f).padding = new RectOffset(8, 8, 8, 8);
+        Text("Label", card, label, 18f).Sized(24f);
+        return card;
     }
 
     static void DifficultyBar(RectTransform rect)
@@ -322,7 +327,7 @@ internal static partial class UiBuild
             icon.iconImage.rectTransform.Stretch();
             icon.cooldownRemapPanel = Node("CooldownPanel", slot).Stretch().Add<RawImage>();
             icon.cooldownRemapPanel.enabled = false;
-            icon.isReadyPanelObject = Image("IsReadyPanel", slot, Color.white, Sprite("texUIHighlightBoxOutline"), UnityEngine.UI.Image.Type.Sliced).rectTransform.Stretch().gameObject;
+            icon.isReadyPanelObject = ReadyPanel(slot);
             icon.cooldownText = Text("CooldownText", slot, "", 30f, TextAlignmentOptions.Center);
             icon.cooldownText.rectTransform.Stretch();
             icon.stockText = Text("StockText", slot, "", 18f, TextAlignmentOptions.BottomRight);
@@ -359,24 +364,26 @@ internal static partial class UiBuild
     {
         ContextManager context = rect.Add<ContextManager>();
         context.hud = hud;
-        RectTransform display = Node("ContextDisplay", rect, typeof(RawImage)).Stretch();
-        display.GetComponent<RawImage>().color = Panel;
+        RectTransform display = PromptLine(Node("ContextDisplay", rect, typeof(RawImage)).Stretch(), "", "Interact", "", 20f,
+            out context.glyphTMP, out context.descriptionTMP);
+        RectTransform inspect = PromptLine(Node("InspectDisplay", rect, typeof(RawImage)).At(0f, 0f, 1f, 0f, V(0f, -22f), V(0f, 30f)), "Inspect", "Info", "Inspect", 18f,
+            out context.inspectGlyphTMP, out context.inspectDescriptionTMP);
         context.contextDisplay = display.gameObject;
-        context.glyphTMP = Text("GlyphText", display, "", 20f, TextAlignmentOptions.Center);
-        context.glyphTMP.rectTransform.At(0f, 0f, 0f, 1f, V(20f, 0f), V(36f, 0f));
-        context.glyphTMP.Add<InputBindingDisplayController>().actionName = "Interact";
-        context.descriptionTMP = Text("DescriptionText", display, "", 20f);
-        context.descriptionTMP.rectTransform.Stretch().offsetMin = V(44f, 0f);
-        RectTransform inspect = Node("InspectDisplay", rect, typeof(RawImage)).At(0f, 0f, 1f, 0f, V(0f, -22f), V(0f, 30f));
-        inspect.GetComponent<RawImage>().color = Panel;
         context.inspectDisplay = inspect.gameObject;
-        context.inspectGlyphTMP = Text("InspectGlyphText", inspect, "", 18f, TextAlignmentOptions.Center);
-        context.inspectGlyphTMP.rectTransform.At(0f, 0f, 0f, 1f, V(20f, 0f), V(36f, 0f));
-        context.inspectGlyphTMP.Add<InputBindingDisplayController>().actionName = "Info";
-        context.inspectDescriptionTMP = Text("InspectDescriptionText", inspect, "Inspect", 18f);
-        context.inspectDescriptionTMP.rectTransform.Stretch().offsetMin = V(44f, 0f);
         display.gameObject.SetActive(false);
         inspect.gameObject.SetActive(false);
+    }
+
+    // One line of the prompt on its backdrop: the action's key glyph, then the description.
+    static RectTransform PromptLine(RectTransform line, string prefix, string action, string text, float size, out TMP_Text glyph, out TMP_Text description)
+    {
+        line.GetComponent<RawImage>().color = Panel;
+        glyph = Text(prefix + "GlyphText", line, "", size, TextAlignmentOptions.Center);
+        glyph.rectTransform.At(0f, 0f, 0f, 1f, V(20f, 0f), V(36f, 0f));
+        glyph.Add<InputBindingDisplayController>().actionName = action;
+        description = Text(prefix + "DescriptionText", line, text, size);
+        description.rectTransform.Stretch().offsetMin = V(44f, 0f);
+        return line;
     }
 
     // The item bar's or a scoreboard row's item display, on rect itself.
@@ -414,14 +421,8 @@ internal static partial class UiBuild
     // The equipment slot's parts under parent (the HUD's slots and the scoreboard's).
     public static EquipmentIcon EquipmentIcon(RectTransform parent)
     {
-        RectTransform rect = Node("EquipmentIcon", parent).Stretch();
-        EquipmentIcon icon = rect.Add<EquipmentIcon>();
-        icon.tooltipProvider = rect.Add<TooltipProvider>();
-        RectTransform display = Node("DisplayRoot", rect).Stretch();
-        icon.displayRoot = display.gameObject;
-        Image("BGPanel", display, Slot).rectTransform.Stretch().sizeDelta = V(8f, 8f);
-        icon.iconImage = Node("IconImage", display).Stretch().Add<RawImage>();
-        icon.isReadyPanelObject = Image("IsReadyPanel", display, Color.white, Sprite("texUIHighlightBoxOutline"), UnityEngine.UI.Image.Type.Sliced).rectTransform.Stretch().gameObject;
+        EquipmentIcon icon = IconSlot<EquipmentIcon>(parent, V(8f, 8f), out TooltipProvider tooltip, out RectTransform display, out RawImage image, out GameObject ready);
+        (icon.tooltipProvider, icon.displayRoot, icon.iconImage, icon.isReadyPanelObject) = (tooltip, display.gameObject, image, ready);
         icon.cooldownText = Text("CooldownText", display, "", 28f, TextAlignmentOptions.Center);
         icon.cooldownText.rectTransform.Stretch();
         icon.stockText = Text("StockText", display, "", 16f, TextAlignmentOptions.BottomRight);
@@ -432,20 +433,32 @@ internal static partial class UiBuild
 
     public static KeyItemIcon KeyItemIcon(RectTransform parent)
     {
-        RectTransform rect = Node("KeyItemIcon", parent).Stretch();
-        KeyItemIcon icon = rect.Add<KeyItemIcon>();
-        icon.tooltipProvider = rect.Add<TooltipProvider>();
-        RectTransform display = Node("DisplayRoot", rect).Stretch();
-        icon.displayRoot = display.gameObject;
-        Image("BGPanel", display, Slot).rectTransform.Stretch();
-        RectTransform image = Node("IconImage", display, typeof(RawImage)).Stretch();
+        KeyItemIcon icon = IconSlot<KeyItemIcon>(parent, Vector2.zero, out TooltipProvider tooltip, out RectTransform display, out RawImage image, out _);
+        (icon.tooltipProvider, icon.displayRoot) = (tooltip, display.gameObject);
         icon.asyncIconImage = image.Add<AsyncRawImage>();
-        icon.asyncIconImage.renderer = image.GetComponent<RawImage>();
-        Image("IsReadyPanel", display, Color.white, Sprite("texUIHighlightBoxOutline"), UnityEngine.UI.Image.Type.Sliced).rectTransform.Stretch();
-        icon.extraDisplayHolder = Node("ExtraDisplayHolder", rect).Stretch();
+        icon.asyncIconImage.renderer = image;
+        icon.extraDisplayHolder = Node("ExtraDisplayHolder", icon.transform).Stretch();
         display.gameObject.SetActive(false);
         return icon;
     }
+
+    // An equipment or key item slot, named after its icon component, with its tooltip; under it DisplayRoot holds the backdrop
+    // (grown by backdropGrowth), IconImage and the ready frame.
+    static T IconSlot<T>(RectTransform parent, Vector2 backdropGrowth, out TooltipProvider tooltip, out RectTransform display, out RawImage image, out GameObject ready)
+        where T : Component
+    {
+        RectTransform rect = Node(typeof(T).Name, parent).Stretch();
+        T icon = rect.Add<T>();
+        tooltip = rect.Add<TooltipProvider>();
+        display = Node("DisplayRoot", rect).Stretch();
+        Image("BGPanel", display, Slot).rectTransform.Stretch().sizeDelta = backdropGrowth;
+        image = Node("IconImage", display, typeof(RawImage)).Stretch().GetComponent<RawImage>();
+        ready = ReadyPanel(display);
+        return icon;
+    }
+
+    static GameObject ReadyPanel(Transform parent)
+        => Image("IsReadyPanel", parent, Color.white, Sprite("texUIHighlightBoxOutline"), UnityEngine.UI.Image.Type.Sliced).rectTransform.Stretch().gameObject;
 
     internal static BuffIcon BuffIcon(Transform parent)
     {

@@ -54,12 +54,11 @@ public partial class EquipmentIcon : MonoBehaviour
     void Update()
     {
         EquipmentState state = EquipmentState.empty;
-        if (targetInventory && (!displayAlternateEquipment || targetInventory.equipmentSlotCount > 1 || targetInventory.accessibleEquipmentSetCount > 1))
+        if (targetInventory && (!displayAlternateEquipment || targetInventory.accessibleEquipmentSetCount > 1))
         {
-            // the alternate icon shows the next slot, or with one slot the next equipment set (Functional Coupler)
-            EquipmentLocation location = !displayAlternateEquipment ? targetInventory.activeEquipmentLocation
-                : targetInventory.equipmentSlotCount > 1 ? targetInventory.nextSlotEquipmentLocation
-                : new EquipmentLocation(targetInventory.activeEquipmentLocation.slot, (targetInventory.activeEquipmentLocation.set + 1) % (uint)targetInventory.accessibleEquipmentSetCount);
+            // the alternate icon shows the next equipment set (Functional Coupler); the stand-in's inventory has one slot
+            EquipmentLocation location = targetInventory.activeEquipmentLocation;
+            if (displayAlternateEquipment) location.set = (location.set + 1) % (uint)targetInventory.accessibleEquipmentSetCount;
             state = targetInventory.GetEquipment(ref location);
         }
         EquipmentDef def = state.equipmentDef;
