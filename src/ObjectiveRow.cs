@@ -37,8 +37,6 @@ namespace SevenUI
         /// </summary>
         private int shownState = -1;
 
-        public int ShownState => shownState;
-
         /// <summary>
         /// Null when the controller tracks no objective for this row; the row is then left as the
         /// game draws it.

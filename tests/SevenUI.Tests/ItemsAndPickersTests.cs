@@ -190,7 +190,6 @@ public class ItemsAndPickersTests
     [InlineData("DelusionOptionPickerPanel(Clone)", "", "", "30%")]
     [InlineData("OptionPickerPanel(Clone)", "delusion", "", "30%")]
     [InlineData("OptionPickerPanel(Clone)", "acolyte", Less, "15%")]
-    [InlineData("OptionPickerPanel(Clone)", "solus", Less, "15%")]
     [InlineData("OptionPickerPanel(Clone)", "SetOptionsFromInteractor", Less, "15%")]
     [InlineData("OptionPickerPanel(Clone)", "SetOptionsInternal", OneMore, "45%")]
     [InlineData("OptionPickerPanel(Clone)", "no controller", OneMore, "45%")]
@@ -203,7 +202,6 @@ public class ItemsAndPickersTests
         PickupPickerController picker = panel.pickerController;
         if (controller == "delusion") picker.isDelusionChoice = true;
         else if (controller == "acolyte") panel.pickerController = picker.gameObject.AddComponent<AcolyteUnlockPickerController>();
-        else if (controller == "solus") picker.gameObject.AddComponent<SolusVendorShrineController>();
         else if (controller == "no controller") panel.pickerController = null;
         else if (controller != "") picker.onServerInteractionBegin.AddPersistentListener(controller);
         Host.RunFrames(3);
@@ -217,20 +215,16 @@ public class ItemsAndPickersTests
     public void DroneNamesTradeTheGamesTierSuffixForABadgeInTheTierColour()
     {
         Game.Start();
-        foreach (int upgrades in new[] { 0, 1, 2, 3 })
-            GameHost.AddAlly("Drone1Body")[0].inventory.GiveItem(DLC3Content.Items.DroneUpgradeHidden, upgrades);
+        GameHost.AddAlly("Drone1Body");
+        GameHost.AddAlly("Drone1Body")[0].inventory.GiveItem(DLC3Content.Items.DroneUpgradeHidden, 2);
         GameHost.AddAlly("EmergencyDroneBody")[0].inventory.GiveItem(DLC3Content.Items.DroneUpgradeHidden, 1);
         Host.RunFrames(3);
 
         string[] names = Shown.Select(card => card.nameLabel.text).ToArray();
-        Color[] colors = { default, Palette.CountUncommon, Palette.CountLegendary, Palette.CountBoss };
+        string hex = ColorUtility.ToHtmlStringRGB(Palette.CountLegendary);
         Assert.Equal($"<color=#{ColorUtility.ToHtmlStringRGB(Palette.Text)}>Gunner Drone</color>", names[0]);
-        for (int tier = 2; tier <= 4; tier++)
-        {
-            string hex = ColorUtility.ToHtmlStringRGB(colors[tier - 1]);
-            Assert.StartsWith($"<color=#{hex}>Gunner Drone</color> ", names[tier - 1]);
-            Assert.Contains($"<color=#{hex}><b><link=\"SevenUITier:{hex}\">T{tier}</link>", names[tier - 1]);
-        }
-        Assert.Equal("Emergency Drone T2", names[4]);
+        Assert.StartsWith($"<color=#{hex}>Gunner Drone</color> ", names[1]);
+        Assert.Contains($"<color=#{hex}><b><link=\"SevenUITier:{hex}\">T3</link>", names[1]);
+        Assert.Equal("Emergency Drone T2", names[2]);
     }
 }

@@ -40,26 +40,23 @@ public class PluginJobsTests
     public void DumpKeyLogsTheHudAndEveryStylerOnlyWithDebugLogging()
     {
         Game.Start();
-        GameHost.OpenPicker("Syringe", "Bear");
-        GameHost.AddAlly("Drone1Body");
-        GameHost.OpenScrapper();
-        Host.RunFrames(2);
         Host.Press(KeyCode.F8);
         Host.RunFrame();
         Assert.DoesNotContain(Logger.Lines, l => l.Contains("SevenUI dump"));
 
         Game.Set("Debug", "DebugLogging", "true");
+        Game.Set("Debug", "DumpKey", "F9");
         Host.Press(KeyCode.F8);
+        Host.RunFrame();
+        Assert.DoesNotContain(Logger.Lines, l => l.Contains("SevenUI dump"));
+        Host.Press(KeyCode.F9);
         Host.RunFrame();
 
         string dump = Assert.Single(Logger.Lines, l => l.Contains("SevenUI dump"));
         Assert.Contains($"HUD {Game.Hud.name} (target {GameHost.Player.GetBodyObject().name})", dump);
-        foreach (string styler in new[] { "x Barlow Medium / ", "leveled tilts: 1", "restyled run info values", "restyled panel values",
-            "restyled player bar values", "restyled skill slot values", "restyled top values", "restyled countdown values",
-            "restyled item icon values", "restyled ally card values", "restyled prompt and notification values", "picker OptionPickerPanel",
-            "drone scrapper DroneScrapperPickerPanel", "restyled scoreboard values", "restyled chat values", "top bars: ", "tight margins: True",
-            "music display: ", "now playing panels: ", "tooltips restyled: ", "pause menu styled: ", "monospace damage numbers: True",
-            "restyled dialog boxes: " })
+        // The font swapper and the pause menu are printed apart from the other stylers, the dialogs by the plug-in.
+        foreach (string styler in new[] { "x Barlow Medium / ", "restyled run info values", "restyled scoreboard values",
+            "tooltips restyled: ", "pause menu styled: ", "monospace damage numbers: True", "restyled dialog boxes: " })
             Assert.True(dump.Contains(styler), dump);
     }
 

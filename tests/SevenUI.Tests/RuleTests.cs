@@ -25,24 +25,20 @@ public class RuleTests
         var recorder = new StyleRecorder();
         Image image = Make<Image>("image"), copy = Make<Image>("copy");
         TMP_Text label = Make<TextMeshProUGUI>("label");
-        image.color = Red;
-        label.text = "game";
-        label.fontSize = 20f;
-        recorder.Record(image);
-        recorder.Record(label);
-        recorder.RecordText(label);
-        recorder.SetLocalScale(image.transform, Vector3.one * 2f);
-        recorder.Disable(label);
-        recorder.SetActive(copy.gameObject, false);
-        image.color = Color.gray;
-        label.text = "ours";
-        label.fontSize = 9f;
-        recorder.Record(image);
-        recorder.Record(label);
-        recorder.RecordText(label);
-        recorder.SetLocalScale(image.transform, Vector3.one * 3f);
-        recorder.SetEnabled(label, true);
-        recorder.SetActive(copy.gameObject, true);
+        void Pass(Color color, string text, float size, bool on)
+        {
+            image.color = color;
+            label.text = text;
+            label.fontSize = size;
+            recorder.Record(image);
+            recorder.Record(label);
+            recorder.RecordText(label);
+            recorder.SetLocalScale(image.transform, Vector3.one * size);
+            recorder.SetEnabled(label, on);
+            recorder.SetActive(copy.gameObject, on);
+        }
+        Pass(Red, "game", 20f, false);
+        Pass(Color.gray, "ours", 9f, true);
         recorder.RecordAs(copy, image);
 
         recorder.Restore();
