@@ -59,17 +59,22 @@ internal static class Program
     {
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         string rest = line.Substring(words[0].Length).Trim();
-        int Count(int index, int otherwise) => words.Length > index ? int.Parse(words[index]) : otherwise;
+        string target = Target(words);
+        int given = target == null ? words.Length : words.Length - 1;
+        int Count(int index, int otherwise) => given > index ? int.Parse(words[index]) : otherwise;
         switch (words[0])
         {
             case "frames": Host.RunFrames(Count(1, 1)); break;
             case "key": Host.Press(Enum.Parse<KeyCode>(words[1], true)); Host.RunFrame(); break;
             case "set": Set(words[1], words[2]); break;
-            case "give": GameHost.GiveItem(words[1], Count(2, 1)); break;
+            case "give": GameHost.GiveItem(words[1], Count(2, 1), target); break;
             case "equip": GameHost.Equip(words[1]); break;
-            case "buff": GameHost.Buff(words[1], Count(2, 1)); break;
-            case "damage": GameHost.Damage(float.Parse(words[1])); break;
-            case "heal": GameHost.Heal(float.Parse(words[1])); break;
+            case "buff": GameHost.Buff(words[1], Count(2, 1), target); break;
+            case "damage": GameHost.Damage(float.Parse(words[1]), target); break;
+            case "heal": GameHost.Heal(float.Parse(words[1]), target); break;
+            case "use": if (!GameHost.Use(words[1])) Console.WriteLine($"error: {words[1]} is not ready"); break;
+            case "survivor": GameHost.Survivor(words[1]); break;
+            case "swap": GameHost.Swap(); break;
             case "money": GameHost.Money(uint.Parse(words[1])); break;
             case "lunar": GameHost.Lunar(uint.Parse(words[1])); break;
             case "ally": GameHost.AddAlly(words[1], Count(2, 1)); break;
@@ -81,7 +86,7 @@ internal static class Program
             case "pause": GameHost.TogglePause(); break;
             case "chat": GameHost.ToggleChat(); break;
             case "dialog": GameHost.OpenDialog(); break;
-            case "hover": if (!GameHost.Hover(words[1])) Console.WriteLine($"error: {words[1]} is not in the item bar"); break;
+            case "hover": if (!GameHost.Hover(words[1])) Console.WriteLine($"error: {words[1]} is not in the item bar or the equipment slot"); break;
             case "picker": GameHost.OpenPicker(words.Skip(1).ToArray()); break;
             case "scrapper": GameHost.OpenScrapper(); break;
             case "look": GameHost.Look(words[1]); break;
@@ -91,6 +96,9 @@ internal static class Program
             default: Console.WriteLine($"error: unknown command {words[0]}"); break;
         }
     }
+
+    // The word naming whom give, buff, damage and heal act on (boss, ally) comes last; without it they act on the player.
+    private static string Target(string[] words) => words.Length > 2 && words[^1] is "boss" or "ally" ? words[^1] : null;
 
     // As the options page does: the entry's value is set, which raises its SettingChanged and saves the file.
     private static void Set(string name, string value)

@@ -123,13 +123,12 @@ public class HudPanelsTests
     public void SkillSlotsAreFlatWithCooldownCoverKeysDesperadoCountAndTutorialPopup()
     {
         Game.Start();
-        GameHost.Player.bodyPrefab = BodyCatalog.GetBodyPrefab(BodyCatalog.FindBodyIndex("Bandit2Body"));
-        GameHost.Player.SpawnBody();
+        GameHost.Survivor("Bandit2Body");
         GameHost.Equip("Fruit");
         GameHost.GiveItem("LunarKey");
         GameHost.Buff("BanditSkull", 4);
         Host.RunFrames(3);
-        GameHost.Player.GetBody().skillLocator.GetSkill(SkillSlot.Secondary).ExecuteIfReady();
+        GameHost.Use("secondary");
         Host.RunFrames(3);
 
         Transform slot = Game.Hud.skillIcons[1].transform;
@@ -170,7 +169,7 @@ public class HudPanelsTests
         Assert.Equal("texCritOnUseIcon", Game.Named("Icon1", deck).GetComponent<RawImage>().texture.name);
         Assert.True(Game.Named(EquipmentDeck.KeysName, deck).gameObject.activeSelf);
 
-        GameHost.Player.inventory.SetActiveEquipmentSet(1);
+        GameHost.Swap();
         Host.RunFrames(2);
         Assert.True(Game.Named(EquipmentDeck.SwapName).gameObject.activeSelf);
         Host.RunFrames(20);
@@ -191,7 +190,7 @@ public class HudPanelsTests
         GameHost.Lunar(3);
         Host.RunFrames(3);
         HealthComponent health = boss.combatSquad.readOnlyMembersList[0].GetBody().healthComponent;
-        health.TakeDamage(health.fullHealth / 4f);
+        GameHost.Damage(health.fullHealth / 4f, "boss");
         Host.RunFrames(3);
 
         Assert.Equal($"{health.combinedHealth:N0} / {health.fullCombinedHealth:N0}", Text("SevenUIBossHealth").text);

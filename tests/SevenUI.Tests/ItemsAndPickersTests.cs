@@ -164,9 +164,9 @@ public class ItemsAndPickersTests
     public void DroneScrapperShowsAGridAndTheExchangeStripAndIsStyledOnce()
     {
         Game.Start();
-        CharacterMaster gunner = GameHost.AddAlly("Drone1Body")[0];
-        gunner.inventory.GiveItem(DLC3Content.Items.DroneUpgradeHidden, 1);
-        gunner.inventory.GiveItem(ItemCatalog.FindItemIndex("Syringe"));
+        GameHost.AddAlly("Drone1Body");
+        GameHost.GiveItem("DroneUpgradeHidden", 1, "ally");
+        GameHost.GiveItem("Syringe", 1, "ally");
         GameHost.AddAlly("Drone2Body");
         Host.RunFrames(2);
         DroneScrapperPickerPanel panel = GameHost.OpenScrapper();
@@ -218,8 +218,12 @@ public class ItemsAndPickersTests
     {
         Game.Start();
         foreach (int upgrades in new[] { 0, 1, 2, 3 })
-            GameHost.AddAlly("Drone1Body")[0].inventory.GiveItem(DLC3Content.Items.DroneUpgradeHidden, upgrades);
-        GameHost.AddAlly("EmergencyDroneBody")[0].inventory.GiveItem(DLC3Content.Items.DroneUpgradeHidden, 1);
+        {
+            GameHost.AddAlly("Drone1Body");
+            GameHost.GiveItem("DroneUpgradeHidden", upgrades, "ally");
+        }
+        GameHost.AddAlly("EmergencyDroneBody");
+        GameHost.GiveItem("DroneUpgradeHidden", 1, "ally");
         Host.RunFrames(3);
 
         string[] names = Shown.Select(card => card.nameLabel.text).ToArray();

@@ -31,9 +31,9 @@ namespace RoR2
         public static CharacterMaster Player => LocalUserManager.GetFirstLocalUser()?.cachedMaster;
 
         // Item or key item by internal name; a negative count removes (a key item is dropped by any count below 1).
-        public static void GiveItem(string item, int count = 1)
+        public static void GiveItem(string item, int count = 1, string target = null)
         {
-            var inventory = Need(Player).inventory;
+            var inventory = Target(target).inventory;
             var index = ItemCatalog.FindItemIndex(item);
             if (index != ItemIndex.None) { inventory.GiveItem(index, count); return; }
             var key = KeyItemCatalog.GetKeyItemDef(KeyItemCatalog.FindKeyItemIndex(item));
@@ -50,17 +50,50 @@ namespace RoR2
             Need(Player).inventory.SetEquipmentIndex(index);
         }
 
-        public static void Buff(string buff, int count = 1)
+        public static void Buff(string buff, int count = 1, string target = null)
         {
             var index = BuffCatalog.FindBuffIndex(buff);
             if (index == BuffIndex.None) throw new ArgumentException("unknown buff " + buff);
-            Body().SetBuffCount(index, count);
+            Body(target).SetBuffCount(index, count);
         }
 
-        public static void Damage(float amount) => Body().healthComponent.TakeDamage(amount);
-        public static void Heal(float amount) => Body().healthComponent.Heal(amount);
+        public static void Damage(float amount, string target = null) => Body(target).healthComponent.TakeDamage(amount);
+        public static void Heal(float amount, string target = null) => Body(target).healthComponent.Heal(amount);
         public static void Money(uint amount) => Need(Player).money = amount;
         public static void Lunar(uint coins) => Need(Player).playerCharacterMasterController.lunarCoins = coins;
+
+        // The local player presses the slot's key: a ready skill spends its stock (GenericSkill's own use), the equipment a charge.
+        public static bool Use(string slot)
+        {
+            if (slot == "equipment") return Need(Player).inventory.ExecuteActiveEquipment();
+            var skills = Body().skillLocator;
+            var skill = slot switch
+            {
+                "primary" => skills.primary,
+                "secondary" => skills.secondary,
+                "utility" => skills.utility,
+                "special" => skills.special,
+                _ => throw new ArgumentException("unknown slot " + slot),
+            };
+            return skill.ExecuteIfReady();
+        }
+
+        // The local player's body is replaced by a fresh one of that survivor.
+        public static void Survivor(string body)
+        {
+            var prefab = BodyPrefab(body);
+            if (!prefab.GetComponent<SkillLocator>().primary) throw new ArgumentException(body + " is not a survivor");
+            var master = Need(Player);
+            master.bodyPrefab = prefab;
+            master.SpawnBody();
+        }
+
+        // The swap key: the next equipment set becomes the active one.
+        public static void Swap()
+        {
+            var inventory = Need(Player).inventory;
+            inventory.SetActiveEquipmentSet(inventory.activeEquipmentLocation.set + 1);
+        }
 
         public static CharacterMaster[] AddAlly(string body, int count = 1)
         {
@@ -161,10 +194,26 @@ namespace RoR2
 
         static CharacterMaster Need(CharacterMaster master) => master ? master : throw new InvalidOperationException("no run: call StartRun first");
 
-        static CharacterBody Body()
+        static CharacterBody Body(string target = null)
         {
-            var body = Need(Player).GetBody();
-            return body ? body : throw new InvalidOperationException("the player has no body");
+            var body = Target(target).GetBody();
+            return body ? body : throw new InvalidOperationException($"the {target ?? "player"} has no body");
+        }
+
+        // Whom a command acts on: the local player (null), the body of the boss fighting ("boss") or the ally added last ("ally").
+        static CharacterMaster Target(string target)
+        {
+            switch (target)
+            {
+                case null: return Need(Player);
+                case "boss":
+                    var boss = BossGroup.list.SelectMany(group => group.combatSquad.readOnlyMembersList).LastOrDefault(master => master && master.GetBody());
+                    return boss ? boss : throw new InvalidOperationException("no boss is fighting");
+                case "ally":
+                    var allies = MinionOwnership.MinionGroup.FindGroup(Need(Player).netId);
+                    return allies != null ? allies.members[allies.memberCount - 1].GetComponent<CharacterMaster>() : throw new InvalidOperationException("no ally yet");
+                default: throw new ArgumentException("unknown target " + target);
+            }
         }
 
         static GameObject BodyPrefab(string name) => BodyCatalog.GetBodyPrefab(BodyCatalog.FindBodyIndex(name)) ?? throw new ArgumentException("unknown body " + name);

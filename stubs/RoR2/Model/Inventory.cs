@@ -18,6 +18,8 @@ namespace RoR2
         public static readonly EquipmentState empty = new EquipmentState(EquipmentIndex.None, 0);
         public EquipmentIndex equipmentIndex;
         public byte charges;
+        // Time.time when the next spent charge comes back.
+        public float chargeFinishTime;
         public EquipmentState(EquipmentIndex equipmentIndex, byte charges) { this.equipmentIndex = equipmentIndex; this.charges = charges; }
         public EquipmentDef equipmentDef => EquipmentCatalog.GetEquipmentDef(equipmentIndex);
     }
@@ -118,8 +120,34 @@ namespace RoR2
                 Array.Resize(ref sets, (int)set + 1);
                 for (int i = old; i < sets.Length; i++) sets[i] = EquipmentState.empty;
             }
-            sets[set] = new EquipmentState(equipmentIndex, (byte)(1 + GetItemCountEffective(ItemCatalog.FindItemIndex("EquipmentMagazine"))));
+            sets[set] = new EquipmentState(equipmentIndex, (byte)maxCharges);
             onInventoryChanged?.Invoke();
+        }
+
+        int maxCharges => 1 + GetItemCountEffective(ItemCatalog.FindItemIndex("EquipmentMagazine"));
+
+        // A use spends a charge of the active equipment; from full, the recharge starts.
+        internal bool ExecuteActiveEquipment()
+        {
+            var state = currentEquipmentState;
+            if (!state.equipmentDef || state.charges == 0 || GetEquipmentDisabled()) return false;
+            if (state.charges >= maxCharges) state.chargeFinishTime = Time.time + state.equipmentDef.cooldown * CalculateEquipmentCooldownScale();
+            state.charges--;
+            equipment[active.slot][active.set] = state;
+            return true;
+        }
+
+        // Every set recharges, active or not: one charge a cooldown until full.
+        void Update()
+        {
+            foreach (var sets in equipment)
+                for (int i = 0; i < sets.Length; i++)
+                {
+                    ref var state = ref sets[i];
+                    if (!state.equipmentDef || state.charges >= maxCharges || Time.time < state.chargeFinishTime) continue;
+                    state.charges++;
+                    state.chargeFinishTime += state.equipmentDef.cooldown * CalculateEquipmentCooldownScale();
+                }
         }
 
         public void SetActiveEquipmentSet(uint set)

@@ -24,16 +24,20 @@ public static partial class GameHost
         return box;
     }
 
-    // Points at the item's icon in the HUD's item bar; the pointer leaves everything when the item is not held.
+    // Points at the item's icon in the HUD's item bar, or at the equipment slot while it holds the equipment; the pointer
+    // leaves everything when neither is held.
     public static TooltipController Hover(string item)
     {
         ItemIndex index = ItemCatalog.FindItemIndex(item);
+        EquipmentIndex equipment = EquipmentCatalog.FindEquipmentIndex(item);
         Transform bar = Hud ? Hud.transform.Find("MainContainer/MainUIArea/SpringCanvas/TopCenterCluster") : null;
         ItemInventoryDisplay display = bar ? bar.GetComponentInChildren<ItemInventoryDisplay>(true) : null;
         ItemIcon icon = display ? display.itemIcons.FirstOrDefault(i => i && i.itemIndex == index) : null;
-        MPEventSystem events = MPEventSystem.For(icon ? icon : Hud);
-        Rect rect = icon ? icon.rectTransform.rect : default;
-        events.PointAt(icon ? RectTransformUtility.WorldToScreenPoint(null, icon.rectTransform.TransformPoint(rect.center)) : new Vector2(-1e5f, -1e5f));
+        EquipmentIcon slot = Hud && equipment != EquipmentIndex.None && Player.inventory.currentEquipmentIndex == equipment ? Hud.equipmentIcons[0] : null;
+        RectTransform target = icon ? icon.rectTransform : slot ? (RectTransform)slot.transform : null;
+        MPEventSystem events = MPEventSystem.For(target ? target : Hud);
+        Rect rect = target ? target.rect : default;
+        events.PointAt(target ? RectTransformUtility.WorldToScreenPoint(null, target.TransformPoint(rect.center)) : new Vector2(-1e5f, -1e5f));
         return events.currentTooltip;
     }
 

@@ -41,7 +41,8 @@ public partial class SkillIcon : MonoBehaviour
     }
 }
 
-// The equipment in the inventory's active slot (or the other slot for the alternate icon): icon, charges and tooltip.
+// The equipment in the inventory's active slot (or the other slot for the alternate icon): icon, charges, the cooldown
+// seconds while recharging without a charge, and tooltip.
 public partial class EquipmentIcon : MonoBehaviour
 {
     public GameObject displayRoot, isReadyPanelObject;
@@ -69,7 +70,10 @@ public partial class EquipmentIcon : MonoBehaviour
         bool disabled = targetInventory.GetEquipmentDisabled();
         iconImage.color = disabled ? Color.gray : Color.white;
         SkillIcon.Set(isReadyPanelObject, state.charges > 0 && !disabled);
-        SkillIcon.Set(cooldownText.gameObject, false);
+        float remaining = state.chargeFinishTime - Time.time;
+        bool cooling = state.charges < 1 && remaining > 0f;
+        SkillIcon.Set(cooldownText.gameObject, cooling);
+        if (cooling) SkillIcon.Write(cooldownText, Mathf.CeilToInt(remaining).ToString());
         SkillIcon.Set(stockText.gameObject, state.charges > 1);
         SkillIcon.Write(stockText, state.charges.ToString());
         tooltipProvider.titleToken = disabled ? "EQUIPMENT_DISABLED_NAME" : def.nameToken;
