@@ -1,7 +1,8 @@
 // Stand-in for the LookingGlass mod, so SevenUI's paths for it run without the mod: its config, its stats card in each HUD's
-// right info bar and the held count on picker options.
+// right info bar, the held count on picker options and each held item's stats in its tooltip.
 using System.Collections.Generic;
 using BepInEx;
+using LookingGlass.ItemStatsNameSpace;
 using LookingGlass.StatsDisplay;
 using RoR2;
 using RoR2.UI;
@@ -19,6 +20,18 @@ public class LookingGlassPlugin : BaseUnityPlugin
     private void Awake()
     {
         Config.Bind("Misc", "Full Description in Hud", true, "Shows full item descriptions, with stats, in the HUD's pickers and inspect panels.");
+        ItemInventoryDisplay.onDisplayUpdated += WriteItemStats;
+    }
+
+    // The game's event is static, so it outlives the plug-in unless dropped here.
+    private void OnDestroy() => ItemInventoryDisplay.onDisplayUpdated -= WriteItemStats;
+
+    // Each shown item's tooltip body becomes its description with its stats for the held count.
+    private static void WriteItemStats(ItemInventoryDisplay display, Inventory inventory)
+    {
+        var master = inventory ? inventory.GetComponent<CharacterMaster>() : null;
+        foreach (var icon in display.itemIcons)
+            icon.tooltipProvider.overrideBodyText = ItemStats.GetItemDescription(ItemCatalog.GetItemDef(icon.itemIndex), icon.itemCount, master, false, false);
     }
 
     private void Update()

@@ -1,4 +1,5 @@
 using System.Linq;
+using LookingGlass;
 using MusicDisplay;
 using RoR2;
 using RoR2.UI;
@@ -177,9 +178,9 @@ public class ScreensTests
     }
 
     [Fact]
-    public void ItemTooltipGetsAFlatCardWithItsStackCountUnlessTurnedOff()
+    public void ItemTooltipGetsAFlatCardWithItsStackCountAndStatsUnlessTurnedOff()
     {
-        Game.Start();
+        Game.Start(null, typeof(LookingGlassPlugin));
         GameHost.GiveItem("Syringe", 3);
         Host.RunFrames(2);
         TooltipController tip = GameHost.Hover("Syringe");
@@ -190,6 +191,7 @@ public class ScreensTests
         Assert.False(tip.transform.Find("TooltipOffset/Panel/Outline").GetComponent<Image>().enabled);
         Assert.Equal(Palette.TooltipPanel, tip.colorHighlightImage.color);
         Assert.Equal(Palette.TooltipBody, tip.bodyLabel.color);
+        Assert.Equal("45%", Game.Named("Value", Game.Named("SevenUIStats", tip.transform)).GetComponent<TMP_Text>().text);
 
         Game.Set("Panels", "RestyleTooltips", "false");
         GameHost.Hover("Bear");

@@ -13,6 +13,8 @@ public partial class ItemInventoryDisplay : MonoBehaviour
     public List<ItemIcon> itemIcons = new();
     public GameObject itemIconPrefab;
     public float itemIconPrefabWidth = 64f, maxIconWidth = 64f, maxHeight = 128f;
+    // Raised once the icons show the inventory: a mod may rewrite their tooltips' bodies for its holder.
+    public static event Action<ItemInventoryDisplay, Inventory> onDisplayUpdated;
     Inventory inventory;
     bool dirty;
 
@@ -52,6 +54,7 @@ public partial class ItemInventoryDisplay : MonoBehaviour
             itemIcons[i].SetItemIndex(shown[i], inventory.GetItemCountPermanent(shown[i]));
         }
         LayoutAllIcons();
+        onDisplayUpdated?.Invoke(this, inventory);
     }
 
     // Icons shrink from maxIconWidth until their rows fit in maxHeight; rows run left to right from the top.
