@@ -57,6 +57,7 @@ internal sealed class AllyKindParts {
         var count = countRect.gameObject.AddComponent<TextMeshProUGUI>();
         count.font = card.nameLabel.font;
         count.fontSharedMaterial = card.nameLabel.fontSharedMaterial;
+        HudFontSwapper.StartInGameFont(count);
         count.fontSize = card.nameLabel.fontSize;
         count.fontStyle = TMPro.FontStyles.Bold;
         count.color = Palette.Accent;

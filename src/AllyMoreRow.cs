@@ -65,6 +65,7 @@ internal sealed class AllyMoreRow {
         if (style) {
             label.font = style.font;
             label.fontSharedMaterial = style.fontSharedMaterial;
+            HudFontSwapper.StartInGameFont(label);
         }
         label.fontSize = FontSize;
         label.fontStyle = TMPro.FontStyles.Bold;

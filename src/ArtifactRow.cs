@@ -56,7 +56,7 @@ namespace SevenUI
             icons.anchoredPosition = Vector2.zero;
 
             TextMeshProUGUI l = UiFactory.NewObject(LabelName, Root).gameObject.AddComponent<TextMeshProUGUI>();
-            if (fontFrom) { l.font = fontFrom.font; l.fontSharedMaterial = fontFrom.fontSharedMaterial; }
+            if (fontFrom) { l.font = fontFrom.font; l.fontSharedMaterial = fontFrom.fontSharedMaterial; HudFontSwapper.StartInGameFont(l); }
             HeaderStyle.Apply(l);
             l.fontSize = labelSize;
             l.alignment = TextAlignmentOptions.MidlineRight;

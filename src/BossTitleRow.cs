@@ -99,6 +99,7 @@ namespace SevenUI
             {
                 right.font = boss.healthLabel.font;
                 right.fontSharedMaterial = boss.healthLabel.fontSharedMaterial;
+                HudFontSwapper.StartInGameFont(right);
             }
             right.fontSize = SmallFontSize;
             right.fontStyle = FontStyles.Bold;

@@ -286,6 +286,7 @@ namespace SevenUI
             {
                 label.font = counted.stackCount.font;
                 label.fontSharedMaterial = counted.stackCount.fontSharedMaterial;
+                HudFontSwapper.StartInGameFont(label);
             }
             label.fontSize = size;
             label.alignment = alignment;

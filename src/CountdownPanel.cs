@@ -165,7 +165,6 @@ namespace SevenUI
             Row(header.rectTransform, 0f, StripHeight, 0f);
 
             var label = UiFactory.NewText("Label", holder, sample, LabelFontSize, Palette.HeaderText);
-            HudFontSwapper.StartInGameFont(label);
             label.fontSharedMaterial = FontLibrary.SoftShadow(FontLibrary.Plain(label.fontSharedMaterial));
             label.fontStyle = FontStyles.UpperCase;
             label.characterSpacing = LabelTracking;
@@ -176,7 +175,6 @@ namespace SevenUI
             Row(label.rectTransform, 0f, StripHeight, SidePadding);
 
             var time = UiFactory.NewText("Time", holder, sample, TimeFontSize, Palette.Text);
-            HudFontSwapper.StartInGameFont(time);
             time.fontSharedMaterial = FontLibrary.SoftShadow(FontLibrary.Plain(time.fontSharedMaterial));
             time.alignment = TextAlignmentOptions.Center;
             UiFactory.KeepOnOneLine(time);

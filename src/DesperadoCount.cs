@@ -91,7 +91,6 @@ namespace SevenUI
 
             TMP_Text count = UiFactory.NewText(ObjectName, slot, special.stockText,
                                                row.FontSize(slot, IconSize), Palette.Text);
-            HudFontSwapper.StartInGameFont(count);
             count.fontStyle = FontStyles.Bold;
             count.alignment = TextAlignmentOptions.Right;
             UiFactory.KeepOnOneLine(count);

@@ -343,6 +343,7 @@ internal sealed class EquipmentDeck
         {
             label.font = style.font;
             label.fontSharedMaterial = style.fontSharedMaterial;
+            HudFontSwapper.StartInGameFont(label);
             label.fontSize = style.fontSize;
             label.fontStyle = style.fontStyle;
             label.characterSpacing = style.characterSpacing;

@@ -67,6 +67,7 @@ namespace SevenUI
             {
                 text.font = fontFrom.font;
                 text.fontSharedMaterial = fontFrom.fontSharedMaterial;
+                HudFontSwapper.StartInGameFont(text);
             }
             // Applied first, so the size, colour and alignment set after it win over anything it
             // sets.

@@ -574,6 +574,7 @@ namespace SevenUI
             {
                 text.font = font.font;
                 text.fontSharedMaterial = font.fontSharedMaterial;
+                HudFontSwapper.StartInGameFont(text);
             }
 
             text.fontSize = size;

@@ -208,6 +208,7 @@ namespace SevenUI
             {
                 text.font             = Title.font;
                 text.fontSharedMaterial = Title.fontSharedMaterial;
+                HudFontSwapper.StartInGameFont(text);
                 text.spriteAsset      = Title.spriteAsset;
             }
 

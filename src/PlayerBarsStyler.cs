@@ -198,6 +198,7 @@ namespace SevenUI
 				// Without the slash's text, the labels keep the default TextMesh Pro font.
 				label.font = fontFrom.font;
 				label.fontSharedMaterial = fontFrom.fontSharedMaterial;
+				HudFontSwapper.StartInGameFont(label);
 			}
 
 			label.fontSize = size;

@@ -219,6 +219,7 @@ internal sealed class PromptPanel
         {
             text.font = like.font;
             text.fontSharedMaterial = like.fontSharedMaterial;
+            HudFontSwapper.StartInGameFont(text);
             text.spriteAsset = like.spriteAsset;
         }
 

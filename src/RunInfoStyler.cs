@@ -470,6 +470,7 @@ namespace SevenUI
 			TextMeshProUGUI label = labelObject.AddComponent<TextMeshProUGUI>();
 			label.font = fontFrom.font;
 			label.fontSharedMaterial = fontFrom.fontSharedMaterial;
+			HudFontSwapper.StartInGameFont(label);
 			label.alignment = TextAlignmentOptions.Right;
 			label.enableWordWrapping = false;
 			label.overflowMode = TextOverflowModes.Overflow;
@@ -629,6 +630,7 @@ namespace SevenUI
 			{
 				nameLabel.font = fontFrom.font;
 				nameLabel.fontSharedMaterial = fontFrom.fontSharedMaterial;
+				HudFontSwapper.StartInGameFont(nameLabel);
 			}
 			HeaderStyle.Apply(nameLabel);
 			nameLabel.fontSize = 7.764706f;

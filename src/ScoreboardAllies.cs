@@ -708,6 +708,7 @@ namespace SevenUI
                 // otherwise the text keeps its own.
                 text.font = style.font;
                 text.fontSharedMaterial = style.fontSharedMaterial;
+                HudFontSwapper.StartInGameFont(text);
             }
             text.fontSize = size;
             text.color = color;

@@ -408,6 +408,7 @@ internal sealed class ScoreboardDetailPane {
         if (style) {
             text.font = style.font;
             text.fontSharedMaterial = style.fontSharedMaterial;
+            HudFontSwapper.StartInGameFont(text);
             text.spriteAsset = style.spriteAsset;
         }
         text.fontSize = size;

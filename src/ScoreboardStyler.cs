@@ -421,6 +421,7 @@ namespace SevenUI
             TextMeshProUGUI text = UiFactory.NewObject(name, parent).gameObject.AddComponent<TextMeshProUGUI>();
             text.font = like.font;
             text.fontSharedMaterial = like.fontSharedMaterial;
+            HudFontSwapper.StartInGameFont(text);
             text.fontSize = size;
             text.color = color;
             text.alignment = TextAlignmentOptions.TopLeft;

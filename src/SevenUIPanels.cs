@@ -166,6 +166,7 @@ namespace SevenUI
             {
                 label.font = style.font;
                 label.fontSharedMaterial = style.fontSharedMaterial;
+                HudFontSwapper.StartInGameFont(label);
                 label.spriteAsset = style.spriteAsset;
             }
             label.fontSize = textSize;

@@ -77,6 +77,12 @@ public class PluginJobsTests
         Assert.Equal("Barlow SemiBold", body.fontWeightTable[7].regularTypeface.name);
         Assert.Contains(body.fallbackFontAssetTable, f => f.name.StartsWith("tmpBomb"));
         Assert.Same(body.atlasTexture, texts.First(t => t.font == body).fontSharedMaterial.GetTexture("_MainTex"));
+
+        // Labels rebuilt while the HUD is in Barlow still go back with the rest.
+        Game.Set("Panels", "FlatPanels", "false");
+        Game.Set("Panels", "FlatPanels", "true");
+        Game.Set("Text", "BarlowFont", "false");
+        Assert.DoesNotContain(Game.Root.GetComponentsInChildren<TMP_Text>(true), t => t.font.name.StartsWith("Barlow"));
     }
 
     [Fact]
