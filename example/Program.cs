@@ -121,7 +121,8 @@ internal static class Program
             Console.WriteLine($"  {option.Entry.Definition.Section}.{option.Entry.Definition.Key} = {option.Entry.GetSerializedValue()}");
     }
 
-    // The objects under a path of the HUD's root (or of a named screen), one a line, with the look of each graphic and text.
+    // The objects under a path of the HUD's root (or of a named screen), one a line, with the look of each graphic and text,
+    // and what scrolls and clips.
     private static string Tree(string path)
     {
         string[] parts = path.Split('/', 2);
@@ -140,6 +141,10 @@ internal static class Program
         output.Append(' ', depth * 2).Append(node.name);
         if (!node.gameObject.activeSelf) output.Append(" (inactive)");
         if (node is RectTransform rect) output.Append($" [{rect.rect.width:0.#}x{rect.rect.height:0.#}]");
+        if (node.GetComponent<ScrollRect>() is ScrollRect scroll) output.Append($" ScrollRect content {(scroll.content ? scroll.content.name : "none")}");
+        if (node.GetComponent<RectMask2D>() is RectMask2D mask && mask.enabled) output.Append(" RectMask2D clips");
+        RectMask2D clip = node.parent ? node.parent.GetComponentInParent<RectMask2D>() : null;
+        if (clip && clip.enabled && node is RectTransform inner && !Within(inner, clip.rectTransform)) output.Append(" (clipped)");
         foreach (Graphic graphic in node.GetComponents<Graphic>())
         {
             output.Append($" {graphic.GetType().Name} #{Hex(graphic.color)}");
@@ -149,6 +154,16 @@ internal static class Program
         }
         output.AppendLine();
         foreach (Transform child in node) Describe(child, depth + 1, output);
+    }
+
+    // Whether the rect lies inside the clip's rect on screen; one reaching past it is drawn only in part, or not at all.
+    private static bool Within(RectTransform rect, RectTransform clip)
+    {
+        Vector3[] corners = new Vector3[4], clipCorners = new Vector3[4];
+        rect.GetWorldCorners(corners);
+        clip.GetWorldCorners(clipCorners);
+        return corners[0].x >= clipCorners[0].x - 0.01f && corners[0].y >= clipCorners[0].y - 0.01f
+            && corners[2].x <= clipCorners[2].x + 0.01f && corners[2].y <= clipCorners[2].y + 0.01f;
     }
 
     private static string Hex(Color32 color) => $"{color.r:X2}{color.g:X2}{color.b:X2}{color.a:X2}";

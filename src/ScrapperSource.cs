@@ -13,13 +13,15 @@ namespace SevenUI
     internal sealed class ScrapperSource : PickerSource
     {
         private readonly DroneScrapperPickerPanel panel;
+        private readonly RectTransform scrollView;
 
-        private ScrapperSource(DroneScrapperPickerPanel panel, RectTransform mainPanel)
+        private ScrapperSource(DroneScrapperPickerPanel panel, RectTransform mainPanel, RectTransform scrollView)
         {
             this.panel = panel;
+            this.scrollView = scrollView;
             MainPanel  = mainPanel;
             // For has already checked that this parent sits under MainPanel.
-            Juice      = (RectTransform)panel.buttonContainer.parent;
+            Juice      = (RectTransform)scrollView.parent;
         }
 
         /// <summary>The game's picker panel the drones are offered on.</summary>
@@ -38,8 +40,11 @@ namespace SevenUI
         /// <summary>The exchange strip shows only under a grid of slots, never under cards.</summary>
         public override bool AlwaysGrid => true;
 
-        /// <summary>A scrapper may offer every drone the player has, so its grid is capped.</summary>
+        /// <summary>A scrapper may offer every drone the player has, so its grid is capped and scrolls.</summary>
         public override float MaxContentHeight => PickerPanel.MaxScrollHeight;
+
+        /// <summary>The scroll view the buttons scroll in, kept shown in place of the bare button container.</summary>
+        public override Transform ContentRoot => scrollView;
 
         public override bool Exchanges => true;
 
@@ -62,15 +67,32 @@ namespace SevenUI
             }
 
             Transform mainPanel = panel.transform.Find(PickerPanel.MainPanelName);
-            Transform juice     = panel.buttonContainer.parent;
-            // As PickupSource requires: MainPanel, then its child, then the button container, with a
+            ScrollRect scroll   = panel.buttonContainer.GetComponentInParent<ScrollRect>();
+            Transform juice     = scroll ? scroll.transform.parent : null;
+            // MainPanel, then its child, then the scroll view holding the button container, with a
             // grid layout.
             if (!mainPanel || !juice || juice.parent != mainPanel || !panel.gridlayoutGroup)
             {
                 return null;
             }
 
-            return new ScrapperSource(panel, (RectTransform)mainPanel);
+            return new ScrapperSource(panel, (RectTransform)mainPanel, (RectTransform)scroll.transform);
+        }
+
+        /// <summary>The scroll view's own rect is recorded before PlaceContent moves it.</summary>
+        public override void Prepare(StyleRecorder recorder)
+        {
+            recorder.RecordRect(scrollView);
+        }
+
+        /// <summary>
+        /// The view takes the capped height and clips; the buttons keep their full height inside it, from
+        /// the top, so the rows past the cap scroll rather than spill over the details below.
+        /// </summary>
+        public override void PlaceContent(float x, float y, float width, float height, float contentHeight)
+        {
+            PickerUi.TopLeft(scrollView, x, y, width, height);
+            PickerUi.TopLeft(panel.buttonContainer, 0f, 0f, width, contentHeight);
         }
 
         public override bool TryGetOptions(out object options, out int count, out ReadOnlyCollection<MPButton> elements)

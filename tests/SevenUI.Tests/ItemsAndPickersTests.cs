@@ -167,18 +167,23 @@ public class ItemsAndPickersTests
         CharacterMaster gunner = GameHost.AddAlly("Drone1Body")[0];
         gunner.inventory.GiveItem(DLC3Content.Items.DroneUpgradeHidden, 1);
         gunner.inventory.GiveItem(ItemCatalog.FindItemIndex("Syringe"));
-        GameHost.AddAlly("Drone2Body");
+        GameHost.AddAlly("Drone2Body", 21);
         Host.RunFrames(2);
         DroneScrapperPickerPanel panel = GameHost.OpenScrapper();
         Host.RunFrames(3);
 
         Assert.Null(Game.Named("SevenUIPickerCard", panel.transform));
-        Assert.Equal(2, panel.buttonContainer.Cast<Transform>().Count(b => b.Find("SevenUIPickerSlot")));
+        Assert.Equal(22, panel.buttonContainer.Cast<Transform>().Count(b => b.Find("SevenUIPickerSlot")));
         Transform strip = Game.Named("SevenUIPickerExchange", panel.transform);
         Assert.Equal("Item Scrap, White", Text("ScrapName", strip));
         Assert.Equal("×2", Text("ScrapCount", strip));
         Assert.Equal("Carrying items", Text("Held", strip));
         Assert.Contains(">T2<", Text("Name", strip));
+        // 22 drones make 5 rows: the view clips them at the cap, and the details start below it.
+        RectTransform view = (RectTransform)panel.buttonContainer.parent;
+        Assert.Equal(PickerPanel.MaxScrollHeight, view.rect.height, 2);
+        Assert.Equal(5 * PickerPanel.SlotSize + 4 * PickerPanel.SlotGap, panel.buttonContainer.rect.height, 2);
+        Assert.True(Game.OnScreen(Game.Named("SevenUIPickerDetails", panel.transform).Find("Divider")).yMax < Game.OnScreen(view).yMin);
 
         Assert.Same(panel, Controller.DroneScrapper.Panels.Single().Component);
         Assert.Empty(Controller.Pickers.Panels);

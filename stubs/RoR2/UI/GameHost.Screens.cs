@@ -49,8 +49,8 @@ public static partial class GameHost
     // The drone scrapper, offering the player's drone allies: each scraps into the scrap of its tier, one more per upgrade.
     public static DroneScrapperPickerPanel OpenScrapper()
     {
-        DroneScrapperPickerPanel panel = ScreenBuild.Picker<DroneScrapperPickerPanel>(Hud.transform, "DroneScrapperPickerPanel(Clone)");
-        panel.buttonContainer.parent.Find("Label").GetComponent<TMPro.TMP_Text>().text = Language.GetString("DRONE_SCRAPPER_PICKER_HEADER");
+        DroneScrapperPickerPanel panel = ScreenBuild.Picker<DroneScrapperPickerPanel>(Hud.transform, "DroneScrapperPickerPanel(Clone)", true);
+        panel.transform.Find("MainPanel/Juice/Label").GetComponent<TMPro.TMP_Text>().text = Language.GetString("DRONE_SCRAPPER_PICKER_HEADER");
         MinionOwnership.MinionGroup group = MinionOwnership.MinionGroup.FindGroup(Player.netId);
         panel.droneOptions = (group == null ? Enumerable.Empty<MinionOwnership>() : group.members.Take(group.memberCount))
             .Select(member => member.GetComponent<CharacterMaster>())

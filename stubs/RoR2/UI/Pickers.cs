@@ -75,8 +75,9 @@ public partial class DroneScrapperPickerPanel : PickupPickerPanel
 
 internal static partial class ScreenBuild
 {
-    // A picker under the HUD's root, laid out MainPanel, then its juice, then the button grid.
-    internal static T Picker<T>(Transform hudRoot, string name) where T : PickupPickerPanel
+    // A picker under the HUD's root, laid out MainPanel, then its juice, then the button grid; one that scrolls has a
+    // scroll view in the grid's place, its viewport clipping the grid, which grows with its rows as its content.
+    internal static T Picker<T>(Transform hudRoot, string name, bool scrolls = false) where T : PickupPickerPanel
     {
         RectTransform rect = UiBuild.Node(name, hudRoot).Stretch();
         T panel = rect.gameObject.AddComponent<T>();
@@ -95,9 +96,18 @@ internal static partial class ScreenBuild
         cancel.gameObject.AddComponent<HGButton>().onClick.AddListener(() => UnityEngine.Object.Destroy(rect.gameObject));
         UiBuild.Text("CancelText", cancel, "Cancel", 18f, TextAlignmentOptions.Center).rectTransform.Stretch();
 
-        panel.buttonContainer = UiBuild.Node("ButtonContainer", juice, typeof(GridLayoutGroup))
+        RectTransform grid = UiBuild.Node(scrolls ? "ScrollView" : "ButtonContainer", juice)
             .Place(new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -200f), new Vector2(460f, 280f));
-        panel.gridlayoutGroup = panel.buttonContainer.GetComponent<GridLayoutGroup>();
+        if (scrolls)
+        {
+            ScrollRect scroll = grid.gameObject.AddComponent<ScrollRect>();
+            scroll.viewport = UiBuild.Node("Viewport", grid, typeof(RectMask2D)).Stretch();
+            scroll.content = grid = UiBuild.Node("ButtonContainer", scroll.viewport).Place(new Vector2(0f, 1f), Vector2.one, Vector2.zero, Vector2.zero);
+            grid.pivot = new Vector2(0.5f, 1f);
+            grid.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+        }
+        panel.buttonContainer = grid;
+        panel.gridlayoutGroup = grid.gameObject.AddComponent<GridLayoutGroup>();
         panel.gridlayoutGroup.cellSize = new Vector2(80f, 80f);
         panel.gridlayoutGroup.spacing = new Vector2(6f, 6f);
         panel.gridlayoutGroup.constraint = GridLayoutGroup.Constraint.FixedColumnCount;

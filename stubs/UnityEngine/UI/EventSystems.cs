@@ -95,11 +95,19 @@ public class EventSystem : UIBehaviour
             if (!CanvasGroups.Allow(g.transform, group => group.blocksRaycasts)) continue;
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(g.rectTransform, screenPoint, null, out var p)) continue;
             var r = g.rectTransform.rect;
-            if (p.x < r.xMin || p.x > r.xMax || p.y < r.yMin || p.y > r.yMax) continue;
+            if (p.x < r.xMin || p.x > r.xMax || p.y < r.yMin || p.y > r.yMax || Clipped(g.transform, screenPoint)) continue;
             var order = DrawOrder(g.transform);
             if (best == null || Later(order, bestOrder)) (best, bestOrder) = (g, order);
         }
         return best;
+    }
+
+    // A RectMask2D at or above the graphic lets the pointer reach it only inside the mask's rect.
+    static bool Clipped(Transform t, Vector2 screenPoint)
+    {
+        for (; t; t = t.parent)
+            if (t.GetComponent<RectMask2D>() is RectMask2D mask && !mask.IsRaycastLocationValid(screenPoint, null)) return true;
+        return false;
     }
 
     static List<int> DrawOrder(Transform t)
