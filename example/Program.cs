@@ -67,11 +67,14 @@ internal static class Program
             case "set": Set(words[1], words[2]); break;
             case "give": GameHost.GiveItem(words[1], Count(2, 1)); break;
             case "equip": GameHost.Equip(words[1]); break;
-            case "buff": GameHost.Buff(words[1], Count(2, 1)); break;
+            case "buff": GameHost.Buff(words[1], Count(2, 1), words.Length > 3 ? float.Parse(words[3]) : 0f); break;
             case "damage": GameHost.Damage(float.Parse(words[1])); break;
             case "heal": GameHost.Heal(float.Parse(words[1])); break;
             case "money": GameHost.Money(uint.Parse(words[1])); break;
             case "lunar": GameHost.Lunar(uint.Parse(words[1])); break;
+            case "karma": GameHost.Karma(int.Parse(words[1])); break;
+            case "artifact": GameHost.EnableArtifact(words[1]); break;
+            case "screen": Host.SetScreenSize(int.Parse(words[1]), int.Parse(words[2])); break;
             case "ally": GameHost.AddAlly(words[1], Count(2, 1)); break;
             case "boss": GameHost.StartBoss(words[1]); break;
             case "countdown": GameHost.Countdown(words[1], float.Parse(words[2])); break;
@@ -146,6 +149,7 @@ internal static class Program
             if (graphic is Image image && image.sprite) output.Append($" sprite {image.sprite.name}");
             if (graphic is RawImage raw && raw.texture) output.Append($" texture {raw.texture.name}");
             if (graphic is TMP_Text text) output.Append($" \"{text.text?.Replace("\n", "\\n")}\" {(text.font ? text.font.name : "no font")} {text.fontSize:0.#}");
+            if (!graphic.enabled) output.Append(" (off)");
         }
         output.AppendLine();
         foreach (Transform child in node) Describe(child, depth + 1, output);

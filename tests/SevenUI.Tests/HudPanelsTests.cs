@@ -36,8 +36,8 @@ public class HudPanelsTests
         Game.Start();
         Run.instance.runStopwatch = 125.5f;
         Run.instance.selectedDifficulty = DifficultyIndex.Eclipse3;
-        KarmaManager.instance.NetworkactualKarma = 3;
-        new GameObject("Artifact", typeof(RectTransform), typeof(Image)).transform.SetParent(Game.Named("IconContainer"), false);
+        GameHost.Karma(3);
+        GameHost.EnableArtifact("Command");
         Host.RunFrames(3);
 
         Assert.True(Game.Named("SevenUIRunInfoPanel").gameObject.activeInHierarchy);
@@ -235,8 +235,6 @@ public class HudPanelsTests
         Game.Start();
         GameHost.Equip("Fruit");
         Host.SetScreenSize(2560, 1440);
-        // the game's canvas scaler keeps the HUD 1080 units high
-        Game.Root.GetComponent<Canvas>().scaleFactor = 1440f / 1080f;
         Host.RunFrames(4);
         float side = 28f * 1440f / 1080f, top = 24f * 1440f / 1080f;
 

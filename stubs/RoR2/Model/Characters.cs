@@ -21,6 +21,8 @@ namespace RoR2
         public BuffIndex[] activeBuffsList = new BuffIndex[0];
         public int activeBuffsListCount;
         int[] buffs = new int[0];
+        // Seconds left of each timed buff.
+        readonly Dictionary<BuffIndex, float> buffTimers = new Dictionary<BuffIndex, float>();
         float _level = 1f;
 
         public CharacterMaster master { get; internal set; }
@@ -70,6 +72,27 @@ namespace RoR2
             activeBuffsList = active.ToArray();
             activeBuffsListCount = active.Count;
             RecalculateStats();
+        }
+
+        internal float GetBuffTimer(BuffIndex buffIndex) => buffTimers.TryGetValue(buffIndex, out var left) ? left : 0f;
+
+        // No seconds (or no buff) makes the buff untimed.
+        internal void SetBuffTimer(BuffIndex buffIndex, float seconds)
+        {
+            if (seconds > 0f && GetBuffCount(buffIndex) > 0) buffTimers[buffIndex] = seconds;
+            else buffTimers.Remove(buffIndex);
+        }
+
+        // Timed buffs run down with the frames and go when their time is up.
+        void Update()
+        {
+            foreach (var buffIndex in new List<BuffIndex>(buffTimers.Keys))
+            {
+                buffTimers[buffIndex] -= Time.deltaTime;
+                if (buffTimers[buffIndex] > 0f) continue;
+                buffTimers.Remove(buffIndex);
+                SetBuffCount(buffIndex, 0);
+            }
         }
 
         int Count(string item) => inventory ? inventory.GetItemCountEffective(ItemCatalog.FindItemIndex(item)) : 0;

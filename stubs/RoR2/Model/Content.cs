@@ -15,6 +15,7 @@ namespace RoR2
         internal static EquipmentDef[] equipment;
         internal static BuffDef[] buffs;
         internal static KeyItemDef[] keyItems;
+        internal static ArtifactDef[] artifacts;
         internal static DroneDef[] drones;
         internal static ItemTierDef[] tiers;
         internal static DifficultyDef[] difficulties;
@@ -113,6 +114,11 @@ namespace RoR2
             ("VaultKey", "Vault Key", "Opens a vault on this stage."),
         };
 
+        static readonly (string name, string en)[] ArtifactRows =
+        {
+            ("Command", "Artifact of Command"), ("Sacrifice", "Artifact of Sacrifice"), ("Glass", "Artifact of Glass"), ("Swarms", "Artifact of Swarms"),
+        };
+
         // Skill rows: name, English name, description, cooldown, stock.
         static readonly (string name, string en, string desc, float cooldown, int stock)[] SkillRows =
         {
@@ -206,6 +212,14 @@ namespace RoR2
                 def.nameToken = En(up + "_NAME", r.en); def.descriptionToken = En(up + "_DESC", r.desc);
                 def.keyItemIndex = (KeyItemIndex)i; def.colorIndex = ColorCatalog.ColorIndex.Interactable;
                 def.iconSprite = Icon("tex" + r.name + "Icon", def.colorIndex);
+                return def;
+            }).ToArray();
+
+            artifacts = ArtifactRows.Select(r =>
+            {
+                var def = Def<ArtifactDef>(r.name);
+                def.nameToken = En("ARTIFACT_" + r.name.ToUpperInvariant() + "_NAME", r.en);
+                def.iconSprite = Icon("texArtifact" + r.name + "Enabled", ColorCatalog.ColorIndex.Unlockable);
                 return def;
             }).ToArray();
 

@@ -54,6 +54,12 @@ namespace RoR2
         public Sprite iconSprite;
     }
 
+    public partial class ArtifactDef : ScriptableObject
+    {
+        public string nameToken;
+        public Sprite iconSprite;
+    }
+
     public partial class ItemTierDef : ScriptableObject
     {
         public ItemTier tier;

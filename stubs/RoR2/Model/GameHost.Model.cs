@@ -20,7 +20,6 @@ namespace RoR2
             if (!DamageNumberManager.instance) DamageNumbers();
             var run = new GameObject("Run").AddComponent<Run>();
             run.selectedDifficulty = index;
-            run.gameObject.AddComponent<KarmaManager>();
             var master = Master(prefab, true);
             LocalUserManager.users.Clear();
             LocalUserManager.users.Add(new LocalUser { cachedMaster = master });
@@ -50,17 +49,37 @@ namespace RoR2
             Need(Player).inventory.SetEquipmentIndex(index);
         }
 
-        public static void Buff(string buff, int count = 1)
+        // With seconds the buff is timed: it goes when they run out.
+        public static void Buff(string buff, int count = 1, float seconds = 0f)
         {
             var index = BuffCatalog.FindBuffIndex(buff);
             if (index == BuffIndex.None) throw new ArgumentException("unknown buff " + buff);
-            Body().SetBuffCount(index, count);
+            var body = Body();
+            body.SetBuffCount(index, count);
+            body.SetBuffTimer(index, seconds);
         }
 
         public static void Damage(float amount) => Body().healthComponent.TakeDamage(amount);
         public static void Heal(float amount) => Body().healthComponent.Heal(amount);
         public static void Money(uint amount) => Need(Player).money = amount;
         public static void Lunar(uint coins) => Need(Player).playerCharacterMasterController.lunarCoins = coins;
+
+        // The run uses karma from now on, at that many points.
+        public static void Karma(int points)
+        {
+            var karma = KarmaManager.instance ? KarmaManager.instance : NeedRun().gameObject.AddComponent<KarmaManager>();
+            karma.NetworkactualKarma = points;
+        }
+
+        // The artifact is on for the rest of the run.
+        public static void EnableArtifact(string artifact)
+        {
+            Content.Ensure();
+            int index = Content.Find(Content.artifacts, artifact);
+            if (index < 0) throw new ArgumentException("unknown artifact " + artifact);
+            var enabled = NeedRun().enabledArtifacts;
+            if (!enabled.Contains(Content.artifacts[index])) enabled.Add(Content.artifacts[index]);
+        }
 
         public static CharacterMaster[] AddAlly(string body, int count = 1)
         {
@@ -160,6 +179,8 @@ namespace RoR2
         }
 
         static CharacterMaster Need(CharacterMaster master) => master ? master : throw new InvalidOperationException("no run: call StartRun first");
+
+        static Run NeedRun() => Run.instance ? Run.instance : throw new InvalidOperationException("no run: call StartRun first");
 
         static CharacterBody Body()
         {

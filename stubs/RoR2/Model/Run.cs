@@ -17,6 +17,7 @@ namespace RoR2
         float difficultyCoefficient = 1f;
         public float ambientLevel { get; private set; } = 1f;
         public int ambientLevelFloor => (int)ambientLevel;
+        internal readonly List<ArtifactDef> enabledArtifacts = new List<ArtifactDef>();
 
         public float GetRunStopwatch() => runStopwatch;
 

@@ -1,6 +1,7 @@
 // Stand-in for the game's player bars in the HUD (health bar and its style, level, buffs, money), so SevenUI builds and runs without the game.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -191,7 +192,7 @@ public partial class BuffDisplay : MonoBehaviour
             changed |= buffIconDisplayData[i].buffDef != active[i];
             BuffIcon icon = buffIconDisplayData[i].buffIconComponent;
             buffIconDisplayData[i] = new BuffIconDisplayData { buffIconComponent = icon, buffDef = active[i] };
-            icon.Show(active[i], source.GetBuffCount(active[i]));
+            icon.Show(active[i], source.GetBuffCount(active[i]), source.GetBuffTimer(active[i].buffIndex));
         }
         while (buffIconDisplayData.Count > active.Count)
         {
@@ -204,7 +205,7 @@ public partial class BuffDisplay : MonoBehaviour
     }
 }
 
-// One buff: its icon in the buff's colour; stackCount shows the stacks.
+// One buff: its icon in the buff's colour; stackCount shows the stacks, after the time left (in a smaller size) of a timed buff.
 public partial class BuffIcon : MonoBehaviour
 {
     public BuffDef buffDef;
@@ -214,7 +215,7 @@ public partial class BuffIcon : MonoBehaviour
 
     public RectTransform rectTransform => (RectTransform)transform;
 
-    internal void Show(BuffDef def, int count)
+    internal void Show(BuffDef def, int count, float timeLeft)
     {
         if (buffDef != def)
         {
@@ -226,6 +227,7 @@ public partial class BuffIcon : MonoBehaviour
         int shown = count + def.displayOffset;
         string text = def.stackingDisplayMethod == BuffDef.StackingDisplayMethod.Percentage ? shown + "%"
             : def.canStack && shown > 1 ? shown.ToString() : "";
+        if (timeLeft > 0f) text = "<size=70%>" + timeLeft.ToString("0.0", CultureInfo.InvariantCulture) + "</size>" + text;
         if (stackCount.text != text) stackCount.text = text;
     }
 }

@@ -67,7 +67,7 @@ public partial class KarmaIcon : MonoBehaviour
     }
 }
 
-// The artifacts card: an icon per enabled artifact in iconContainer; the card hides without any (the stand-in's runs have none).
+// The artifacts card: an icon per artifact enabled for the run in iconContainer, its tooltip naming it; the card hides without any.
 public partial class ArtifactDisplayPanelController : MonoBehaviour
 {
     public RectTransform iconContainer;
@@ -75,6 +75,10 @@ public partial class ArtifactDisplayPanelController : MonoBehaviour
 
     void Update()
     {
+        List<ArtifactDef> enabled = Run.instance ? Run.instance.enabledArtifacts : new List<ArtifactDef>();
+        // Artifacts stay on for the run, so only new ones need icons.
+        for (int i = iconContainer.childCount; i < enabled.Count; i++)
+            UiBuild.Image("ArtifactIcon", iconContainer, Color.white, enabled[i].iconSprite).gameObject.AddComponent<TooltipProvider>().titleToken = enabled[i].nameToken;
         bool any = iconContainer.childCount > 0;
         if (panelObject.activeSelf != any) panelObject.SetActive(any);
     }

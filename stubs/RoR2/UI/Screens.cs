@@ -60,13 +60,13 @@ internal static partial class ScreenBuild
 {
     private static readonly Color Face = new(0.16f, 0.17f, 0.2f, 1f);
 
-    // A root object with its own overlay canvas scaled to 1080 lines, as the game's screens have.
+    // A root object with its own overlay canvas kept 1080 lines high as the screen changes, as the game's screens have.
     internal static RectTransform Root(string name, bool raycasts = true)
     {
         RectTransform root = new GameObject(name, typeof(RectTransform)).transform as RectTransform;
         Canvas canvas = root.gameObject.AddComponent<Canvas>();
         canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-        canvas.scaleFactor = UnityEngine.Screen.height / 1080f;
+        root.gameObject.AddComponent<CanvasScaler>().referenceResolution = new Vector2(1920f, 1080f);
         if (raycasts) root.gameObject.AddComponent<GraphicRaycaster>();
         return root;
     }

@@ -39,6 +39,7 @@ public static class Host
 
     public static void SetScreenSize(int width, int height)
     {
+        if (width <= 0 || height <= 0) throw new ArgumentException($"screen size {width}x{height} is not positive");
         Screen.width = width;
         Screen.height = height;
         Canvas.DriveAll();

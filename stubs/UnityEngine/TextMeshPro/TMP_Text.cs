@@ -24,7 +24,7 @@ public enum TextAlignmentOptions
 public abstract class TMP_Text : MaskableGraphic, ILayoutElement
 {
     public string m_text = "";
-    // True from a text assignment until the text is laid out.
+    // True from SetText until the text is laid out; an assigned text is current at once.
     public bool m_IsTextBackingStringDirty;
 
     private TMP_FontAsset m_font;
@@ -45,12 +45,15 @@ public abstract class TMP_Text : MaskableGraphic, ILayoutElement
         {
             if (m_text == value) return;
             m_text = value;
-            m_IsTextBackingStringDirty = true;
             Changed();
         }
     }
 
-    public void SetText(StringBuilder sourceText) => text = sourceText.ToString();
+    public void SetText(StringBuilder sourceText)
+    {
+        text = sourceText.ToString();
+        m_IsTextBackingStringDirty = true;
+    }
 
     // A new font takes its own material until another is set, as the old one samples another atlas.
     public TMP_FontAsset font

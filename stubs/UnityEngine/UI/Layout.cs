@@ -1,4 +1,4 @@
-// Stand-in for Unity's auto layout (layout elements, groups, fitters, LayoutUtility, LayoutRebuilder),
+// Stand-in for Unity's auto layout (layout elements, groups, fitters, LayoutUtility, LayoutRebuilder, the canvas scaler),
 // so SevenUI builds and runs without the engine.
 using System;
 using System.Collections.Generic;
@@ -422,6 +422,23 @@ public class ContentSizeFitter : UIBehaviour, ILayoutSelfController
         if (mode == FitMode.Unconstrained) return;
         var rect = (RectTransform)transform;
         LayoutRebuilder.SetSize(rect, axis, mode == FitMode.MinSize ? LayoutUtility.GetMinSize(rect, axis) : LayoutUtility.GetPreferredSize(rect, axis));
+    }
+}
+
+// Scales its canvas with the screen, matching height: the canvas stays referenceResolution.y units high.
+public class CanvasScaler : UIBehaviour
+{
+    Vector2 reference = new(800f, 600f);
+
+    public Vector2 referenceResolution { get => reference; set { reference = value; Handle(); } }
+
+    void Update() => Handle();
+
+    void Handle()
+    {
+        var canvas = GetComponent<Canvas>();
+        float scale = Screen.height / reference.y;
+        if (canvas && canvas.scaleFactor != scale) canvas.scaleFactor = scale;
     }
 }
 
