@@ -28,8 +28,9 @@ internal sealed class AllyMoreRow {
     // `style` is a card's own label, read only for its font asset - never written to.
     public AllyMoreRow(RectTransform container, TMP_Text style, int paddingLeft, int index) {
         // Anchored to the container's top edge across its full width at one compact row's height;
-        // Show sets the vertical place.
+        // Show sets the vertical place, so the row is kept out of the container's layout.
         rect = UiFactory.NewObject(Name + index, container);
+        rect.gameObject.AddComponent<LayoutIgnorer>();
         rect.anchorMin = new Vector2(0, 1);
         rect.anchorMax = Vector2.one;
         rect.pivot = new Vector2(0, 1);

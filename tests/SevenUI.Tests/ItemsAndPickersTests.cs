@@ -96,6 +96,8 @@ public class ItemsAndPickersTests
         Host.RunFrames(3);
         Transform more = Game.Named(AllyMoreRow.Name + "0");
         Assert.True(more.gameObject.activeInHierarchy);
+        Assert.Equal(AllyCompactCard.RowHeight, ((RectTransform)more).rect.height, 2);
+        Assert.Equal(Shown.Min(card => Game.OnScreen(card.transform).yMin), Game.OnScreen(more).yMax, 1);
         Assert.Equal("+" + (24 - Shown.Length) + " more", Text("Count", more));
         Assert.InRange(Shown.Length, 1, 23);
 

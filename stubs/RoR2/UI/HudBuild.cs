@@ -511,6 +511,8 @@ internal static partial class UiBuild
     internal static AllyCardController AllyCard(Transform container)
     {
         RectTransform rect = Image("AllyCard(Clone)", container, Panel).rectTransform;
+        // Pivoted at its top, so a y written into the card is its top's offset from the container's top.
+        rect.pivot = V(0.5f, 1f);
         var row = rect.Group<HorizontalLayoutGroup>(6f, false);
         row.padding = new RectOffset(0, 4, 4, 4);
         row.childForceExpandHeight = true;
