@@ -42,6 +42,11 @@ public class ItemsAndPickersTests
         Host.RunFrames(2);
         Assert.Equal("4", icons[0].stackText.text);
         Assert.Single(icons[0].GetComponentsInChildren<ItemSlot>(true));
+
+        // Off gives the game's counter back, the icons laid out in the narrower bar.
+        Game.Set("Panels", "FlatPanels", "false");
+        Assert.False(icons[0].stackText.gameObject.activeSelf);
+        Assert.Equal(Game.OnScreen(Bar.transform).xMin, Game.OnScreen(icons[0].transform).xMin, 1);
     }
 
     [Fact]

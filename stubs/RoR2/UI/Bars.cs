@@ -129,14 +129,18 @@ public partial class HealthBar : MonoBehaviour
     }
 }
 
-// Draws "current/full" as a row of digit sprites (the game's bitmap health numbers).
+// Draws "current/full" (the game's bitmap health numbers) or an item's count as a row of digit sprites.
 public partial class SpriteAsNumberManager : MonoBehaviour
 {
     readonly List<Image> digits = new();
 
-    public void SetHitPointValues(int current, int full)
+    public void SetHitPointValues(int current, int full) => Draw(current + "/" + full);
+
+    // A single item draws no count.
+    internal void SetItemCount(int count) => Draw(count > 1 ? count.ToString() : "");
+
+    void Draw(string text)
     {
-        string text = current + "/" + full;
         for (int i = 0; i < Math.Max(text.Length, digits.Count); i++)
         {
             if (i == digits.Count)

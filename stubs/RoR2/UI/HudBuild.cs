@@ -411,10 +411,11 @@ internal static partial class UiBuild
         icon.image = rect.GetComponent<RawImage>();
         icon.tooltipProvider = rect.Add<TooltipProvider>();
         rect.Add<MPButton>().onClick.AddListener(icon.Click);
-        Node("Managed_Sprite_ItemCounter", rect).Stretch();
+        icon.spriteCounter = Node("Managed_Sprite_ItemCounter", rect).At(1f, 0f, 1f, 0f, V(-18f, 12f), V(36f, 24f)).Add<SpriteAsNumberManager>();
         icon.stackText = Text("StackText", rect, "", 20f, TextAlignmentOptions.BottomRight);
         icon.stackText.rectTransform.Stretch();
         icon.stackText.raycastTarget = false;
+        icon.stackText.gameObject.SetActive(false);
         return icon;
     }
 

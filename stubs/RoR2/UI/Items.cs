@@ -15,6 +15,7 @@ public partial class ItemInventoryDisplay : MonoBehaviour
     public float itemIconPrefabWidth = 64f, maxIconWidth = 64f, maxHeight = 128f;
     Inventory inventory;
     bool dirty;
+    float laidOutWidth;
 
     public void SetSubscribedInventory(Inventory newInventory)
     {
@@ -29,9 +30,11 @@ public partial class ItemInventoryDisplay : MonoBehaviour
     void OnEnable() => LayoutAllIcons();
     void OnDestroy() => SetSubscribedInventory(null);
 
+    // The game lays the bar out again when its width changes, as well as on an inventory change.
     void Update()
     {
         if (dirty) UpdateDisplay();
+        else if (((RectTransform)transform).rect.width != laidOutWidth) LayoutAllIcons();
     }
 
     public void UpdateDisplay()
@@ -58,6 +61,7 @@ public partial class ItemInventoryDisplay : MonoBehaviour
     public void LayoutAllIcons()
     {
         Rect rect = ((RectTransform)transform).rect;
+        laidOutWidth = rect.width;
         float width = Mathf.Min(maxIconWidth, itemIconPrefabWidth);
         int perRow = 1;
         for (; width > 4f; width *= 0.9f)
@@ -75,10 +79,11 @@ public partial class ItemInventoryDisplay : MonoBehaviour
     }
 }
 
-// One held item: its icon, "xN" stack text and tooltip; clicking it raises OnItemClicked.
+// One held item: its icon, its count in the sprite counter (stackText stays inactive) and tooltip; clicking it raises OnItemClicked.
 public partial class ItemIcon : MonoBehaviour
 {
     public TMP_Text stackText;
+    internal SpriteAsNumberManager spriteCounter;
     public RawImage image;
     public TooltipProvider tooltipProvider;
     public event Action OnItemClicked;
@@ -96,7 +101,7 @@ public partial class ItemIcon : MonoBehaviour
         itemCount = newCount;
         ItemDef def = ItemCatalog.GetItemDef(newIndex);
         image.texture = def && def.pickupIconSprite ? def.pickupIconSprite.texture : null;
-        stackText.text = newCount > 1 ? "x" + newCount : "";
+        spriteCounter.SetItemCount(newCount);
         tooltipProvider.titleToken = def ? def.nameToken : "";
         tooltipProvider.bodyToken = def ? def.descriptionToken : "";
         ItemTierDef tier = def ? ItemTierCatalog.GetItemTierDef(def.tier) : null;
