@@ -42,6 +42,11 @@ public class ItemsAndPickersTests
         Host.RunFrames(2);
         Assert.Equal("4", icons[0].stackText.text);
         Assert.Single(icons[0].GetComponentsInChildren<ItemSlot>(true));
+
+        // Off gives the game's counter back, the icons laid out in the narrower bar.
+        Game.Set("Panels", "FlatPanels", "false");
+        Assert.False(icons[0].stackText.gameObject.activeSelf);
+        Assert.Equal(Game.OnScreen(Bar.transform).xMin, Game.OnScreen(icons[0].transform).xMin, 1);
     }
 
     [Fact]
@@ -96,6 +101,8 @@ public class ItemsAndPickersTests
         Host.RunFrames(3);
         Transform more = Game.Named(AllyMoreRow.Name + "0");
         Assert.True(more.gameObject.activeInHierarchy);
+        Assert.Equal(AllyCompactCard.RowHeight, ((RectTransform)more).rect.height, 2);
+        Assert.Equal(Shown.Min(card => Game.OnScreen(card.transform).yMin), Game.OnScreen(more).yMax, 1);
         Assert.Equal("+" + (24 - Shown.Length) + " more", Text("Count", more));
         Assert.InRange(Shown.Length, 1, 23);
 

@@ -17,6 +17,7 @@ public partial class ItemInventoryDisplay : MonoBehaviour
     public static event Action<ItemInventoryDisplay, Inventory> onDisplayUpdated;
     Inventory inventory;
     bool dirty;
+    float laidOutWidth;
 
     public void SetSubscribedInventory(Inventory newInventory)
     {
@@ -31,9 +32,11 @@ public partial class ItemInventoryDisplay : MonoBehaviour
     void OnEnable() => LayoutAllIcons();
     void OnDestroy() => SetSubscribedInventory(null);
 
+    // The game lays the bar out again when its width changes, as well as on an inventory change.
     void Update()
     {
         if (dirty) UpdateDisplay();
+        else if (((RectTransform)transform).rect.width != laidOutWidth) LayoutAllIcons();
     }
 
     public void UpdateDisplay()
@@ -61,6 +64,7 @@ public partial class ItemInventoryDisplay : MonoBehaviour
     public void LayoutAllIcons()
     {
         Rect rect = ((RectTransform)transform).rect;
+        laidOutWidth = rect.width;
         float width = Mathf.Min(maxIconWidth, itemIconPrefabWidth);
         int perRow = 1;
         for (; width > 4f; width *= 0.9f)
@@ -78,10 +82,11 @@ public partial class ItemInventoryDisplay : MonoBehaviour
     }
 }
 
-// One held item: its icon, "xN" stack text and tooltip; clicking it raises OnItemClicked.
+// One held item: its icon, its count in the sprite counter (stackText stays inactive) and tooltip; clicking it raises OnItemClicked.
 public partial class ItemIcon : MonoBehaviour
 {
     public TMP_Text stackText;
+    internal SpriteAsNumberManager spriteCounter;
     public RawImage image;
     public TooltipProvider tooltipProvider;
     public event Action OnItemClicked;
@@ -99,7 +104,7 @@ public partial class ItemIcon : MonoBehaviour
         itemCount = newCount;
         ItemDef def = ItemCatalog.GetItemDef(newIndex);
         image.texture = def && def.pickupIconSprite ? def.pickupIconSprite.texture : null;
-        stackText.text = newCount > 1 ? "x" + newCount : "";
+        spriteCounter.SetItemCount(newCount);
         tooltipProvider.titleToken = def ? def.nameToken : "";
         tooltipProvider.bodyToken = def ? def.descriptionToken : "";
         ItemTierDef tier = def ? ItemTierCatalog.GetItemTierDef(def.tier) : null;
