@@ -82,6 +82,9 @@ internal static class Program
             case "chat": GameHost.ToggleChat(); break;
             case "dialog": GameHost.OpenDialog(); break;
             case "hover": if (!GameHost.Hover(words[1])) Console.WriteLine($"error: {words[1]} is not in the item bar"); break;
+            case "player": GameHost.AddPlayer(words[1], words.Skip(2).ToArray()); break;
+            case "point": GameHost.PointAtScoreboard(int.Parse(words[1]), words.Length > 2 ? words[2] : null); break;
+            case "click": GameHost.ClickScoreboard(int.Parse(words[1]), words[2]); break;
             case "picker": GameHost.OpenPicker(words.Skip(1).ToArray()); break;
             case "scrapper": GameHost.OpenScrapper(); break;
             case "look": GameHost.Look(words[1]); break;

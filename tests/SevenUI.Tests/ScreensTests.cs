@@ -19,19 +19,6 @@ public class ScreensTests
         Host.RunFrames(4);
     }
 
-    private static Vector2 Center(RectTransform rect) =>
-        RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
-
-    // The game stand-in starts one player; another is a master made a player, as the game's network would.
-    private static CharacterMaster AddPlayer(params string[] items)
-    {
-        CharacterMaster master = GameHost.AddAlly("Bandit2Body")[0];
-        master.minionOwnership.SetOwner(null);
-        master.gameObject.AddComponent<PlayerCharacterMasterController>().userName = "Ally";
-        foreach (string item in items) master.inventory.GiveItem(ItemCatalog.FindItemIndex(item), 1);
-        return master;
-    }
-
     private static ItemIcon BoardIcon(string item, int row = 0) =>
         Board.GetComponentsInChildren<ScoreboardStrip>()[row].itemInventoryDisplay.itemIcons
             .First(i => i.itemIndex == ItemCatalog.FindItemIndex(item));
@@ -67,7 +54,7 @@ public class ScreensTests
         Game.Start();
         string[] items = GameHost.ContentNames("item").Take(20).ToArray();
         foreach (string item in items) GameHost.GiveItem(item);
-        for (int i = 0; i < 7; i++) AddPlayer(items); // eight rows of 20 items fit no readable slot
+        for (int i = 0; i < 7; i++) GameHost.AddPlayer("Bandit2Body", items); // eight rows of 20 items fit no readable slot
         OpenBoard();
 
         ScoreboardItemsBoard itemsBoard = Board.GetComponentInChildren<ScoreboardItemsBoard>();
@@ -93,9 +80,9 @@ public class ScreensTests
     {
         Game.Start();
         GameHost.GiveItem("Syringe", 2);
-        AddPlayer("Syringe");
+        GameHost.AddPlayer("Bandit2Body", "Syringe");
         OpenBoard();
-        MPEventSystem.instance.PointAt(Center(BoardIcon("Syringe", 1).rectTransform));
+        GameHost.PointAtScoreboard(2, "Syringe");
         Host.RunFrames(2);
 
         Transform pane = Game.Named(ScoreboardDetailPane.PaneName, Board);
@@ -108,8 +95,8 @@ public class ScreensTests
         Assert.Null(GameHost.Screen("tooltip"));
 
         Game.Set("Panels", "ScoreboardDetailPanel", "false");
-        MPEventSystem.instance.PointAt(Vector2.zero);
-        MPEventSystem.instance.PointAt(Center(BoardIcon("Syringe", 1).rectTransform));
+        GameHost.PointAtScoreboard(2);
+        GameHost.PointAtScoreboard(2, "Syringe");
         Host.RunFrame();
         Assert.False(pane.gameObject.activeInHierarchy);
         Assert.NotNull(GameHost.Screen("tooltip"));
@@ -124,7 +111,7 @@ public class ScreensTests
         OpenBoard();
         ScoreboardAlliesSummary summary = Board.GetComponentInChildren<ScoreboardAlliesSummary>();
         Assert.EndsWith(">3</b></color> allies", summary.Text);
-        MPEventSystem.instance.Click(Center((RectTransform)summary.transform));
+        GameHost.ClickScoreboard(1, "allies");
         Host.RunFrames(2);
 
         Transform area = Game.Named(ScoreboardAllies.AreaName, Board);
@@ -144,7 +131,7 @@ public class ScreensTests
         Game.Start();
         GameHost.GiveItem("Syringe", 2);
         OpenBoard();
-        MPEventSystem.instance.Click(Center(BoardIcon("Syringe").rectTransform));
+        GameHost.ClickScoreboard(1, "Syringe");
         Host.RunFrames(2);
 
         Transform inspect = Board.Find("Container/InspectPanel/InspectPanelArea/InspectionPanel");
@@ -284,7 +271,7 @@ public class ScreensTests
         GameHost.GiveItem("Missile");
         foreach (string item in new[] { "Syringe", "Bear", "BleedOnHit", "PersonalShield", "Clover", "Knurl", "LunarDagger", "Behemoth", "ExtraLife" })
             GameHost.GiveItem(item);
-        AddPlayer();
+        GameHost.AddPlayer("Bandit2Body");
         OpenBoard();
         var grids = Board.GetComponentInChildren<ScoreboardItemsBoard>().Grids;
         ScoreboardItemGrid grid = grids[0];

@@ -75,6 +75,21 @@ namespace RoR2
             }).ToArray();
         }
 
+        // Another player joins the run with that survivor, holding one of each item named.
+        public static CharacterMaster AddPlayer(string body, params string[] items)
+        {
+            Need(Player);
+            var prefab = BodyPrefab(body);
+            var indices = items.Select(item => ItemCatalog.FindItemIndex(item)).ToArray();
+            int unknown = Array.IndexOf(indices, ItemIndex.None);
+            if (unknown >= 0) throw new ArgumentException("unknown item " + items[unknown]);
+            var master = Master(prefab, true);
+            master.playerCharacterMasterController.userName = "Player " + PlayerCharacterMasterController.instances.Count;
+            foreach (var index in indices) master.inventory.GiveItem(index, 1);
+            master.SpawnBody();
+            return master;
+        }
+
         public static BossGroup StartBoss(string body)
         {
             var master = Master(BodyPrefab(body), false);

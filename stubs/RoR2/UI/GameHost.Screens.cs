@@ -1,4 +1,5 @@
 // Stand-in host API: what the game does when the player opens its screens, so the example and tests can drive SevenUI without the game.
+using System;
 using System.Linq;
 using RoR2.UI;
 using UnityEngine;
@@ -35,6 +36,41 @@ public static partial class GameHost
         Rect rect = icon ? icon.rectTransform.rect : default;
         events.PointAt(icon ? RectTransformUtility.WorldToScreenPoint(null, icon.rectTransform.TransformPoint(rect.center)) : new Vector2(-1e5f, -1e5f));
         return events.currentTooltip;
+    }
+
+    // The pointer rests on scoreboard row `row` (1 = the first): on that item's icon, its "equipment" or "key" slot, or the row (at its player's name).
+    public static void PointAtScoreboard(int row, string target = null) => AtScoreboard(row, target, false);
+
+    // A click on scoreboard row `row`'s item icon, or on its "allies" summary.
+    public static void ClickScoreboard(int row, string target) => AtScoreboard(row, target, true);
+
+    // The plug-in's allies summary on a row (the game's rows have none), found by its object's name.
+    private const string AlliesSummary = "SevenUIAlliesSummary";
+
+    private static void AtScoreboard(int row, string target, bool click)
+    {
+        if (!Hud || !Hud.scoreboardPanel.activeInHierarchy) throw new InvalidOperationException("the scoreboard is not open");
+        ScoreboardStrip[] strips = Hud.scoreboardPanel.GetComponentsInChildren<ScoreboardStrip>(false);
+        if (row < 1 || row > strips.Length) throw new ArgumentException($"no row {row}: the scoreboard has {strips.Length}");
+        ScoreboardStrip strip = strips[row - 1];
+        ItemIndex item = ItemCatalog.FindItemIndex(target ?? "");
+        Transform part = target switch
+        {
+            null => strip.nameLabel.transform,
+            "equipment" => strip.equipmentIcon.displayRoot.activeInHierarchy ? strip.equipmentIcon.transform : null,
+            "key" => strip.keyItemIcon.displayRoot.activeInHierarchy ? strip.keyItemIcon.transform : null,
+            "allies" => strip.GetComponentsInChildren<Transform>(false).FirstOrDefault(t => t.name == AlliesSummary),
+            _ when item == ItemIndex.None => throw new ArgumentException($"unknown item {target}"),
+            _ => strip.itemInventoryDisplay.itemIcons.FirstOrDefault(icon => icon && icon.itemIndex == item && icon.isActiveAndEnabled)?.transform,
+        };
+        if (!part) throw new InvalidOperationException($"row {row} shows no {target}");
+        MPEventSystem events = MPEventSystem.For(part);
+        Rect rect = ((RectTransform)part).rect;
+        Vector2 at = RectTransformUtility.WorldToScreenPoint(null, part.TransformPoint(rect.center));
+        GameObject hit = events.PointAt(at);
+        if (!hit || !hit.transform.IsChildOf(target == null ? strip.transform : part))
+            throw new InvalidOperationException($"row {row}'s {target ?? "name"} does not take the pointer: it lands on {(hit ? hit.name : "nothing")}");
+        if (click) events.Click(at);
     }
 
     public static PickupPickerPanel OpenPicker(params string[] items)
