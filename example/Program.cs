@@ -154,7 +154,8 @@ internal static class Program
     {
         output.Append(' ', depth * 2).Append(node.name);
         if (!node.gameObject.activeSelf) output.Append(" (inactive)");
-        if (node is RectTransform rect) output.Append($" [{rect.rect.width:0.#}x{rect.rect.height:0.#}]");
+        if (node is RectTransform rect && OnScreen(rect) is var place)
+            output.Append($" [{rect.rect.width:0.#}x{rect.rect.height:0.#} at {place.x:0.#},{place.y:0.#}]");
         if (node.GetComponent<ScrollRect>() is ScrollRect scroll) output.Append($" ScrollRect content {(scroll.content ? scroll.content.name : "none")}");
         if (node.GetComponent<RectMask2D>() is RectMask2D mask && mask.enabled) output.Append(" RectMask2D clips");
         RectMask2D clip = node.parent ? node.parent.GetComponentInParent<RectMask2D>() : null;
@@ -174,11 +175,17 @@ internal static class Program
     // Whether the rect lies inside the clip's rect on screen; one reaching past it is drawn only in part, or not at all.
     private static bool Within(RectTransform rect, RectTransform clip)
     {
-        Vector3[] corners = new Vector3[4], clipCorners = new Vector3[4];
+        Rect inner = OnScreen(rect), outer = OnScreen(clip);
+        return inner.xMin >= outer.xMin - 0.01f && inner.yMin >= outer.yMin - 0.01f
+            && inner.xMax <= outer.xMax + 0.01f && inner.yMax <= outer.yMax + 0.01f;
+    }
+
+    // Where the rect lies on the screen, in pixels from its lower left: the HUD's canvases are overlays, drawn without a camera.
+    private static Rect OnScreen(RectTransform rect)
+    {
+        var corners = new Vector3[4];
         rect.GetWorldCorners(corners);
-        clip.GetWorldCorners(clipCorners);
-        return corners[0].x >= clipCorners[0].x - 0.01f && corners[0].y >= clipCorners[0].y - 0.01f
-            && corners[2].x <= clipCorners[2].x + 0.01f && corners[2].y <= clipCorners[2].y + 0.01f;
+        return Rect.MinMaxRect(corners[0].x, corners[0].y, corners[2].x, corners[2].y);
     }
 
     private static string Hex(Color32 color) => $"{color.r:X2}{color.g:X2}{color.b:X2}{color.a:X2}";
