@@ -37,8 +37,7 @@ public static partial class GameHost
         EquipmentIcon slot = Hud && equipment != EquipmentIndex.None && Player.inventory.currentEquipmentIndex == equipment ? Hud.equipmentIcons[0] : null;
         RectTransform target = icon ? icon.rectTransform : slot ? (RectTransform)slot.transform : null;
         MPEventSystem events = MPEventSystem.For(target ? target : Hud);
-        Rect rect = target ? target.rect : default;
-        events.PointAt(target ? RectTransformUtility.WorldToScreenPoint(null, target.TransformPoint(rect.center)) : new Vector2(-1e5f, -1e5f));
+        events.PointAt(target ? Center(target) : new Vector2(-1e5f, -1e5f));
         return events.currentTooltip;
     }
 
@@ -69,8 +68,7 @@ public static partial class GameHost
         };
         if (!part) throw new InvalidOperationException($"row {row} shows no {target}");
         MPEventSystem events = MPEventSystem.For(part);
-        Rect rect = ((RectTransform)part).rect;
-        Vector2 at = RectTransformUtility.WorldToScreenPoint(null, part.TransformPoint(rect.center));
+        Vector2 at = Center((RectTransform)part);
         GameObject hit = events.PointAt(at);
         if (!hit || !hit.transform.IsChildOf(target == null ? strip.transform : part))
             throw new InvalidOperationException($"row {row}'s {target ?? "name"} does not take the pointer: it lands on {(hit ? hit.name : "nothing")}");
@@ -116,6 +114,9 @@ public static partial class GameHost
         "scrapper" => Hud ? Hud.GetComponentInChildren<DroneScrapperPickerPanel>()?.transform : null,
         _ => null,
     };
+
+    // The screen point at a rect's centre: the HUD's canvas is an overlay, drawn without a camera.
+    private static Vector2 Center(RectTransform rect) => RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
 
     private static readonly string[] Scraps = { "ScrapWhite", "ScrapGreen", "ScrapRed" };
 
