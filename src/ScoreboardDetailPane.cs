@@ -306,11 +306,13 @@ internal sealed class ScoreboardDetailPane {
             // just below.
             rebuild();
         }
+        // New holder labels start on the game's font and turn to Barlow after their first layout.
+        TMP_FontAsset font = holderCount > 0 ? holders[holderCount - 1].Label.font : description.font;
         // Approximately, so float noise in the width does not force a new layout on every call.
-        if (stale || !Mathf.Approximately(width, laidOutWidth) || description.font != laidOutFont) {
+        if (stale || !Mathf.Approximately(width, laidOutWidth) || font != laidOutFont) {
             stale = false;
             laidOutWidth = width;
-            laidOutFont = description.font;
+            laidOutFont = font;
             Height = Layout(width);
         }
         // Positioned on every call, even when the layout is reused.

@@ -94,6 +94,12 @@ public class ScreensTests
         Assert.Equal(2, holders.Length);
         Assert.Contains(holders, h => h.Contains("Player") && h.Contains("×2"));
         Assert.Null(GameHost.Screen("tooltip"));
+        float[] HolderWidths() => pane.GetComponentsInChildren<TMP_Text>().Where(t => t.text.Contains("×"))
+            .Select(t => t.rectTransform.rect.width).ToArray();
+        float[] firstWidths = HolderWidths();
+        GameHost.PointAtScoreboard(1, "Syringe");
+        Host.RunFrames(2);
+        Assert.Equal(firstWidths, HolderWidths());
 
         Game.Set("Panels", "ScoreboardDetailPanel", "false");
         GameHost.PointAtScoreboard(2);
