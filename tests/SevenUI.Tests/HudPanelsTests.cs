@@ -48,6 +48,7 @@ public class HudPanelsTests
         Transform artifacts = Game.Named("SevenUIArtifacts");
         Assert.True(artifacts.gameObject.activeSelf);
         Assert.Same(artifacts, Game.Named("IconContainer").parent.parent);
+        Assert.DoesNotContain(Game.Named("ArtifactPanel").GetComponentsInChildren<Graphic>(), g => g.enabled);
 
         Game.Set("Panels", "TimerHundredths", "true");
         Assert.Matches(@"^02:05\.\d\d$", Plain(Text("TimerText").text));

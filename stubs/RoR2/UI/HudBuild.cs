@@ -150,19 +150,19 @@ internal static partial class UiBuild
         RectTransform artifacts = Node("ArtifactDisplayPanel", bar);
         artifacts.Group<VerticalLayoutGroup>(0f);
         var display = artifacts.Add<ArtifactDisplayPanelController>();
-        RectTransform card = Card("ArtifactPanel", artifacts, Language.GetString("RULE_HEADER_ARTIFACTS"));
+        RectTransform card = Card("ArtifactPanel", artifacts, null);
         display.iconContainer = Node("IconContainer", card);
         display.iconContainer.Add<GridLayoutGroup>().cellSize = V(32f, 32f);
         display.iconContainer.Sized(32f);
         display.panelObject = card.gameObject;
     }
 
-    // A panel of the right info bar: a padded column headed by its label.
+    // A panel of the right info bar: a padded column headed by its label, if it has one.
     static RectTransform Card(string name, RectTransform parent, string label)
     {
         RectTransform card = Image(name, parent, Panel).rectTransform;
         card.Group<VerticalLayoutGroup>(4f).padding = new RectOffset(8, 8, 8, 8);
-        Text("Label", card, label, 18f).Sized(24f);
+        if (label != null) Text("Label", card, label, 18f).Sized(24f);
         return card;
     }
 
