@@ -25,7 +25,7 @@ namespace SevenUI
         readonly TMP_Text name, subtitle, health;
         string shownName, shownSubtitle;
         Rect shownCell;
-        TMP_FontAsset shownNameFont, shownSmallFont;
+        TMP_FontAsset shownNameFont, shownSubtitleFont, shownSmallFont;
         int shownHealth = -1, shownMaxHealth = -1;
 
         BossTitleRow(HUDBossHealthBarController boss, RectTransform container, VerticalLayoutGroup layout,
@@ -149,7 +149,8 @@ namespace SevenUI
             // that Place reads.
             if (string.Equals(name.text, shownName, StringComparison.Ordinal) &&
                 string.Equals(subtitle.text, shownSubtitle, StringComparison.Ordinal) &&
-                barBounds == shownCell && name.font == shownNameFont && health.font == shownSmallFont)
+                barBounds == shownCell && name.font == shownNameFont && subtitle.font == shownSubtitleFont &&
+                health.font == shownSmallFont)
             {
                 return;
             }
@@ -160,6 +161,7 @@ namespace SevenUI
             shownSubtitle = subtitle.text;
             shownCell = barBounds;
             shownNameFont = name.font;
+            shownSubtitleFont = subtitle.font;
             shownSmallFont = health.font;
         }
 

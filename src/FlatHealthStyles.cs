@@ -52,9 +52,14 @@ internal static class FlatHealthStyles
         bar._style = Of(original);
         // A missing ally style stays null instead of being copied.
         bar._allyStyle = allyOriginal ? Of(allyOriginal) : null;
-        ProtectionStripes stripes = bar.gameObject.AddComponent<ProtectionStripes>();
-        stripes.Bar = bar;
-        recorder.Add(stripes);
+        // A bar made flat before keeps its one stripes overlay when the game hands it a stock
+        // style again.
+        if (!bar.GetComponent<ProtectionStripes>())
+        {
+            ProtectionStripes stripes = bar.gameObject.AddComponent<ProtectionStripes>();
+            stripes.Bar = bar;
+            recorder.Add(stripes);
+        }
         recorder.OnRestore(() =>
         {
             if (!bar) return;

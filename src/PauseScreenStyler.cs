@@ -190,8 +190,8 @@ namespace SevenUI
                 }
 
                 // The previous screen's recorder is replaced, not restored, so its changes are not
-                // undone here.
-                if (styled)
+                // undone here. A destroyed screen reads false, so the reference itself is checked.
+                if ((object)styled != null)
                 {
                     recorder = new StyleRecorder();
                 }

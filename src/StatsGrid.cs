@@ -97,8 +97,8 @@ namespace SevenUI
             }
 
             // Each column opens with the row pitch as its line height; 22.5 gives
-            // <line-height=22.5>.
-            var pitch = $"<line-height={RowPitch:0.###}>";
+            // <line-height=22.5> in any locale, as the text engine reads only a point.
+            var pitch = System.FormattableString.Invariant($"<line-height={RowPitch:0.###}>");
             for (var column = 0; column < 2; column++)
             {
                 columnNames[column].Clear().Append(pitch);

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using LookingGlass;
@@ -84,6 +85,23 @@ public class HudPanelsTests
         Assert.Equal("Stats", grid.Title.text);
         Assert.StartsWith("Level", Plain(grid.Names[0].text));
         Assert.Equal(0f, Text("Label", Game.Named("PlayerStats")).color.a);
+
+        // Under a locale with a decimal comma the rows keep their pitch.
+        float height = grid.Names[0].preferredHeight;
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo comma = (CultureInfo)CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        CultureInfo.CurrentCulture = comma;
+        try
+        {
+            GameHost.Damage(10);
+            Host.RunFrames(2);
+            Assert.Equal(height, grid.Names[0].preferredHeight, 3);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
