@@ -84,8 +84,7 @@ namespace SevenUI
 
             // The run info panel can sit at any depth under the upper right cluster, so it is
             // searched for by name, inactive objects included.
-            var overlay = upperRight ? FindDeep(upperRight, "SevenUIRunInfoPanel") : null;
-            runInfo = overlay as RectTransform;
+            runInfo = upperRight ? FindDeep(upperRight, RunInfoStyler.BackgroundName) as RectTransform : null;
 
             bars = bottomLeft ? bottomLeft.Find(BarsPath) as RectTransform : null;
 

@@ -110,10 +110,9 @@ namespace SevenUI
             {
                 return null;
             }
-            RectTransform[] panels = cluster.GetComponentsInChildren<RectTransform>(true);
-            foreach (RectTransform candidate in panels)
+            foreach (RectTransform candidate in cluster.GetComponentsInChildren<RectTransform>(true))
             {
-                if (candidate.name == "SevenUIRunInfoPanel")
+                if (candidate.name == RunInfoStyler.BackgroundName)
                 {
                     return candidate;
                 }
@@ -511,7 +510,7 @@ namespace SevenUI
             // Uses the rect's centre, not its pivot, so the centre lands on the target whatever
             // the pivot is. The difference is taken in the parent's space and added to
             // anchoredPosition.
-            Vector3 centre = panel.TransformPoint((Vector3)panel.rect.center);
+            Vector3 centre = panel.TransformPoint(panel.rect.center);
             Vector2 shift = space.InverseTransformPoint(target) - space.InverseTransformPoint(centre);
             recorder.SetAnchoredPosition(panel, panel.anchoredPosition + shift);
         }

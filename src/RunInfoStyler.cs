@@ -93,7 +93,7 @@ namespace SevenUI
 		/// <summary>
 		/// These are the children the background must cover, but only while they are active.
 		/// </summary>
-		private static readonly string[] CoveredPaths = new string[3] { "TimerPanel", "SetDifficultyPanel", "StageAndLevelRoot" };
+		private static readonly string[] CoveredPaths = new string[3] { TimerPanelPath, SetDifficultyPanelPath, StageAndLevelPath };
 
 		private readonly Transform root;
 
@@ -154,7 +154,7 @@ namespace SevenUI
 			// since some panels have no artifact display.
 			styled.RemoveAll(((Transform Panel, DifficultyBarController Bar, KarmaRow KarmaRow, ArtifactRow ArtifactRow) entry) => !entry.Panel || !entry.Bar || !entry.KarmaRow.Alive || (entry.ArtifactRow != null && !entry.ArtifactRow.Alive));
 			KarmaManager karmaManager = KarmaManager.instance;
-			bool showKarma = (bool)karmaManager && karmaManager.IsKarmaEnabled();
+			bool showKarma = karmaManager && karmaManager.IsKarmaEnabled();
 			bool showArtifacts = false;
 			foreach (var entry in styled)
 			{
@@ -201,21 +201,21 @@ namespace SevenUI
 		{
 			// This is the artifact row's offset below the bar centre: 4.66 + 5.18 + 7.12 = 16.95
 			// without karma, and 31.45 with the karma row above it.
-			return 4.6588235f + (karmaShown ? 14.494118f : 0f) + 5.1764708f + 7.117647f;
+			return 4.6588235f + (karmaShown ? KarmaRowSpace : 0f) + 5.1764708f + 7.117647f;
 		}
 
 		private void StylePanel(Transform panel, DifficultyBarController bar)
 		{
-			Disable<Image>(panel, "TimerPanel");
-			Disable<RawImage>(panel, "TimerPanel/Wormgear");
-			Disable<Image>(panel, "SetDifficultyPanel");
-			Disable<Image>(panel, "SetDifficultyPanel/DifficultyIcon");
-			Disable<Image>(panel, "OutlineImage");
+			Disable<Image>(panel, TimerPanelPath);
+			Disable<RawImage>(panel, TimerGearPath);
+			Disable<Image>(panel, SetDifficultyPanelPath);
+			Disable<Image>(panel, DifficultyIconPath);
+			Disable<Image>(panel, OutlinePath);
 			KarmaIcon karmaIcon = panel.GetComponentInChildren<KarmaIcon>(true);
-			if ((bool)karmaIcon)
+			if (karmaIcon)
 			{
 				recorder.Disable(karmaIcon.image);
-				if ((bool)karmaIcon.holder)
+				if (karmaIcon.holder)
 				{
 					karmaIcon.holder.GetComponentsInChildren(includeInactive: true, karmaImages);
 					foreach (Image karmaImage in karmaImages)
@@ -228,17 +228,17 @@ namespace SevenUI
 			PlaceRows(panel, (RectTransform)bar.transform);
 			// The background is reused when it is already present, so repeated Apply calls do not
 			// stack backgrounds.
-			Transform background = panel.Find("SevenUIRunInfoPanel");
+			Transform background = panel.Find(BackgroundName);
 			if (!background)
 			{
 				background = AddBackground(panel);
 			}
 			FitBackground(panel, (RectTransform)background, (RectTransform)bar.transform);
-			TMP_Text timerText = Find<TMP_Text>(panel, "TimerPanel/TimerText");
-			if ((bool)timerText)
+			TMP_Text timerText = Find<TMP_Text>(panel, TimerTextPath);
+			if (timerText)
 			{
 				recorder.Record(timerText);
-				timerText.fontSize = 22f;
+				timerText.fontSize = TimerFontSize;
 				timerText.characterSpacing = 0f;
 				timerText.color = Palette.Text;
 				timerText.alignment = TextAlignmentOptions.Left;
@@ -250,9 +250,9 @@ namespace SevenUI
 
 		private void PlaceRows(Transform panel, RectTransform difficultyBar)
 		{
-			RectTransform column = panel.Find("RightInfoBar") as RectTransform;
-			RectTransform timer = panel.Find("TimerPanel") as RectTransform;
-			RectTransform stage = panel.Find("StageAndLevelRoot") as RectTransform;
+			RectTransform column = panel.Find(RightInfoBarPath) as RectTransform;
+			RectTransform timer = panel.Find(TimerPanelPath) as RectTransform;
+			RectTransform stage = panel.Find(StageAndLevelPath) as RectTransform;
 			// A recorded column rect means this panel was already laid out. Apply can run again,
 			// and each layout step shifts from the current position, so running them twice would
 			// stack the offsets. Layout runs once until Restore.
@@ -265,19 +265,19 @@ namespace SevenUI
 			// The column is widened to at least 194.12 units times its scale, keeping the right
 			// edge. A wider column keeps its own left edge. For example, a range of (-150, 0) at
 			// scale 1 becomes (-194.12, 0).
-			float left = Mathf.Min(columnRange.x, right - 194.11766f * column.localScale.x);
+			float left = Mathf.Min(columnRange.x, right - ColumnWidth * column.localScale.x);
 			SetXRange(panel, column, left, right);
 			Vector2 timerRange = XRange(panel, timer);
-			float timerLeft = left + 9.058824f * timer.localScale.x;
+			float timerLeft = left + RowInset * timer.localScale.x;
 			SetXRange(panel, timer, timerLeft, timerLeft + (timerRange.y - timerRange.x));
-			SetXRange(panel, stage, (left + right) / 2f, right - 9.058824f * stage.localScale.x);
+			SetXRange(panel, stage, (left + right) / 2f, right - RowInset * stage.localScale.x);
 			SetXRange(panel, difficultyBar, left, right);
 			PlaceRowsDown(panel, column, timer, stage, difficultyBar);
 		}
 
 		private void TightenTimer(TimerText timer)
 		{
-			if (!(bool)timer || !timer.format)
+			if (!timer || !timer.format)
 			{
 				return;
 			}
@@ -293,7 +293,7 @@ namespace SevenUI
 				originals[timer] = original;
 				recorder.OnRestore(delegate
 				{
-					if ((bool)timer)
+					if (timer)
 					{
 						timer.format = original;
 					}
@@ -312,7 +312,7 @@ namespace SevenUI
 		{
 			float timerMiddle = Middle(panel, timer);
 			float barMiddle = BarMiddle(panel, timer);
-			SetYRange(panel, stage, timerMiddle - 24.07059f / 2f * stage.localScale.y, timerMiddle + 24.07059f / 2f * stage.localScale.y);
+			SetYRange(panel, stage, timerMiddle - StageHeight / 2f * stage.localScale.y, timerMiddle + StageHeight / 2f * stage.localScale.y);
 			Vector2 barRange = YRange(panel, difficultyBar);
 			float halfHeight = (barRange.y - barRange.x) / 2f;
 			SetYRange(panel, difficultyBar, barMiddle - halfHeight, barMiddle + halfHeight);
@@ -339,26 +339,26 @@ namespace SevenUI
 			// The bottom of the rows is half the bar row (4.66) plus the bottom padding (6.47)
 			// below the bar centre, which is 11.13 with nothing extra shown. Karma adds 14.49 and
 			// artifacts add 19.41, giving 45.04 when both are shown.
-			return BarMiddle(panel, timer) - (4.6588235f + (karmaShown ? 14.494118f : 0f) + (artifactsShown ? 19.411766f : 0f) + 6.4705887f) * timer.localScale.y;
+			return BarMiddle(panel, timer) - (4.6588235f + (karmaShown ? KarmaRowSpace : 0f) + (artifactsShown ? ArtifactRowSpace : 0f) + BottomPadding) * timer.localScale.y;
 		}
 
 		private void PlaceColumn(Transform panel, RectTransform column, float bottom)
 		{
 			// The column starts one column gap below the rows, and its height hangs down from
 			// there.
-			float top = bottom - 5.1764708f * column.localScale.y;
+			float top = bottom - ColumnGap * column.localScale.y;
 			SetYRange(panel, column, top - column.rect.height * column.localScale.y, top);
 		}
 
 		private void PlaceBelowRows(Transform panel, DifficultyBarController bar)
 		{
-			RectTransform column = panel.Find("RightInfoBar") as RectTransform;
-			RectTransform timer = panel.Find("TimerPanel") as RectTransform;
-			if ((bool)column && (bool)timer && recorder.HasRect(column))
+			RectTransform column = panel.Find(RightInfoBarPath) as RectTransform;
+			RectTransform timer = panel.Find(TimerPanelPath) as RectTransform;
+			if (column && timer && recorder.HasRect(column))
 			{
 				PlaceColumn(panel, column, RowsBottom(panel, timer));
 			}
-			if (panel.Find("SevenUIRunInfoPanel") is RectTransform background)
+			if (panel.Find(BackgroundName) is RectTransform background)
 			{
 				FitBackground(panel, background, (RectTransform)bar.transform);
 			}
@@ -366,7 +366,7 @@ namespace SevenUI
 
 		private Vector2? PanelYRange(Transform panel)
 		{
-			RectTransform timer = panel.Find("TimerPanel") as RectTransform;
+			RectTransform timer = panel.Find(TimerPanelPath) as RectTransform;
 			if (!timer || !timer.gameObject.activeSelf)
 			{
 				return null;
@@ -432,9 +432,9 @@ namespace SevenUI
 
 		private void StyleRunText(Transform panel)
 		{
-			Transform stageAndLevel = panel.Find("StageAndLevelRoot");
-			TMP_Text stageText = Find<TMP_Text>(panel, "StageAndLevelRoot/StageCountRoot/Stage Text");
-			TMP_Text levelText = Find<TMP_Text>(panel, "StageAndLevelRoot/AmbientLevelRoot/Level Text");
+			Transform stageAndLevel = panel.Find(StageAndLevelPath);
+			TMP_Text stageText = Find<TMP_Text>(panel, StageTextPath);
+			TMP_Text levelText = Find<TMP_Text>(panel, LevelTextPath);
 			if (!stageAndLevel || !stageText || !levelText)
 			{
 				return;
@@ -442,9 +442,9 @@ namespace SevenUI
 			// The stock texts are hidden but kept, because RunInfoText reads from them.
 			recorder.Disable(stageText);
 			recorder.Disable(levelText);
-			if (!stageAndLevel.Find("SevenUIRunText"))
+			if (!stageAndLevel.Find(RunTextName))
 			{
-				GameObject runTextObject = UiFactory.NewObject("SevenUIRunText", stageAndLevel).gameObject;
+				GameObject runTextObject = UiFactory.NewObject(RunTextName, stageAndLevel).gameObject;
 				UiFactory.Stretch((RectTransform)runTextObject.transform, Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);
 				RunInfoText runInfoText = runTextObject.AddComponent<RunInfoText>();
 				runInfoText.GameStage = stageText;
@@ -452,11 +452,11 @@ namespace SevenUI
 				// The difficulty label takes the upper half and the stage and level label the
 				// lower half, both right-aligned.
 				runInfoText.Difficulty = AddLabel(runTextObject.transform, "Difficulty", new Vector2(0f, 0.5f), Vector2.one, stageText);
-				runInfoText.Difficulty.fontSize = 9.705883f;
+				runInfoText.Difficulty.fontSize = DifficultyFontSize;
 				runInfoText.Difficulty.fontStyle = FontStyles.Bold;
 				runInfoText.Difficulty.color = Palette.Accent;
 				runInfoText.StageAndLevel = AddLabel(runTextObject.transform, "StageAndLevel", Vector2.zero, new Vector2(1f, 0.5f), stageText);
-				runInfoText.StageAndLevel.fontSize = 8.411765f;
+				runInfoText.StageAndLevel.fontSize = StageFontSize;
 				runInfoText.StageAndLevel.fontStyle = FontStyles.Normal;
 				runInfoText.StageAndLevel.color = Palette.HeaderText;
 				recorder.Add(runTextObject);
@@ -481,15 +481,15 @@ namespace SevenUI
 		private void StyleDifficultyBar(DifficultyBarController bar)
 		{
 			Transform barTransform = bar.transform;
-			Disable<RawImage>(barTransform, "Wormgear");
-			Disable<Image>(barTransform, "Scroll View");
-			Disable<Image>(barTransform, "Scroll View/Backdrop");
-			Disable<Image>(barTransform, "Marker, Backdrop");
-			Disable<Image>(barTransform, "Marker, Backdrop/Marker");
-			Transform viewport = barTransform.Find("Scroll View/Viewport");
+			Disable<RawImage>(barTransform, BarGearPath);
+			Disable<Image>(barTransform, ScrollViewPath);
+			Disable<Image>(barTransform, ScrollBackdropPath);
+			Disable<Image>(barTransform, MarkerBackdropPath);
+			Disable<Image>(barTransform, MarkerPath);
+			Transform viewport = barTransform.Find(ViewportPath);
 			// A zero-alpha CanvasGroup hides the viewport's contents while its objects stay
 			// active. It is added only once.
-			if ((bool)viewport && !(bool)viewport.GetComponent<CanvasGroup>())
+			if (viewport && !viewport.GetComponent<CanvasGroup>())
 			{
 				CanvasGroup canvasGroup = viewport.gameObject.AddComponent<CanvasGroup>();
 				canvasGroup.alpha = 0f;
@@ -499,15 +499,15 @@ namespace SevenUI
 			}
 			// Named children mark a bar as already styled, so repeated Apply calls add no
 			// duplicates and register each panel in styled only once.
-			if (!barTransform.Find("SevenUIDifficulty"))
+			if (!barTransform.Find(ReadoutName))
 			{
 				AddReadout(bar);
 			}
-			if (!barTransform.Find("SevenUIKarma"))
+			if (!barTransform.Find(KarmaRow.RowName))
 			{
 				// The font is taken from the bar's first label, or is null when the bar has none.
 				TMP_Text font = ((bar.labels != null && bar.labels.Length != 0) ? bar.labels[0] : null);
-				KarmaRow karmaRow = new KarmaRow((RectTransform)barTransform, font, 9.317647f, 14.494118f, 9.058824f, 7.764706f);
+				KarmaRow karmaRow = new KarmaRow((RectTransform)barTransform, font, BarRowHeight, KarmaRowSpace, RowInset, BarNameFontSize);
 				recorder.Add(karmaRow.Root.gameObject);
 				ArtifactRow artifactRow = AddArtifactRow(bar, font);
 				styled.Add((bar.transform.parent, bar, karmaRow, artifactRow));
@@ -520,13 +520,13 @@ namespace SevenUI
 
 		private ArtifactRow AddArtifactRow(DifficultyBarController bar, TMP_Text fontFrom)
 		{
-			Transform column = (bar.transform.parent ? bar.transform.parent.Find("RightInfoBar") : null);
+			Transform column = (bar.transform.parent ? bar.transform.parent.Find(RightInfoBarPath) : null);
 			ArtifactDisplayPanelController artifactPanel = (column ? column.GetComponentInChildren<ArtifactDisplayPanelController>(true) : null);
 			if (!artifactPanel)
 			{
 				return null;
 			}
-			ArtifactRow artifactRow = new ArtifactRow((RectTransform)bar.transform, artifactPanel, fontFrom, 9.058824f, 7.764706f, recorder);
+			ArtifactRow artifactRow = new ArtifactRow((RectTransform)bar.transform, artifactPanel, fontFrom, RowInset, BarNameFontSize, recorder);
 			// The root is registered before the Alive check, so Restore removes it even when the
 			// row is thrown away.
 			recorder.Add(artifactRow.Root.gameObject);
@@ -539,7 +539,7 @@ namespace SevenUI
 
 		private Transform AddBackground(Transform panel)
 		{
-			GameObject backgroundObject = UiFactory.NewObject("SevenUIRunInfoPanel", panel).gameObject;
+			GameObject backgroundObject = UiFactory.NewObject(BackgroundName, panel).gameObject;
 			// As the first sibling, the background draws behind every other row.
 			backgroundObject.transform.SetAsFirstSibling();
 			Graphic image = backgroundObject.AddComponent<Image>();
@@ -555,16 +555,15 @@ namespace SevenUI
 			Vector2 min = new Vector2(float.MaxValue, float.MaxValue);
 			Vector2 max = new Vector2(float.MinValue, float.MinValue);
 			Cover(panel, difficultyBar, ref min, ref max);
-			string[] coveredPaths = CoveredPaths;
-			foreach (string name in coveredPaths)
+			foreach (string name in CoveredPaths)
 			{
 				if (panel.Find(name) is RectTransform covered && covered.gameObject.activeSelf)
 				{
 					Cover(panel, covered, ref min, ref max);
 				}
 			}
-			RectTransform column = panel.Find("RightInfoBar") as RectTransform;
-			if ((bool)column)
+			RectTransform column = panel.Find(RightInfoBarPath) as RectTransform;
+			if (column)
 			{
 				// The column's horizontal range replaces the covered width, so the background
 				// lines up with the column edges. Without a column, the covered bounds are padded
@@ -575,8 +574,8 @@ namespace SevenUI
 			}
 			else
 			{
-				min.x -= 6f;
-				max.x += 6f;
+				min.x -= PanelPadding;
+				max.x += PanelPadding;
 			}
 			// The vertical range comes from the row layout while the timer is active. Otherwise
 			// the covered bounds are padded by 6.
@@ -588,8 +587,8 @@ namespace SevenUI
 			}
 			else
 			{
-				min.y -= 6f;
-				max.y += 6f;
+				min.y -= PanelPadding;
+				max.y += PanelPadding;
 			}
 			// With every anchor and the pivot at the centre, localPosition is the centre and
 			// sizeDelta is the full size in panel units.
@@ -611,8 +610,8 @@ namespace SevenUI
 
 		private void AddReadout(DifficultyBarController bar)
 		{
-			GameObject readoutObject = UiFactory.NewObject("SevenUIDifficulty", bar.transform).gameObject;
-			UiFactory.Stretch((RectTransform)readoutObject.transform, Vector2.zero, Vector2.one, new Vector2(9.058824f, 0f), new Vector2(-9.058824f, 0f));
+			GameObject readoutObject = UiFactory.NewObject(ReadoutName, bar.transform).gameObject;
+			UiFactory.Stretch((RectTransform)readoutObject.transform, Vector2.zero, Vector2.one, new Vector2(RowInset, 0f), new Vector2(-RowInset, 0f));
 			GameObject troughObject = UiFactory.NewObject("Trough", readoutObject.transform).gameObject;
 			Graphic troughImage = troughObject.AddComponent<Image>();
 			troughImage.color = Palette.Trough;
@@ -626,28 +625,28 @@ namespace SevenUI
 			GameObject nameObject = UiFactory.NewObject("Name", readoutObject.transform).gameObject;
 			TextMeshProUGUI nameLabel = nameObject.AddComponent<TextMeshProUGUI>();
 			TMP_Text fontFrom = ((bar.labels != null && bar.labels.Length != 0) ? bar.labels[0] : null);
-			if ((bool)fontFrom)
+			if (fontFrom)
 			{
 				nameLabel.font = fontFrom.font;
 				nameLabel.fontSharedMaterial = fontFrom.fontSharedMaterial;
 				HudFontSwapper.StartInGameFont(nameLabel);
 			}
 			HeaderStyle.Apply(nameLabel);
-			nameLabel.fontSize = 7.764706f;
+			nameLabel.fontSize = BarNameFontSize;
 			nameLabel.alignment = TextAlignmentOptions.MidlineRight;
 			nameLabel.enableWordWrapping = false;
 			nameLabel.overflowMode = TextOverflowModes.Overflow;
-			nameLabel.fontSizeMin = 4f;
-			nameLabel.fontSizeMax = 7.764706f;
+			nameLabel.fontSizeMin = NameMinFontSize;
+			nameLabel.fontSizeMax = BarNameFontSize;
 			nameLabel.raycastTarget = false;
 			DifficultyReadout difficultyReadout = readoutObject.AddComponent<DifficultyReadout>();
 			difficultyReadout.Bar = bar;
 			difficultyReadout.Trough = (RectTransform)troughObject.transform;
 			difficultyReadout.Fill = fill;
 			difficultyReadout.Label = nameLabel;
-			difficultyReadout.BarHeight = 3.882353f;
-			difficultyReadout.NameGap = 6.4705887f;
-			difficultyReadout.MaxNameShare = 0.6f;
+			difficultyReadout.BarHeight = BarHeight;
+			difficultyReadout.NameGap = BarNameGap;
+			difficultyReadout.MaxNameShare = MaxNameShare;
 			recorder.Add(readoutObject);
 		}
 

@@ -130,7 +130,7 @@ namespace SevenUI
         private float ColumnLeft()
         {
             // The name search is cached and repeated only while no live column is held.
-            if (!column) column = FindDeep(hud, "SevenUIRunInfoPanel") as RectTransform;
+            if (!column) column = FindDeep(hud, RunInfoStyler.BackgroundName) as RectTransform;
             if (!column || !column.gameObject.activeInHierarchy) return float.NaN;
             column.GetWorldCorners(corners);
             var left = float.MaxValue;
