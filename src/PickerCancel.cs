@@ -43,7 +43,7 @@ namespace SevenUI
             RectTransform cancel = Button.Button.transform as RectTransform;
             // Vector2 inequality tolerates tiny float error. These values must stay the same as in
             // Place, or Align runs on every call.
-            if (cancel.sizeDelta != new Vector2(122.824974f, 28.65916f)
+            if (cancel.sizeDelta != new Vector2(PickerPanel.CancelWidth, PickerPanel.CancelHeight)
                 || cancel.anchorMin != new Vector2(1f, 0f) || cancel.anchorMax != new Vector2(1f, 0f))
             {
                 Align();
@@ -54,7 +54,7 @@ namespace SevenUI
         {
             rect.anchorMax = rect.anchorMin = new Vector2(1f, 0f);
             rect.pivot = Vector2.one;
-            rect.sizeDelta = new Vector2(122.824974f, 28.65916f);
+            rect.sizeDelta = new Vector2(PickerPanel.CancelWidth, PickerPanel.CancelHeight);
         }
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace SevenUI
 
         public void StyleCancel()
         {
-            Transform original = ui.Juice.Find("CancelButton");
+            Transform original = ui.Juice.Find(PickerPanel.CancelName);
             MPButton cancel = original ? original.GetComponent<MPButton>() : null;
             if (!cancel)
                 return;
@@ -88,7 +88,7 @@ namespace SevenUI
                 ui.Recorder.Record(text);
                 text.enableAutoSizing = false;
                 text.enableWordWrapping = false;
-                text.fontSize = 13.306039f;
+                text.fontSize = PickerPanel.CancelTextSize;
                 text.fontStyle = FontStyles.Normal;
                 text.characterSpacing = 0f;
                 text.margin = Vector4.zero;
@@ -102,9 +102,9 @@ namespace SevenUI
             PickerPanel.Stretch(ring);
             // Update swaps these two: the thin divider outline at rest, the thicker accent one on
             // hover.
-            Button.RestOutline = ui.AddOutline(ring, Palette.Divider, 1.0235415f);
+            Button.RestOutline = ui.AddOutline(ring, Palette.Divider, PickerPanel.RestOutlineEdge);
             Button.RestOutline.enabled = true;
-            Button.Outline = ui.AddOutline(ring, Palette.Accent, 2.047083f);
+            Button.Outline = ui.AddOutline(ring, Palette.Accent, PickerPanel.OutlineEdge);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace SevenUI
             this.ui = ui;
         }
 
-        public float CardWidthShown { get; private set; } = 200.61412f;
+        public float CardWidthShown { get; private set; } = PickerPanel.CardWidth;
         public bool Narrowed { get; private set; }
 
         public PickerButton StyleCard(MPButton button, PickerEntry entry)
@@ -28,27 +28,27 @@ namespace SevenUI
             // First sibling, so the slot colour sits behind the icon and everything else on the
             // card.
             slotTop.SetAsFirstSibling();
-            PickerUi.AcrossTop(slotTop, 94.16582f);
+            PickerUi.AcrossTop(slotTop, PickerPanel.CardBandHeight);
             if (option.Icon)
             {
                 option.Icon.anchorMin = option.Icon.anchorMax = new Vector2(0.5f, 1f);
                 option.Icon.pivot = new Vector2(0.5f, 0.5f);
                 option.Icon.anchoredPosition = new Vector2(0f, -45.547596f);
-                option.Icon.sizeDelta = new Vector2(73.694984f, 73.694984f);
+                option.Icon.sizeDelta = new Vector2(PickerPanel.CardIconSize, PickerPanel.CardIconSize);
             }
 
             RectTransform card = owner.NewObject("SevenUIPickerCard", button.transform);
             PickerPanel.Stretch(card);
             RectTransform band = owner.NewObject("Band", card);
-            PickerUi.AcrossTop(band, 94.16582f);
+            PickerUi.AcrossTop(band, PickerPanel.CardBandHeight);
             ui.AddTierStrip(band, entry);
             option.Count = ui.AddCount(band);
             option.CorruptMark = ui.AddCorruptMark(band);
 
-            option.Name = ui.AddText("Name", card, 19.447289f, Palette.Text);
+            option.Name = ui.AddText("Name", card, PickerPanel.NameSize, Palette.Text);
             option.Name.fontStyle = FontStyles.Bold;
             option.Name.text = entry.Name;
-            option.Description = ui.AddText("Description", card, 14.32958f, Palette.HeaderText);
+            option.Description = ui.AddText("Description", card, PickerPanel.DescriptionSize, Palette.HeaderText);
             option.Description.text = option.ShownDescription;
             option.Stats = ui.NewStats(card);
             option.Stats.Set(option.Parts);
@@ -70,7 +70,7 @@ namespace SevenUI
                 if (option.Stats != null)
                     widest = Mathf.Max(widest, option.Stats.CaptionWidth);
             }
-            float needed = Mathf.Max(200.61412f, Mathf.Ceil(widest) + 28.65916f);
+            float needed = Mathf.Max(PickerPanel.CardWidth, Mathf.Ceil(widest) + PickerPanel.CardPadding * 2f);
 
             float available = float.PositiveInfinity;
             RectTransform container = owner.MainPanel;
@@ -82,13 +82,13 @@ namespace SevenUI
                 Transform canvas = root.rootCanvas.transform;
                 float canvasWidth = (canvas as RectTransform).rect.width * canvas.lossyScale.x;
                 available = (canvasWidth / container.lossyScale.x
-                    - 81.883316f
-                    - (count - 1) * 8.188332f) / count;
+                    - 2f * PickerPanel.CardScreenMargin
+                    - (count - 1) * PickerPanel.CardGap) / count;
             }
             Narrowed = needed > available;
             // Narrowed is true whenever the share is below the needed width. The 200.61 floor
             // still holds when the share is smaller than that.
-            CardWidthShown = Mathf.Max(200.61412f, Mathf.Min(needed, available));
+            CardWidthShown = Mathf.Max(PickerPanel.CardWidth, Mathf.Min(needed, available));
             return CardWidthShown;
         }
     }

@@ -85,19 +85,19 @@ namespace SevenUI
         public void Add()
         {
             strip = ui.NewImage(StripName, ui.Juice, Palette.ExchangeStrip);
-            PickerUi.AcrossTop(ui.NewImage("Line", strip, Palette.Divider), 1.0235415f);
+            PickerUi.AcrossTop(ui.NewImage("Line", strip, Palette.Divider), PickerPanel.Canvas);
 
             slot = ui.NewImage("Slot", strip, Palette.ItemSlot);
             icon = ui.NewImage("Icon", slot, Color.white).GetComponent<Image>();
             icon.preserveAspect = true;
             PickerPanel.Stretch(icon.rectTransform);
-            icon.rectTransform.offsetMin = new Vector2(4.094166f, 4.094166f);
-            icon.rectTransform.offsetMax = new Vector2(-4.094166f, -4.094166f);
+            icon.rectTransform.offsetMin = new Vector2(PickerPanel.IconInset, PickerPanel.IconInset);
+            icon.rectTransform.offsetMax = new Vector2(-PickerPanel.IconInset, -PickerPanel.IconInset);
             tierStrip = ui.NewImage("TierStrip", slot, Palette.Text).GetComponent<Image>();
             tierStrip.rectTransform.anchorMin = Vector2.zero;
             tierStrip.rectTransform.anchorMax = new Vector2(1f, 0f);
             tierStrip.rectTransform.pivot = new Vector2(0.5f, 0f);
-            tierStrip.rectTransform.sizeDelta = new Vector2(0f, LineGap);
+            tierStrip.rectTransform.sizeDelta = new Vector2(0f, PickerPanel.TierStripHeight);
 
             name = ui.AddText("Name", strip, NameSize, Palette.Text);
             name.fontStyle = FontStyles.Bold;
@@ -201,32 +201,32 @@ namespace SevenUI
             if (!strip)
                 return 0f;
             int count = owner.Buttons.Count;
-            if (count == neededCount && name.font == (Object)neededFont)
+            if (count == neededCount && name.font == neededFont)
                 return neededWidth;
             neededCount = count;
             neededFont = name.font;
-            float upper = 0f;
-            float held = 0f;
+            float textWidth = 0f;
+            float scrapWidth = 0f;
             for (int i = 0; i < count; i++)
             {
                 Exchange exchange = source.ExchangeOf(i);
-                upper = Mathf.Max(upper, name.GetPreferredValues(NameOf(owner.Buttons[i].Entry, exchange)).x);
-                upper = Mathf.Max(upper, sub.GetPreferredValues(exchange != null && exchange.Item != ItemIndex.None
+                textWidth = Mathf.Max(textWidth, name.GetPreferredValues(NameOf(owner.Buttons[i].Entry, exchange)).x);
+                textWidth = Mathf.Max(textWidth, sub.GetPreferredValues(exchange != null && exchange.Item != ItemIndex.None
                     ? string.Format(HeldText, NeededHeld, NeededHeld) : SubOf(exchange, NeededHeld)).x);
                 if (exchange?.Scrap != null)
                 {
-                    held = Mathf.Max(held, scrapName.GetPreferredValues(RoR2.Language.GetString(exchange.Scrap.nameToken)).x);
-                    held = Mathf.Max(held, scrapCount.GetPreferredValues(string.Format(CountText, exchange.ScrapCount)).x);
+                    scrapWidth = Mathf.Max(scrapWidth, scrapName.GetPreferredValues(RoR2.Language.GetString(exchange.Scrap.nameToken)).x);
+                    scrapWidth = Mathf.Max(scrapWidth, scrapCount.GetPreferredValues(string.Format(CountText, exchange.ScrapCount)).x);
                 }
             }
-            neededWidth = TextX + upper + Gap + ArrowSize + Gap + ScrapIcon + ScrapGap + held + Padding;
+            neededWidth = TextX + textWidth + Gap + ArrowSize + Gap + ScrapIcon + ScrapGap + scrapWidth + Padding;
             return neededWidth;
         }
 
         private void ShowIcon(PickerButton option)
         {
-            Image source = option.Icon ? option.Icon.GetComponent<Image>() : null;
-            icon.sprite = source ? source.sprite : null;
+            Image image = option.Icon ? option.Icon.GetComponent<Image>() : null;
+            icon.sprite = image ? image.sprite : null;
             icon.enabled = icon.sprite;
         }
 
@@ -251,13 +251,13 @@ namespace SevenUI
             // the slot at 12.28, the scrap icon at 18.42, the arrow at 28.66.
             PickerUi.TopLeft(slot, Left, Gap, Slot, Slot);
 
-            float count = Mathf.Max(scrapName.GetPreferredValues(scrapName.text).x,
+            float scrapWidth = Mathf.Max(scrapName.GetPreferredValues(scrapName.text).x,
                 scrapCount.GetPreferredValues(scrapCount.text).x);
             // Laid out from the right: the wider of scrap name and count sits against the right
             // padding, and the icon sits 6.14 left of it.
-            float scrapRight = width - Padding - count;
+            float scrapRight = width - Padding - scrapWidth;
             float scrapIconX = scrapRight - ScrapGap - ScrapIcon;
-            Lines(scrapName, scrapCount, scrapRight, count);
+            Lines(scrapName, scrapCount, scrapRight, scrapWidth);
             PickerUi.TopLeft(scrap.transform as RectTransform, scrapIconX, 18.423746f, ScrapIcon, ScrapIcon);
 
             float textX = TextX;

@@ -68,24 +68,24 @@ namespace SevenUI
         /// <summary>Styles an option's button, then shows its icon bare inside a flat slot of its own.</summary>
         public PickerButton StyleSlot(MPButton button, PickerEntry entry)
         {
-            PickerButton found = ui.StyleButton(button, entry, Palette.ItemSlot);
+            PickerButton option = ui.StyleButton(button, entry, Palette.ItemSlot);
 
             // A button may have no icon. One that has one is inset by the same margin on every
             // side.
-            if (found.Icon)
+            if (option.Icon)
             {
-                PickerPanel.Stretch(found.Icon);
-                found.Icon.offsetMin = new Vector2(4.094166f, 4.094166f);
-                found.Icon.offsetMax = new Vector2(-4.094166f, -4.094166f);
+                PickerPanel.Stretch(option.Icon);
+                option.Icon.offsetMin = new Vector2(PickerPanel.IconInset, PickerPanel.IconInset);
+                option.Icon.offsetMax = new Vector2(-PickerPanel.IconInset, -PickerPanel.IconInset);
             }
 
             RectTransform holder = owner.NewObject("SevenUIPickerSlot", button.transform);
             PickerPanel.Stretch(holder);
             ui.AddTierStrip(holder, entry);
-            found.Count       = ui.AddCount(holder);
-            found.CorruptMark = ui.AddCorruptMark(holder);
-            found.Outline     = ui.AddOutline(holder);
-            return found;
+            option.Count       = ui.AddCount(holder);
+            option.CorruptMark = ui.AddCorruptMark(holder);
+            option.Outline     = ui.AddOutline(holder);
+            return option;
         }
 
         /// <summary>Adds the details under the options.</summary>
@@ -95,9 +95,9 @@ namespace SevenUI
             PickerPanel.Stretch(holder);
             Divider = ui.NewImage("Divider", holder, Palette.Divider);
 
-            DetailsName                 = ui.AddText("Name", holder, 19.447289f, Palette.Text);
+            DetailsName                 = ui.AddText("Name", holder, PickerPanel.NameSize, Palette.Text);
             DetailsName.fontStyle       = FontStyles.Bold;
-            DetailsDescription          = ui.AddText("Description", holder, 14.32958f, Palette.HeaderText);
+            DetailsDescription          = ui.AddText("Description", holder, PickerPanel.DescriptionSize, Palette.HeaderText);
             DetailsStats                = ui.NewStats(holder);
             // Reset after a rebuild, so the first ShowDetails always writes the new texts.
             DetailsIndex                = -1;
