@@ -173,7 +173,7 @@ namespace SevenUI
         public void Update()
         {
             bool scoreboard = hud && hud.scoreboardPanel && hud.scoreboardPanel.activeSelf;
-            if ((bool)hider)
+            if (hider)
             {
                 float alpha = scoreboard ? 0 : 1;
                 // Written only on change, and blocksRaycasts follows the alpha so hidden cards
@@ -244,7 +244,7 @@ namespace SevenUI
                 }
 
                 section.Overflow.Clear();
-                int across = 0;
+                int folded = 0;
                 bool indent = true;
                 for (int index = 0; index < section.Allies.Count; index++)
                 {
@@ -260,16 +260,16 @@ namespace SevenUI
                     else
                     {
                         // A kind with no living member still counts as one folded ally.
-                        across += Mathf.Max(1, kind.Members.Count);
+                        folded += Mathf.Max(1, kind.Members.Count);
                         // The more row indents only when every kind it folds is indented.
                         indent &= kind.Indent;
                         section.Overflow.Add(kind.Lead);
                     }
                 }
 
-                section.HiddenAllies = across;
-                hidden += across;
-                if (across > 0)
+                section.HiddenAllies = folded;
+                hidden += folded;
+                if (folded > 0)
                 {
                     int padding = PaddingLeft(kinds[0].Lead);
                     if (section.Row == null || !section.Row.Alive)
@@ -278,9 +278,9 @@ namespace SevenUI
                     }
 
                     float indentWidth = indent ? GameIndent() : 0;
-                    section.Row.Show(viewed, section.Overflow, across, padding, indentWidth);
+                    section.Row.Show(viewed, section.Overflow, folded, padding, indentWidth);
                     // A more row takes the same height as a compact card.
-                    viewed += 28.65916f;
+                    viewed += AllyCompactCard.RowHeight;
                 }
                 else
                 {
@@ -313,14 +313,14 @@ namespace SevenUI
         {
             float starting = 0;
             int sections = 0;
-            int ally = 0;
+            int blocksWithAllies = 0;
             Section leftover = null;
             foreach (Section section in active)
             {
                 if (section.Player != null)
                 {
                     starting += Height(section.Player, compact);
-                    ally += section.Allies.Count > 0 ? 1 : 0;
+                    blocksWithAllies += section.Allies.Count > 0 ? 1 : 0;
                 }
                 else
                 {
@@ -339,7 +339,7 @@ namespace SevenUI
 
             // If the player cards plus a more row for every block with allies already overflow,
             // every Shown stays 0 and all allies stay folded.
-            if (starting + 28.65916f * sections > room + SizeTolerance)
+            if (starting + AllyCompactCard.RowHeight * sections > room + SizeTolerance)
             {
                 return;
             }
@@ -350,14 +350,14 @@ namespace SevenUI
                 // The viewer's allies may use the room left after all player cards and one more
                 // row for each player block with allies. Example: room 300, two 60-high players,
                 // both with allies: 300 - 120 - 2 × 28.65916 ≈ 122.7.
-                float limit = room - starting - 28.65916f * ally;
+                float limit = room - starting - AllyCompactCard.RowHeight * blocksWithAllies;
                 own = Fill(leftover, compact, 0, limit, 0);
             }
 
             // Player heights are already in used, so each Fill below adds only that block's allies
             // and its own more row.
             float used = starting + own;
-            int later = ally;
+            int later = blocksWithAllies;
             foreach (Section section in active)
             {
                 if (section.Player != null)
@@ -375,13 +375,13 @@ namespace SevenUI
         private float Fill(Section section, bool compact, float used, float limit, int laterRows)
         {
             float starting = used;
-            float allowance = 28.65916f * laterRows;
+            float allowance = AllyCompactCard.RowHeight * laterRows;
             while (section.Shown < section.Allies.Count)
             {
                 float height = Height(section.Allies[section.Shown], compact);
                 // The last kind needs no more row after it. Any earlier kind must leave room for
                 // one, in case the following kinds fold.
-                float more = section.Shown < section.Allies.Count - 1 ? 28.65916f : 0;
+                float more = section.Shown < section.Allies.Count - 1 ? AllyCompactCard.RowHeight : 0;
                 if (used + height + more + allowance > limit + SizeTolerance)
                 {
                     break;
@@ -394,7 +394,7 @@ namespace SevenUI
             // Once any kind stays folded, this block's more row takes its height.
             if (section.Shown < section.Allies.Count)
             {
-                used += 28.65916f;
+                used += AllyCompactCard.RowHeight;
             }
 
             return used - starting;
@@ -411,7 +411,7 @@ namespace SevenUI
         /// </summary>
         private float Height(Kind kind, bool compact)
         {
-            return Compacts(kind, compact) ? 28.65916f : LookOf(kind.Lead).FullHeight;
+            return Compacts(kind, compact) ? AllyCompactCard.RowHeight : LookOf(kind.Lead).FullHeight;
         }
 
         /// <summary>
@@ -438,11 +438,11 @@ namespace SevenUI
                     continue;
                 }
 
-                Vector2 pending = rect.anchoredPosition;
+                Vector2 position = rect.anchoredPosition;
                 // Only y is written, and only when it drifts, so the layout keeps x.
-                if (Mathf.Abs(pending.y - top) > SizeTolerance)
+                if (Mathf.Abs(position.y - top) > SizeTolerance)
                 {
-                    rect.anchoredPosition = new Vector2(pending.x, top);
+                    rect.anchoredPosition = new Vector2(position.x, top);
                 }
             }
         }
@@ -490,7 +490,7 @@ namespace SevenUI
                 return;
             }
 
-            string plain = NameOf(master, out int counter);
+            string plain = NameOf(master, out int tier);
             if (plain == null)
             {
                 return;
@@ -498,9 +498,9 @@ namespace SevenUI
 
             // The tier name is cached per card and rebuilt only when the card's body or tier
             // changes.
-            if (!tierNames.TryGetValue(card, out (CharacterBody body, int tier, string text) stored) || stored.body != body || stored.tier != counter)
+            if (!tierNames.TryGetValue(card, out (CharacterBody body, int tier, string text) stored) || stored.body != body || stored.tier != tier)
             {
-                stored = (body, counter, DroneTier.Name(plain, body.baseNameToken, counter));
+                stored = (body, tier, DroneTier.Name(plain, body.baseNameToken, tier));
                 tierNames[card] = stored;
             }
 
@@ -584,17 +584,17 @@ namespace SevenUI
             foreach (AllyCardController card in cards)
             {
                 CharacterMaster master = card.sourceMaster;
-                int counter = 0;
+                int tier = 0;
                 // Players, and every ally when grouping is off, get a null name and so always
                 // start their own kind.
-                string name = groups && master && !master.playerCharacterMasterController ? NameOf(master, out counter) : null;
+                string name = groups && master && !master.playerCharacterMasterController ? NameOf(master, out tier) : null;
                 CharacterMaster owner = master && master.minionOwnership ? master.minionOwnership.ownerMaster : null;
                 Kind kind = null;
                 if (name != null)
                 {
                     foreach (Kind existing in kinds)
                     {
-                        if (existing.Name == name && existing.Tier == counter && existing.Leader == owner)
+                        if (existing.Name == name && existing.Tier == tier && existing.Leader == owner)
                         {
                             kind = existing;
                             break;
@@ -607,7 +607,7 @@ namespace SevenUI
                     kind = spareKinds.Count > 0 ? spareKinds.Pop() : new Kind();
                     kind.Lead = card;
                     kind.Leader = owner;
-                    kind.Tier = counter;
+                    kind.Tier = tier;
                     kind.Name = name;
                     kinds.Add(kind);
                 }
@@ -672,13 +672,13 @@ namespace SevenUI
             }
 
             // pool[0] is kept for the viewer's own allies, so players take indices from 1 and
-            // columns ends one past the last player.
-            int columns = 1;
+            // sections ends one past the last player.
+            int sections = 1;
             foreach (Kind kind in unsorted)
             {
                 if (IsPlayer(kind))
                 {
-                    SectionAt(columns++).Player = kind;
+                    SectionAt(sections++).Player = kind;
                 }
             }
 
@@ -689,16 +689,16 @@ namespace SevenUI
             {
                 if (!IsPlayer(kind))
                 {
-                    OwnerOf(kind, columns).Allies.Add(kind);
+                    OwnerOf(kind, sections).Allies.Add(kind);
                 }
             }
 
-            // Visits players' sections first and the viewer's last: offset % columns reaches 0
-            // only at offset == columns. With two players, columns is 3 and the order is pool[1],
+            // Visits players' sections first and the viewer's last: offset % sections reaches 0
+            // only at offset == sections. With two players, sections is 3 and the order is pool[1],
             // pool[2], pool[0].
-            for (int offset = 1; offset <= columns; offset++)
+            for (int offset = 1; offset <= sections; offset++)
             {
-                Section section = pool[offset % columns];
+                Section section = pool[offset % sections];
                 if (section.Player == null && section.Allies.Count == 0)
                 {
                     continue;
@@ -779,10 +779,9 @@ namespace SevenUI
             }
 
             chat.GetWorldCorners(corners);
-            Transform parent = container;
             // corners[1] is the chat box's top-left corner, moved into the container's space to
             // compare with rect.yMax.
-            float chatTop = parent.InverseTransformPoint(corners[1]).y;
+            float chatTop = container.InverseTransformPoint(corners[1]).y;
             // Example: yMax 0 and a chat top of -400 give 400 - ChatGap, unless the settled height
             // is smaller.
             return Mathf.Min(settled, container.rect.yMax - chatTop - ChatGap);

@@ -66,15 +66,15 @@ internal static class EquipmentDescriptions
     public static string Body(EquipmentDef equipment, EquipmentIcon icon)
     {
         TooltipProvider provider = icon.tooltipProvider;
-        string name = Language.GetString(equipment.descriptionToken);
+        string description = Language.GetString(equipment.descriptionToken);
         string text = provider ? provider.overrideBodyText : null;
         // Without an override there is nothing to upgrade, so the plain description is returned.
-        if (string.IsNullOrEmpty(text)) return name;
+        if (string.IsNullOrEmpty(text)) return description;
         // An override that starts with the description already carries whatever was added to it.
-        if (text.StartsWith(name, StringComparison.Ordinal)) return text;
+        if (text.StartsWith(description, StringComparison.Ordinal)) return text;
         // The result is null when LookingGlass is absent or failed, and that falls back to the
         // plain description.
-        return WithStats(equipment, icon.targetInventory) ?? name;
+        return WithStats(equipment, icon.targetInventory) ?? description;
     }
 
     private static bool Current(EquipmentDef equipment, TooltipProvider provider)

@@ -166,14 +166,13 @@ namespace SevenUI
 		{
 			var rect = UiFactory.NewObject(ReadoutName, healthBar.transform);
 			var obj = rect.gameObject;
-			var self = (RectTransform)obj.transform;
-			self.anchorMin = new Vector2(0f, 1f);
-			self.anchorMax = Vector2.one;
-			self.pivot = new Vector2(0.5f, 0.5f);
+			rect.anchorMin = new Vector2(0f, 1f);
+			rect.anchorMax = Vector2.one;
+			rect.pivot = new Vector2(0.5f, 0.5f);
 			// A line box taller than the text, pivoted at its middle, so anchoredPosition sets its
 			// midline TextBaseline above the bar's top.
-			self.sizeDelta = new Vector2(0f, LineBox);
-			self.anchoredPosition = new Vector2(0f, TextBaseline);
+			rect.sizeDelta = new Vector2(0f, LineBox);
+			rect.anchoredPosition = new Vector2(0f, TextBaseline);
 			var readout = obj.AddComponent<PlayerHealthReadout>();
 			readout.Bar = healthBar;
 			readout.Health = AddLabel(obj.transform, "Health", TextAlignmentOptions.BaselineLeft, HealthFontSize, fontFrom);
@@ -188,10 +187,9 @@ namespace SevenUI
 		{
 			var rect = UiFactory.NewObject(name, parent);
 			var obj = rect.gameObject;
-			var self = (RectTransform)obj.transform;
-			self.anchorMin = Vector2.zero;
-			self.anchorMax = Vector2.one;
-			self.offsetMin = self.offsetMax = Vector2.zero;
+			rect.anchorMin = Vector2.zero;
+			rect.anchorMax = Vector2.one;
+			rect.offsetMin = rect.offsetMax = Vector2.zero;
 			var label = obj.AddComponent<TextMeshProUGUI>();
 			if (fontFrom)
 			{
@@ -294,10 +292,10 @@ namespace SevenUI
 			// The root's height becomes BarsHeight, measured up from its bottom edge.
 			self.offsetMax = new Vector2(self.offsetMax.x, self.offsetMin.y + BarsHeight);
 			// healthWidth is LevelWidth plus LevelGap: 53.224155 + 12.282497 = 65.50665.
-			const float healthWidth = 65.50665f;
+			const float healthWidth = LevelWidth + LevelGap;
 			// healthBottom is the experience bar plus the gap above it: 4.094166 + 4.094166 =
 			// 8.188332.
-			const float healthBottom = 8.188332f;
+			const float healthBottom = ExpHeight + BarGap;
 			// The cluster is stretched over the root, so its children anchor against the root's
 			// rect.
 			Anchor(bars.Find(LevelClusterPath), Vector2.zero, Vector2.one, Vector2.zero, Vector2.zero);

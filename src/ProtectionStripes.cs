@@ -38,7 +38,7 @@ namespace SevenUI
                 stripes = NewStripes(container);
             }
             Refresh(container);
-            Image deposit = null;
+            Image prediction = null;
             int border = -1;
             foreach (Image layer in bars)
             {
@@ -48,7 +48,7 @@ namespace SevenUI
                 }
                 if (layer.sprite == FlatSprite.ProtectionHatch)
                 {
-                    deposit = layer;
+                    prediction = layer;
                 }
                 else if (layer.sprite == FlatSprite.White || layer.sprite == FlatSprite.Hatch)
                 {
@@ -58,23 +58,23 @@ namespace SevenUI
                 }
             }
             // The stripes are shown only while the prediction layer is.
-            stripes.enabled = deposit;
-            if (!deposit)
+            stripes.enabled = prediction;
+            if (!prediction)
             {
                 return;
             }
             Tint(Bar.barInfoCollection.trailingOverHealthbarInfo.color);
-            RectTransform colorBar = deposit.rectTransform;
-            RectTransform offset = stripes.rectTransform;
+            RectTransform predictionRect = prediction.rectTransform;
+            RectTransform stripesRect = stripes.rectTransform;
             // Values are compared first so unchanged frames write nothing to the rect.
-            if (offset.anchorMin != colorBar.anchorMin || offset.anchorMax != colorBar.anchorMax
-                || offset.sizeDelta != colorBar.sizeDelta || offset.anchoredPosition != colorBar.anchoredPosition)
+            if (stripesRect.anchorMin != predictionRect.anchorMin || stripesRect.anchorMax != predictionRect.anchorMax
+                || stripesRect.sizeDelta != predictionRect.sizeDelta || stripesRect.anchoredPosition != predictionRect.anchoredPosition)
             {
-                offset.anchorMin = colorBar.anchorMin;
-                offset.anchorMax = colorBar.anchorMax;
-                offset.pivot = colorBar.pivot;
-                offset.sizeDelta = colorBar.sizeDelta;
-                offset.anchoredPosition = colorBar.anchoredPosition;
+                stripesRect.anchorMin = predictionRect.anchorMin;
+                stripesRect.anchorMax = predictionRect.anchorMax;
+                stripesRect.pivot = predictionRect.pivot;
+                stripesRect.sizeDelta = predictionRect.sizeDelta;
+                stripesRect.anchoredPosition = predictionRect.anchoredPosition;
             }
             int above = stripes.transform.GetSiblingIndex();
             // Moving up to the border index slides the border layer down one place. For example,
@@ -115,9 +115,9 @@ namespace SevenUI
         {
             // A bar in the plain health colour gets the untinted hatch in white. Any other colour
             // gets the tinted hatch in the bar's colour, with alpha forced to 1.
-            bool titan = SameColor(health, Palette.Health);
-            Sprite sprite = titan ? FlatSprite.ProtectionHatch : FlatSprite.TintedProtectionHatch;
-            Color colour = titan ? Color.white : new Color(health.r, health.g, health.b, 1f);
+            bool plainHealth = SameColor(health, Palette.Health);
+            Sprite sprite = plainHealth ? FlatSprite.ProtectionHatch : FlatSprite.TintedProtectionHatch;
+            Color colour = plainHealth ? Color.white : new Color(health.r, health.g, health.b, 1f);
             // Assigning only on change avoids marking the graphic dirty every frame.
             if (stripes.sprite != sprite)
             {

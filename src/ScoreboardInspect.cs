@@ -120,7 +120,7 @@ namespace SevenUI
         private readonly HashSet<UnityEngine.Object> captured = new HashSet<UnityEngine.Object>();
         private Transform boardRoot;
         private Image iconVisual;
-        // Nothing inspectable yet, or the fade that was holding the panel transparent.
+        // When the panel was first seen shown, for the dump delay; -1 while it is hidden.
         private float shownSince = -1f;
         private bool dumped;
         private bool reportedFade;
@@ -172,8 +172,8 @@ namespace SevenUI
                 // The inspection's direct parent keeps its children at their own width and centres
                 // them at the top. The other parts stretch their children across and align them
                 // upper left. A missing first child is passed as null and skipped by Control.
-                var why = part == inspection.parent;
-                Control(part, !why, false, why ? TextAnchor.UpperCenter : TextAnchor.UpperLeft,
+                var isParent = part == inspection.parent;
+                Control(part, !isParent, false, isParent ? TextAnchor.UpperCenter : TextAnchor.UpperLeft,
                     0, 0, null, part == gap ? BoardGap : 0);
             }
 
@@ -197,14 +197,14 @@ namespace SevenUI
 
             // The icon fixed square, since the box no longer centres it, and its background filling
             // it, since an icon with transparent edges puts the strip behind it on show.
-            var container2 = box ? box.Find(IconContainerName) : null;
-            var icon = container2 ? container2.Find(IconBackgroundName) : null;
-            Fixed(container2, IconSize);
-            Fixed(icon, IconSize);
-            Control(container2, true, true, TextAnchor.UpperLeft, 0, 0, null);
-            Control(icon, true, true, TextAnchor.MiddleCenter, IconInset, IconInset, null);
+            var iconContainer = box ? box.Find(IconContainerName) : null;
+            var iconBackground = iconContainer ? iconContainer.Find(IconBackgroundName) : null;
+            Fixed(iconContainer, IconSize);
+            Fixed(iconBackground, IconSize);
+            Control(iconContainer, true, true, TextAnchor.UpperLeft, 0, 0, null);
+            Control(iconBackground, true, true, TextAnchor.MiddleCenter, IconInset, IconInset, null);
             var visual = controller.InspectVisual;
-            if (visual && icon)
+            if (visual && iconBackground)
             {
                 recorder.RecordRect(visual.rectTransform);
 
@@ -257,11 +257,11 @@ namespace SevenUI
                 var existing = inspection.Find(StripName);
                 strip = existing ? existing.GetComponent<Image>() : AddStrip(inspection, StripName, true, StripHeight);
             }
-            if (!footStrip && icon)
+            if (!footStrip && iconBackground)
             {
-                var existing = icon.Find(FootStripName);
+                var existing = iconBackground.Find(FootStripName);
                 footStrip = existing ? existing.GetComponent<Image>()
-                    : AddStrip(icon, FootStripName, false, FootStripHeight);
+                    : AddStrip(iconBackground, FootStripName, false, FootStripHeight);
             }
 
             WatchSidecar(controller);
@@ -396,12 +396,12 @@ namespace SevenUI
                 var shaded = GameColors.ToCanvas(gameTitleColor);
                 // Only the RGB is shaded, and the alpha the fade left on the title is kept. The
                 // strips take the shaded colour with its own alpha.
-                var shaded2 = new Color(shaded.r, shaded.g, shaded.b, gameColor.a);
-                shadedTitleColor = shaded2;
+                var titleColor = new Color(shaded.r, shaded.g, shaded.b, gameColor.a);
+                shadedTitleColor = titleColor;
                 titleShaded = true;
-                if (gameColor != shaded2)
+                if (gameColor != titleColor)
                 {
-                    title.color = shaded2;
+                    title.color = titleColor;
                 }
                 if (strip && strip.color != shaded)
                 {
@@ -1178,26 +1178,26 @@ namespace SevenUI
             }
             var token = descriptionToken ? descriptionToken.token : null;
             var item = ItemByDescription(token);
-            var item2 = item ? item.itemIndex : ItemIndex.None;
+            var itemIndex = item ? item.itemIndex : ItemIndex.None;
             // This line follows the targeted master, or the first local user's master, and never a
             // clicked row.
             var master = hud && hud.targetMaster ? hud.targetMaster
                 : LocalUserManager.GetFirstLocalUser()?.cachedMaster;
             var inventory = master ? master.inventory : null;
             int into, originals;
-            Corruption.Counts(item2, inventory, out into, out originals);
+            Corruption.Counts(itemIndex, inventory, out into, out originals);
             // The counts are the change key. The texts are rebuilt only when the item or a count
             // changes.
-            if (item2 == corruptionItem && into == corruptionInto && originals == corruptionOriginals)
+            if (itemIndex == corruptionItem && into == corruptionInto && originals == corruptionOriginals)
             {
                 return;
             }
-            corruptionItem = item2;
+            corruptionItem = itemIndex;
             corruptionInto = into;
             corruptionOriginals = originals;
             // WithCorrupts merges this text into the description.
-            corruptsText = Corruption.Corrupts(item2, inventory);
-            var line = Corruption.Line(item2, inventory);
+            corruptsText = Corruption.Corrupts(itemIndex, inventory);
+            var line = Corruption.Line(itemIndex, inventory);
             corruptionText.text = line;
             // The line is shown only when it has text.
             if (corruptionText.gameObject.activeSelf != (line.Length > 0))
