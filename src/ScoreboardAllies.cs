@@ -437,7 +437,7 @@ namespace SevenUI
             RectTransform slot = UiFactory.NewImage("PortraitSlot", header.transform, Palette.ItemSlot).rectTransform;
             StatsSection.TopLeft(slot, PaddingX, BarHeight, HeaderPortrait, HeaderPortrait);
             headerPortrait = NewPortrait(slot);
-            headerLabel = NewText("Label", header.transform, 11f, Palette.HeaderText);
+            headerLabel = NewText("Label", header.transform, HeaderStyle.FontSize, Palette.HeaderText);
             HeaderStyle.Apply(headerLabel);
             headerLabel.alignment = TextAlignmentOptions.MidlineLeft;
             UiFactory.Stretch(headerLabel.rectTransform, Vector2.zero, Vector2.one,
@@ -567,7 +567,7 @@ namespace SevenUI
             // columns.
             var columns = Mathf.Max(1, Mathf.FloorToInt((inner + TileGap) / (TileMinWidth + TileGap)));
             // The tiles share the full width.
-            var tile = (inner - (columns - 1) * TileGap) / columns;
+            var tileWidth = (inner - (columns - 1) * TileGap) / columns;
 
             var yDown = StripHeight + HeaderHeight + PaddingY;
             for (var i = 0; i < tileCount; i++)
@@ -575,10 +575,10 @@ namespace SevenUI
                 var col = i % columns;
                 var row = i / columns;
                 Tile box = tiles[i];
-                StatsSection.TopLeft(box.Rect, PaddingX + col * (tile + TileGap), yDown + row * (TileHeight + TileGap), tile, TileHeight);
+                StatsSection.TopLeft(box.Rect, PaddingX + col * (tileWidth + TileGap), yDown + row * (TileHeight + TileGap), tileWidth, TileHeight);
 
                 var textLeft = TileInset + TilePortrait + TileTextGap;
-                var textWidth = Mathf.Max(0f, tile - textLeft - TileInset);
+                var textWidth = Mathf.Max(0f, tileWidth - textLeft - TileInset);
                 StatsSection.TopLeft(box.Label.rectTransform, textLeft, TileNameTop, textWidth, 1.25f * TileNameSize);
                 StatsSection.TopLeft(box.Bar, textLeft, BarTop, textWidth, BarHeight);
                 LayOutSegments(box, textWidth);
@@ -652,19 +652,19 @@ namespace SevenUI
         // fill, at the average over all of them.
         private static void ShowHealth(Tile tile, Kind kind)
         {
-            var ids = kind.Members.Count;
-            if (ids > MaxSegments)
+            var count = kind.Members.Count;
+            if (count > MaxSegments)
             {
                 var total = 0f;
                 foreach (CharacterMaster member in kind.Members) total += HealthOf(member);
                 // Members without a body count as empty in the average. The one shown segment is
                 // Fills[0].
-                SetFill(tile.Fills[0], total / ids);
+                SetFill(tile.Fills[0], total / count);
                 return;
             }
 
             // Member i always fills segment i.
-            for (var i = 0; i < ids && i < tile.Fills.Count; i++) SetFill(tile.Fills[i], HealthOf(kind.Members[i]));
+            for (var i = 0; i < count && i < tile.Fills.Count; i++) SetFill(tile.Fills[i], HealthOf(kind.Members[i]));
         }
 
         private static float HealthOf(CharacterMaster member)

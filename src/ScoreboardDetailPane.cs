@@ -128,8 +128,7 @@ internal sealed class ScoreboardDetailPane {
     /// </summary>
     public void Show(ItemIcon shown, IReadOnlyList<ScoreboardItemGrid> grids) {
         ItemDef item = ItemCatalog.GetItemDef(shown.itemIndex);
-        bool haveItem = item;
-        if (!haveItem) {
+        if (!item) {
             return;
         }
         Describe(
@@ -160,11 +159,11 @@ internal sealed class ScoreboardDetailPane {
         EquipmentDef equipment,
         EquipmentIcon shown,
         IReadOnlyList<ScoreboardItemGrid> grids) {
-        Color label = equipment.isLunar
+        Color color = equipment.isLunar
             ? Palette.CountLunar
             : equipment.isBoss ? Palette.CountBoss : Palette.Equipment;
         Texture iconTexture = EquipmentIcons.Get(equipment.equipmentIndex);
-        Describe(label, iconTexture,
+        Describe(color, iconTexture,
             EquipmentDescriptions.Title(equipment, shown.tooltipProvider),
             EquipmentDescriptions.Body(equipment, shown));
         // Set after Describe, because Describe clears all three indexes.
@@ -248,9 +247,9 @@ internal sealed class ScoreboardDetailPane {
         title.text = titleText;
         title.color = color;
         // Splits the body into the description text and the stats part.
-        ItemStatsText.Parts body2 = ItemStatsText.Split(body);
-        description.text = body2.Description;
-        stats.Set(body2);
+        ItemStatsText.Parts parts = ItemStatsText.Split(body);
+        description.text = parts.Description;
+        stats.Set(parts);
     }
 
     // One player holding the shown item, equipment or key item: the portrait and which player.

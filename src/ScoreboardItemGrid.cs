@@ -385,7 +385,7 @@ namespace SevenUI
             recorder.Add(rect.gameObject);
             // The outline is switched on once; the box is shown and hidden
             // through SetActive.
-            ((Behaviour)PixelOutline.Add(rect, "Outline", Palette.Accent, HighlightEdge)).enabled = true;
+            PixelOutline.Add(rect, "Outline", Palette.Accent, HighlightEdge).enabled = true;
             return rect;
         }
 

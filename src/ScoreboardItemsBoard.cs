@@ -34,7 +34,7 @@ namespace SevenUI
         readonly List<ScoreboardItemGrid> grids = new List<ScoreboardItemGrid>();
         readonly List<ScoreboardItemGrid> previous = new List<ScoreboardItemGrid>();
         readonly List<ScoreboardStrip> found = new List<ScoreboardStrip>();
-        float plainRow = 94.16582f;
+        float plainRow = ScoreboardStyler.RowHeight;
         bool stale = true;
 
         StyleRecorder recorder;
@@ -213,7 +213,7 @@ namespace SevenUI
             }
             if (allies.Update(grids))
             {
-                plainRow = allies.LineShown ? 127.394066f : 94.16582f;
+                plainRow = allies.LineShown ? ScoreboardStyler.AlliesRowHeight : ScoreboardStyler.RowHeight;
                 changed = true;
             }
             // Runs before layout so a newly selected row's tab is laid out this frame.
@@ -319,9 +319,9 @@ namespace SevenUI
             // collapse.
             if (!panel) return float.PositiveInfinity;
             // The top of the rows in panel space, minus the panel's bottom edge.
-            Vector3 bottom = panel.InverseTransformPoint(
+            Vector3 rowsTop = panel.InverseTransformPoint(
                 strips.TransformPoint(new Vector3(0f, strips.rect.yMax, 0f)));
-            return bottom.y - panel.rect.yMin;
+            return rowsTop.y - panel.rect.yMin;
         }
 
         // Sizes the slots shared across every row for the panel height and width.
@@ -330,8 +330,8 @@ namespace SevenUI
             float innerWidth = width - rowsPadding.left - rowsPadding.right;
             // The width left for items beside the 425.32245 stats column, never below one largest
             // slot. Example: inner width 1200 gives 1200 - 425.32245 - 20 = 754.68.
-            float across = Mathf.Max(40.941658f, innerWidth - 425.32245f - 20f);
-            float bareAcross = Mathf.Max(40.941658f, innerWidth - 425.32245f - 32f);
+            float across = Mathf.Max(ScoreboardItemGrid.FullSlot, innerWidth - ScoreboardStyler.RowItemsLeft - 20f);
+            float bareAcross = Mathf.Max(ScoreboardItemGrid.FullSlot, innerWidth - ScoreboardStyler.RowItemsLeft - 32f);
             float spacing = rowsGroup ? rowsGroup.spacing : 0f;
             float size = SlotSize(candidate => ExpandedHeight(candidate, across), limit);
 
@@ -376,12 +376,12 @@ namespace SevenUI
                 if (grid.Row) grid.Row.InTab = grid == open;
 
                 ShowPart(grid.Cell, full);
-                grid.FitBackground(collapsed ? 425.32245f : (float?)null);
+                grid.FitBackground(collapsed ? ScoreboardStyler.RowItemsLeft : (float?)null);
                 if (full)
                 {
                     // Only the open grid sets itemsHeight, using the same 32 margin as RowHeight.
                     if (collapsed) itemsHeight = 32f + boardItemHeight;
-                    else StatsSection.TopLeft(grid.Cell, 425.32245f, TabInset, across, boardItemHeight);
+                    else StatsSection.TopLeft(grid.Cell, ScoreboardStyler.RowItemsLeft, TabInset, across, boardItemHeight);
                 }
             }
 
@@ -399,13 +399,13 @@ namespace SevenUI
             float runTop = Mathf.Min(tabTop, top + Mathf.Max(rowsHeight, itemsHeight) - itemsHeight);
             // The shelf reaches at least to the bottom of the open row.
             float shelfBottom = Mathf.Max(runTop + itemsHeight, tabTop + plainRow);
-            float shelfRight = rowsPadding.left + 425.32245f;
+            float shelfRight = rowsPadding.left + ScoreboardStyler.RowItemsLeft;
             float seatedWidth = Mathf.Clamp(open.LineWidth(size, across), 0f, across);
             // The open cell sits at tabTop, so y is relative to it. x is the stats width 425.32245
             // plus TabInset 16 (that is, 441.32245), plus half the unused width, which centres the
             // items in across.
             StatsSection.TopLeft(open.Cell,
-                441.32245f + (across - seatedWidth) / 2f,
+                ScoreboardStyler.RowItemsLeft + TabInset + (across - seatedWidth) / 2f,
                 runTop - tabTop + TabInset,
                 seatedWidth, itemsHeight - 32f);
             tab.gameObject.SetActive(true);
@@ -668,7 +668,7 @@ namespace SevenUI
             if (pane.Shown)
             {
                 pane.Place(17.400204f, PaneInset, 314.22723f);
-                top = SmallestRowsSlot + pane.Height;
+                top = PaneInset * 2f + pane.Height;
             }
             // The board must reach as far as the pane (net of the base top and bottom padding) and
             // the open tab's items. Only the shortfall against rowsHeight is added. Example: top
