@@ -30,7 +30,7 @@ namespace SevenUI
         /// <summary>
         /// One pixel: the canvas scale times one.
         /// </summary>
-        private const float OutlineEdge = 1.0235415f;
+        private const float OutlineEdge = Canvas;
         /// <summary>
         /// Two pixels: 2 × 1.0235415 = 2.047083, so the accent stroke is two whole pixels wide.
         /// </summary>

@@ -157,7 +157,7 @@ namespace SevenUI
 
                 SetIfPresent(material, ShaderUtilities.ID_UnderlayOffsetX, 0f);
                 SetIfPresent(material, ShaderUtilities.ID_UnderlayOffsetY, 0f);
-                SetIfPresent(material, ShaderUtilities.ID_UnderlayDilate, 0.5f);
+                SetIfPresent(material, ShaderUtilities.ID_UnderlayDilate, ShadowDilate);
                 SetIfPresent(material, ShaderUtilities.ID_UnderlaySoftness, ShadowSoftness);
                 ShadowedMaterials[source] = material;
             }
@@ -288,9 +288,9 @@ namespace SevenUI
 
             return ColorTag.Replace(text, match =>
             {
-                Color32 stand = Parse(match.Groups["hex"].Value);
+                Color32 game = Parse(match.Groups["hex"].Value);
                 // The replacement carries RGB only, so a mapped tag always comes out opaque.
-                return Lookup().TryGetValue(stand, out Color canvas)
+                return Lookup().TryGetValue(game, out Color canvas)
                     ? "<color=#" + ColorUtility.ToHtmlStringRGB(canvas) + ">"
                     : match.Value;
             });
@@ -420,16 +420,16 @@ namespace SevenUI
             TMP_FontAsset current = HGTextMeshProUGUI.defaultLanguageFont;
             // The gate is open when there is no language default font, or when that default is
             // still the game's font.
-            bool gated = !current || current.name.StartsWith(GameFontPrefix);
+            bool gateOpen = !current || current.name.StartsWith(GameFontPrefix);
 
-            TMP_Text wallet = GameFontText();
+            TMP_Text corruption = GameFontText();
             // Inactive texts are included, so hidden HUD parts are swapped before they appear.
             root.GetComponentsInChildren(true, scratch);
             foreach (TMP_Text text in scratch)
             {
                 // The corruption readout is put back on every pass, because the HUD's target body
                 // can change between passes.
-                if (wallet && text == wallet)
+                if (corruption && text == corruption)
                 {
                     RestoreOne(text);
                     continue;
@@ -452,10 +452,10 @@ namespace SevenUI
                 }
 
                 // Only HGTextMeshProUGUI can follow the language default font.
-                bool languageFont = text is HGTextMeshProUGUI polled && polled.useLanguageDefaultFont;
+                bool languageFont = text is HGTextMeshProUGUI hgText && hgText.useLanguageDefaultFont;
                 // A text that follows the language's default font is left alone once that default
                 // is no longer the game's own font.
-                if (languageFont && !gated)
+                if (languageFont && !gateOpen)
                 {
                     continue;
                 }

@@ -58,7 +58,7 @@ namespace SevenUI
         public virtual int ColumnCap => 0;
 
         /// <summary>The narrowest the strip is.</summary>
-        public virtual float MinWidth => 307.06244f;
+        public virtual float MinWidth => PickerPanel.MinPanelWidth;
 
         public virtual bool Exchanges => false;
 

@@ -68,7 +68,7 @@ namespace SevenUI
             entries.Clear();
 
             string title = null;
-            foreach (var raw in (text ?? "").Split('\n'))
+            foreach (var raw in (text ?? "").Split(LineBreak))
             {
                 // Rich-text tags are stripped and blank lines skipped.
                 var line = Tags.Replace(raw, "").Trim();
@@ -77,7 +77,7 @@ namespace SevenUI
                     continue;
                 }
 
-                var colon = line.IndexOf(':');
+                var colon = line.IndexOf(NameEnd);
                 // Only a colonless line before any entry becomes the title. Later colonless lines
                 // become names with an empty value.
                 if (title == null && entries.Count == 0 && colon < 0)
@@ -112,8 +112,8 @@ namespace SevenUI
                 var column = i % 2;
                 if (i >= 2)
                 {
-                    columnNames[column].Append('\n');
-                    columnValues[column].Append('\n');
+                    columnNames[column].Append(LineBreak);
+                    columnValues[column].Append(LineBreak);
                 }
 
                 columnNames[column].Append(entries[i].Name);
