@@ -82,8 +82,8 @@ internal sealed class AllyKindParts {
     public void Update(AllyCardController card, List<CharacterMaster> members) {
         // While grouped the dead image stays off; Remove works it out again from the card's own
         // master.
-        var died = card.healthBar ? card.healthBar.deadImage : null;
-        if (died && died.enabled) died.enabled = false;
+        var deadImage = card.healthBar ? card.healthBar.deadImage : null;
+        if (deadImage && deadImage.enabled) deadImage.enabled = false;
 
         int allies = members.Count;
         string name = card.nameLabel ? card.nameLabel.text : "";

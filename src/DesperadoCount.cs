@@ -44,7 +44,7 @@ namespace SevenUI
 
         // The font size and font asset the caption was last laid out at, so it's laid out
         // again when either changes.
-        private float laidOutFont;
+        private float laidOutFontSize;
         private TMP_FontAsset laidOutFontAsset;
 
         // The body and special def last looked at, so the skill check is only made again
@@ -182,8 +182,8 @@ namespace SevenUI
         {
             laidOutFontAsset = count.font;
 
-            // laidOutFont starts at 0, so the first Layout always reads the scale.
-            if (!Mathf.Approximately(count.fontSize, laidOutFont))
+            // laidOutFontSize starts at 0, so the first Layout always reads the scale.
+            if (!Mathf.Approximately(count.fontSize, laidOutFontSize))
             {
                 float perUnit = row.PixelsPer(slot);
 
@@ -194,15 +194,15 @@ namespace SevenUI
                 }
             }
 
-            laidOutFont = count.fontSize;
+            laidOutFontSize = count.fontSize;
 
-            float text = count.preferredWidth;
+            float textWidth = count.preferredWidth;
             // The icon plus its gap, in local units.
             float iconWidth = icon ? (IconSize + IconGap) / perUnit : 0f;
 
             // Icon and count together are centred on the slot's middle.
-            float reach = (iconWidth + text) * Half;
-            count.rectTransform.sizeDelta = new Vector2(text, count.rectTransform.sizeDelta.y);
+            float reach = (iconWidth + textWidth) * Half;
+            count.rectTransform.sizeDelta = new Vector2(textWidth, count.rectTransform.sizeDelta.y);
             Vector2 position = count.rectTransform.anchoredPosition;
             count.rectTransform.anchoredPosition = new Vector2(reach, position.y);
 

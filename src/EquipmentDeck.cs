@@ -82,15 +82,15 @@ internal sealed class EquipmentDeck
         }
 
         // The label is parented to the head icon so it slides with the head during a swap.
-        TMP_Text shortCooldown = NewLabel("Cooldown", icons[0].rectTransform, main.cooldownText);
-        SetAnchors(shortCooldown.rectTransform, Vector2.zero, Vector2.one);
-        shortCooldown.fontSize = row.FontSize(shortCooldown.transform, CooldownFontSize);
-        shortCooldown.fontStyle = FontStyles.Bold;
-        shortCooldown.alignment = TextAlignmentOptions.Center;
-        shortCooldown.gameObject.AddComponent<CondensedText>();
+        TMP_Text label = NewLabel("Cooldown", icons[0].rectTransform, main.cooldownText);
+        SetAnchors(label.rectTransform, Vector2.zero, Vector2.one);
+        label.fontSize = row.FontSize(label.transform, CooldownFontSize);
+        label.fontStyle = FontStyles.Bold;
+        label.alignment = TextAlignmentOptions.Center;
+        label.gameObject.AddComponent<CondensedText>();
         // It is shown only while the alternate icon's cooldown text is showing.
-        shortCooldown.gameObject.SetActive(false);
-        cooldown = shortCooldown;
+        label.gameObject.SetActive(false);
+        cooldown = label;
 
         Image arrow = NewObject(ArrowName, root).gameObject.AddComponent<Image>();
         arrow.sprite = FlatIcons.Down;
@@ -165,9 +165,9 @@ internal sealed class EquipmentDeck
 
         // The head mirrors the alternate icon's cooldown text while that text is showing.
         TMP_Text shown = alternate.cooldownText;
-        bool stocked = shown && shown.gameObject.activeSelf && icons[0].texture;
-        if (cooldown.gameObject.activeSelf != stocked) cooldown.gameObject.SetActive(stocked);
-        if (stocked && cooldown.text != shown.text) cooldown.text = shown.text;
+        bool showsCooldown = shown && shown.gameObject.activeSelf && icons[0].texture;
+        if (cooldown.gameObject.activeSelf != showsCooldown) cooldown.gameObject.SetActive(showsCooldown);
+        if (showsCooldown && cooldown.text != shown.text) cooldown.text = shown.text;
         // Sampled whatever the deck is doing: the swap reads the last frame's head, which is what was on screen.
         lastNext = icons[0].texture;
 
@@ -259,8 +259,8 @@ internal sealed class EquipmentDeck
 
         // The growing icon starts in the head's box and eases out to fill the whole slot, from (0,
         // 0) to (1, 1).
-        IconBox(0, out Vector2 greeterMin, out Vector2 greeterMax);
-        SetAnchors(growing.rectTransform, Vector2.Lerp(greeterMin, Vector2.zero, eased), Vector2.Lerp(greeterMax, Vector2.one, eased));
+        IconBox(0, out Vector2 headMin, out Vector2 headMax);
+        SetAnchors(growing.rectTransform, Vector2.Lerp(headMin, Vector2.zero, eased), Vector2.Lerp(headMax, Vector2.one, eased));
 
         // Each icon slides down from the slot behind it; the last one comes out of the whole slot.
         for (int i = 0; i < MaxShown; i++)

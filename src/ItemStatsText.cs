@@ -48,15 +48,15 @@ namespace SevenUI
             }
 
             // A size wrapper around the whole text comes off first.
-            var decoded = SizeWrapper.Match(text.Trim());
-            var body = decoded.Success ? decoded.Groups["inner"].Value : text;
+            var wrapper = SizeWrapper.Match(text.Trim());
+            var body = wrapper.Success ? wrapper.Groups["inner"].Value : text;
 
             // Every pattern starts at a newline, so a stat on the very first line is never found.
             var lines = StatLine.Matches(body);
             if (lines.Count == 0)
             {
                 // No stats: only a trailing caption is dropped, and only from wrapped text.
-                result.Description = decoded.Success ? WithoutEmptyCaption(text, body) : text;
+                result.Description = wrapper.Success ? WithoutEmptyCaption(text, body) : text;
                 return result;
             }
 

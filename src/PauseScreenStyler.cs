@@ -175,7 +175,7 @@ namespace SevenUI
                 {
                     // a screen that fails to style retries only when the source UI
                     // changes underneath it, not once a frame
-                    int count = ((Transform)menu.mainPanel).hierarchyCount;
+                    int count = menu.mainPanel.hierarchyCount;
                     if (menu == attempted && count == attemptedCount)
                     {
                         return;
@@ -197,7 +197,7 @@ namespace SevenUI
                 }
 
                 ForgetMenu();
-                if (menu && menu.mainPanel && !((Transform)menu.mainPanel).Find(OptionsName + "/" + TitleName))
+                if (menu && menu.mainPanel && !menu.mainPanel.Find(OptionsName + "/" + TitleName))
                 {
                     Style(menu, barlow);
                 }
@@ -227,7 +227,7 @@ namespace SevenUI
 
         private void Style(PauseScreenController menu, bool barlowFont)
         {
-            options = ((Transform)menu.mainPanel).Find(OptionsName) as RectTransform;
+            options = menu.mainPanel.Find(OptionsName) as RectTransform;
             if (!options)
             {
                 return;

@@ -34,7 +34,7 @@ namespace SevenUI
         /// ScalerLength and Measure use this as canvas pixels per scaler unit. For example, 1.5
         /// makes a 68 px slot 45.33 scaler units.
         /// </summary>
-        private readonly float unit; // HUD scaler units per 1080 canvas pixel
+        private readonly float unit;
 
         // Relative scale differences under this are left alone.
         private const float FitTolerance = 0.01f;
@@ -108,13 +108,13 @@ namespace SevenUI
             SkillIcon[] slots = hud.skillIcons;
             RectTransform lastSlot = (RectTransform)slots[slots.Length - 1].transform;
             Rect before = InScaler(lastSlot);
-            float grabX = InScaler((RectTransform)slots[0].transform).xMin;
-            Rect barBefore = Rect.MinMaxRect(grabX, before.yMin, before.xMax, before.yMax);
+            float firstLeft = InScaler((RectTransform)slots[0].transform).xMin;
+            Rect barBefore = Rect.MinMaxRect(firstLeft, before.yMin, before.xMax, before.yMax);
 
             followed.Clear();
             float slotSide = SlotSize / unit;
             // One band is SlotSize plus Gap, 68 + 8 = 76 canvas pixels.
-            float rowBand = 76f / unit;
+            float rowBand = (SlotSize + Gap) / unit;
             for (int index = 0; index < slots.Length; index++)
             {
                 RectTransform rect = (RectTransform)slots[index].transform;
@@ -144,12 +144,12 @@ namespace SevenUI
             }
 
             // The extra buttons follow the first slot's shift.
-            float middleShift = grabX - InScaler((RectTransform)slots[0].transform).xMin;
+            float firstShift = firstLeft - InScaler((RectTransform)slots[0].transform).xMin;
             RectTransform area = extraButtons as RectTransform;
             // This applies only when the area shares the slots' parent, so the same offset means
             // the same distance.
-            if (area != null && area.parent == scaler && middleShift != 0f)
-                recorder.SetAnchoredPosition(area, area.anchoredPosition - new Vector2(middleShift, 0f));
+            if (area != null && area.parent == scaler && firstShift != 0f)
+                recorder.SetAnchoredPosition(area, area.anchoredPosition - new Vector2(firstShift, 0f));
 
             // The lookup keeps a repeated Apply from stacking a second divider.
             if (!lastSlot.Find(DividerName)) AddDivider(lastSlot, recorder);
@@ -268,7 +268,7 @@ namespace SevenUI
             }
             // The shift is measured in scaler space and converted to world space, so it holds
             // whatever the display's parent is.
-            display.position += scaler.TransformVector((Vector3)shift); // in the row's space
+            display.position += scaler.TransformVector(shift); // in the row's space
         }
 
         private Rect InScaler(System.Collections.Generic.List<RectTransform> rects)
@@ -320,10 +320,10 @@ namespace SevenUI
             // slot's own space.
             if (!keyRoot || keyRoot.parent != skill.transform || keyPer <= 0f) return;
 
-            RectTransform card = (RectTransform)skill.transform;
+            RectTransform slotRect = (RectTransform)skill.transform;
             // The key label's center sits a fixed distance under the slot's bottom edge.
-            float targetLocalY = card.rect.yMin - 12.200001f / keyPer;
-            float currentLocalY = ((Transform)card).InverseTransformPoint(keyRoot.TransformPoint(keyRoot.rect.center)).y;
+            float targetLocalY = slotRect.rect.yMin - 12.200001f / keyPer;
+            float currentLocalY = slotRect.InverseTransformPoint(keyRoot.TransformPoint(keyRoot.rect.center)).y;
             recorder.SetAnchoredPosition(keyRoot, keyRoot.anchoredPosition + new Vector2(0f, targetLocalY - currentLocalY));
         }
 

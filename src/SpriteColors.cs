@@ -68,10 +68,10 @@ namespace SevenUI
                 pixels.ReadPixels(new Rect(0, 0, SampleSize, SampleSize), 0, 0);
                 pixels.Apply(false);
 
-                var row = pixels.GetPixels32();
+                var samples = pixels.GetPixels32();
 
                 float r = 0, g = 0, b = 0, coverage = 0;
-                foreach (var p in row)
+                foreach (var p in samples)
                 {
                     var a = p.a / 255f;
                     r += p.r / 255f * a;
@@ -86,7 +86,7 @@ namespace SevenUI
                     return Color.white;
                 }
 
-                return new Color(r / coverage, g / coverage, b / coverage, coverage / row.Length);
+                return new Color(r / coverage, g / coverage, b / coverage, coverage / samples.Length);
             }
             finally
             {

@@ -165,11 +165,11 @@ namespace SevenUI
             if (icon && icon.itemIndex != ItemIndex.None)
             {
                 PickupDef pickup = PickupCatalog.GetPickupDef(PickupCatalog.FindPickupIndex(icon.itemIndex));
-                if (pickup != null) return GameColors.ToCanvas((Color32)pickup.baseColor);
+                if (pickup != null) return GameColors.ToCanvas(pickup.baseColor);
             }
             // Fallback order: the item's pickup color, then the equipment color, then the
             // provider's title color.
-            return provider.GetComponent<EquipmentIcon>() ? Palette.Equipment : GameColors.ToCanvas((Color32)provider.titleColor);
+            return provider.GetComponent<EquipmentIcon>() ? Palette.Equipment : GameColors.ToCanvas(provider.titleColor);
         }
 
         private static int StackCount(TooltipProvider provider)
