@@ -91,7 +91,7 @@ namespace SevenUI
         /// <summary>Adds the details under the options.</summary>
         public void AddDetails()
         {
-            RectTransform holder = owner.NewObject("SevenUIPickerDetails", ui.Juice);
+            RectTransform holder = owner.NewObject(PickerPanel.DetailsName, ui.Juice);
             PickerPanel.Stretch(holder);
             Divider = ui.NewImage("Divider", holder, Palette.Divider);
 

@@ -43,7 +43,7 @@ namespace SevenUI
         {
             // A null entry gets an empty description, and no pickup.
             string described = entry != null ? entry.Description(button, FullDescriptions) : "";
-            PickerButton found = new PickerButton
+            PickerButton styled = new PickerButton
             {
                 Button          = button,
                 Hover           = button as HGButton,
@@ -54,7 +54,7 @@ namespace SevenUI
             };
             // The note check and its styling both read the raw text; the parts are split from the
             // styled text.
-            found.Parts = ItemStatsText.Split(found.DescriptionText);
+            styled.Parts = ItemStatsText.Split(styled.DescriptionText);
 
             // The skin controller and tooltips are switched off through the recorder, like every
             // change here, so the game's look can be put back.
@@ -107,12 +107,12 @@ namespace SevenUI
 
             // The game's own outlines are hidden; the slot's PixelOutline marks the hovered option
             // instead.
-            Transform baseOutline = button.transform.Find("BaseOutline");
+            Transform baseOutline = button.transform.Find(PickerPanel.BaseOutlineName);
             Recorder.Disable(baseOutline ? baseOutline.GetComponent<Image>() : null);
-            Transform hover = button.transform.Find("HoverOutline");
+            Transform hover = button.transform.Find(PickerPanel.HoverOutlineName);
             Recorder.Disable(hover ? hover.GetComponent<Image>() : null);
 
-            HGButton hgButton = found.Hover;
+            HGButton hgButton = styled.Hover;
             // Nothing is recorded when there is no image to clear.
             if (hgButton && hgButton.imageOnInteractable)
             {
@@ -121,22 +121,22 @@ namespace SevenUI
                 hgButton.imageOnInteractable = null;
             }
 
-            Transform quantity = button.transform.Find("LG_Quantity");
+            Transform quantity = button.transform.Find(PickerPanel.LookingGlassCountName);
             // Only an active quantity is switched off, so restore only touches what this changed.
             if (quantity && quantity.gameObject.activeSelf)
             {
                 Recorder.SetActive(quantity.gameObject, false);
             }
 
-            Transform icon = button.transform.Find("Icon");
+            Transform icon = button.transform.Find(PickerPanel.IconName);
             if (icon)
             {
                 // Recorded before StyleSlot moves and resizes it, so the rect can be put back.
-                found.Icon = (RectTransform)icon;
-                Recorder.RecordRect(found.Icon);
+                styled.Icon = (RectTransform)icon;
+                Recorder.RecordRect(styled.Icon);
             }
 
-            return found;
+            return styled;
         }
 
         /// <summary>The tier color along a slot's bottom edge.</summary>
@@ -147,19 +147,19 @@ namespace SevenUI
             strip.anchorMax = new Vector2(1f, 0f);
             strip.pivot     = new Vector2(0.5f, 0f);
             // Spans the slot's full width along its bottom edge, at a fixed height.
-            strip.sizeDelta = new Vector2(0f, 3.0706244f);
+            strip.sizeDelta = new Vector2(0f, PickerPanel.TierStripHeight);
         }
 
         /// <summary>The collected count, drawn over the icon's corner.</summary>
         public TMP_Text AddCount(RectTransform slot)
         {
-            TMP_Text count          = AddText("Count", slot, 15.353122f, Color.white);
+            TMP_Text count          = AddText("Count", slot, PickerPanel.CountSize, Color.white);
             count.gameObject.AddComponent<CondensedText>();
             count.fontStyle         = FontStyles.Bold;
             count.alignment         = TextAlignmentOptions.BottomRight;
             // The bottom margin equals the tier strip's height, 3.0706244, so the count sits just
             // on top of the strip. The right margin is the same.
-            count.margin            = new Vector4(0f, 0f, 3.0706244f, 3.0706244f);
+            count.margin            = new Vector4(0f, 0f, PickerPanel.CountInset, PickerPanel.CountInset);
             PickerPanel.Stretch(count.rectTransform);
             return count;
         }
@@ -172,7 +172,7 @@ namespace SevenUI
             holder.anchorMax        = new Vector2(0f, 1f);
             holder.pivot            = new Vector2(0f, 1f);
             holder.anchoredPosition = Vector2.zero;
-            holder.sizeDelta        = new Vector2(14.32958f, 14.32958f);
+            holder.sizeDelta        = new Vector2(PickerPanel.CorruptMarkSize, PickerPanel.CorruptMarkSize);
 
             Image image             = holder.GetComponent<Image>();
             image.sprite            = FlatIcons.Corner;
@@ -186,15 +186,15 @@ namespace SevenUI
         public PixelOutline AddOutline(RectTransform holder)
         {
             // The default ring is Palette.Accent, 2.047083 wide.
-            return AddOutline(holder, Palette.Accent, 2.047083f);
+            return AddOutline(holder, Palette.Accent, PickerPanel.OutlineEdge);
         }
 
         /// <summary>A ring in the colour given.</summary>
         public PixelOutline AddOutline(RectTransform holder, Color color, float edge)
         {
-            PixelOutline found = PixelOutline.Add(holder, "Outline", color, edge);
-            Recorder.Add(found.gameObject);
-            return found;
+            PixelOutline outline = PixelOutline.Add(holder, "Outline", color, edge);
+            Recorder.Add(outline.gameObject);
+            return outline;
         }
 
         /// <summary>One of the panel's words, styled and anchored top-left; placed by the body, which sizes it.</summary>
@@ -232,7 +232,7 @@ namespace SevenUI
         /// <summary>The stat readout.</summary>
         public StatsSection NewStats(Transform holder)
         {
-            return new StatsSection(holder, Title, 1.0235415f, 14.32958f,
+            return new StatsSection(holder, Title, PickerPanel.Canvas, PickerPanel.DescriptionSize,
                 made => Recorder.Add(made));
         }
 
@@ -253,7 +253,7 @@ namespace SevenUI
             return text ? text.GetPreferredValues(text.text, width, 0f).y : 0f;
         }
 
-        /// <summary>Anchors a rect to the top edge, spanning the width given.</summary>
+        /// <summary>Anchors a rect to the top edge, spanning the parent's width at the height given.</summary>
         public static void AcrossTop(RectTransform rect, float height)
         {
             rect.anchorMin        = new Vector2(0f, 1f);

@@ -74,7 +74,7 @@ namespace SevenUI
                 return null;
             }
 
-            Transform mainPanel = panel.transform.Find("MainPanel");
+            Transform mainPanel = panel.transform.Find(PickerPanel.MainPanelName);
             Transform juice     = panel.buttonContainer.parent;
             // The panel must be laid out as MainPanel, then its child, then the button container,
             // with a grid layout.
