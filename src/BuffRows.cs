@@ -187,10 +187,10 @@ namespace SevenUI
 
         void StyleIcon(BuffIcon icon)
         {
-            var image = icon.rectTransform;
-            recorder.RecordRect(image);
-            image.anchorMin = image.anchorMax = Vector2.zero;
-            image.sizeDelta = new Vector2(IconSize, IconSize);
+            var iconRect = icon.rectTransform;
+            recorder.RecordRect(iconRect);
+            iconRect.anchorMin = iconRect.anchorMax = Vector2.zero;
+            iconRect.sizeDelta = new Vector2(IconSize, IconSize);
             if (!icon.stackCount) return;
             recorder.Record(icon.stackCount);
             // The game's label is hidden through alpha but stays enabled, because Timer ignores
@@ -235,7 +235,7 @@ namespace SevenUI
             var slot = content.AddComponent<Image>();
             slot.color = Palette.ItemSlot;
             slot.raycastTarget = false;
-            var stripRect = (RectTransform)UiFactory.NewObject("Strip", content.transform).gameObject.transform;
+            var stripRect = UiFactory.NewObject("Strip", content.transform);
             stripRect.anchorMin = Vector2.zero;
             stripRect.anchorMax = new Vector2(1f, 0f);
             stripRect.offsetMin = Vector2.zero;
@@ -280,12 +280,12 @@ namespace SevenUI
             child.sizeDelta = new Vector2(69.600815f, LineBox);
             var label = go.AddComponent<TextMeshProUGUI>();
             // Labels take the font of the game's buff icon prefab when it has a stack label.
-            var counted = display.buffIconPrefab
+            var prefabIcon = display.buffIconPrefab
                               ? display.buffIconPrefab.GetComponent<BuffIcon>() : null;
-            if (counted && counted.stackCount)
+            if (prefabIcon && prefabIcon.stackCount)
             {
-                label.font = counted.stackCount.font;
-                label.fontSharedMaterial = counted.stackCount.fontSharedMaterial;
+                label.font = prefabIcon.stackCount.font;
+                label.fontSharedMaterial = prefabIcon.stackCount.fontSharedMaterial;
                 HudFontSwapper.StartInGameFont(label);
             }
             label.fontSize = size;

@@ -426,7 +426,7 @@ namespace SevenUI
             }
 
             // The name check keeps a repeat call from adding a second divider.
-            if (!keyItemFit.Display.Find("SevenUISkillDivider"))
+            if (!keyItemFit.Display.Find(SkillRow.DividerName))
             {
                 row.AddDivider(keyItemFit.Display, recorder);
             }
@@ -481,7 +481,7 @@ namespace SevenUI
             var inner = leftOfRow ? icons[1].transform : icons[icons.Length - 2].transform;
 
             return new SlotFitter((RectTransform)displayRoot.transform, (RectTransform)end, (RectTransform)inner,
-                leftOfRow, 0.2647059f, recorder, follower);
+                leftOfRow, SkillRow.DividedExtraGapShare, recorder, follower);
         }
 
         private void FlattenBackground(GameObject displayRoot)
@@ -504,10 +504,10 @@ namespace SevenUI
             // its anchors.
             if (background.sizeDelta != Vector2.zero)
             {
-                var band = background.sizeDelta;
+                var size = background.sizeDelta;
                 recorder.SetAnchoredPosition(background, Vector2.zero);
                 background.sizeDelta = Vector2.zero;
-                recorder.OnRestore(() => { if (background) { background.sizeDelta = band; } });
+                recorder.OnRestore(() => { if (background) { background.sizeDelta = size; } });
             }
         }
 
@@ -589,9 +589,7 @@ namespace SevenUI
 
             foreach (var key in keys)
             {
-                var self = (Component)key;
-
-                var text = self.GetComponent<TMP_Text>();
+                var text = key.GetComponent<TMP_Text>();
                 if (text)
                 {
                     recorder.Record(text);
@@ -603,7 +601,7 @@ namespace SevenUI
                 }
 
                 // Stock draws a backdrop behind the key.
-                var parent = self.transform.parent;
+                var parent = key.transform.parent;
                 // The slot's own image is never disabled, only a backdrop between the slot and the
                 // key.
                 if (parent && parent != slot)
@@ -734,11 +732,11 @@ namespace SevenUI
 
             // Worked example, right of the row: inner spans x 0–50, end spans 60–110, share 0.2.
             // The gap is 10 + 0.2 × 50 = 20, so the box spans 130–180 at the end icon's height.
-            var next = InParent(end);
-            var kept = InParent(inner);
-            var gap = (leftOfRow ? kept.xMin - next.xMax : next.xMin - kept.xMax) + extraGapShare * next.width;
-            var x = leftOfRow ? next.xMin - gap - next.width : next.xMax + gap;
-            var box = new Rect(x, next.yMin, next.width, next.height);
+            var endBox = InParent(end);
+            var innerBox = InParent(inner);
+            var gap = (leftOfRow ? innerBox.xMin - endBox.xMax : endBox.xMin - innerBox.xMax) + extraGapShare * endBox.width;
+            var x = leftOfRow ? endBox.xMin - gap - endBox.width : endBox.xMax + gap;
+            var box = new Rect(x, endBox.yMin, endBox.width, endBox.height);
 
             // Layout is only written when the box moves.
             if (box == lastBox)
@@ -759,16 +757,16 @@ namespace SevenUI
                 return;
             }
 
-            var root = parent.rect;
+            var area = parent.rect;
             // The follower is scaled by the box's share of the parent width. It is moved so the
             // point at its anchor in the parent lands at the same point in the box. A 400-wide
             // parent and a 50-wide box give 0.125.
-            var turn = box.width / root.width;
-            var pivot = follower.anchorMin;
-            var from = root.min + Vector2.Scale(pivot, root.size);
-            var to = box.min + Vector2.Scale(pivot, box.size);
-            follower.anchoredPosition = to - from + followerPosition * turn;
-            follower.localScale = followerScale * turn;
+            var scale = box.width / area.width;
+            var anchor = follower.anchorMin;
+            var from = area.min + Vector2.Scale(anchor, area.size);
+            var to = box.min + Vector2.Scale(anchor, box.size);
+            follower.anchoredPosition = to - from + followerPosition * scale;
+            follower.localScale = followerScale * scale;
         }
 
         private Rect InParent(RectTransform rect)
