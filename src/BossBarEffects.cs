@@ -232,8 +232,7 @@ namespace SevenUI
             // healing, it lags below, so the trail range is empty. The heal segment covers
             // trailShare + HealLead to health. For example, after healing from 0.4 to 0.6, the
             // heal segment first spans 0.41 to 0.6.
-            float trailEnd = Mathf.Max(trailShare, wanted.HealthEnd);
-            wanted.TrailEnd = trailEnd;
+            wanted.TrailEnd = Mathf.Max(trailShare, wanted.HealthEnd);
             wanted.HealStart = Mathf.Min(trailShare + HealLead, wanted.HealthEnd);
             Show(wanted);
         }

@@ -71,8 +71,8 @@ namespace SevenUI
         internal static TMP_Text Find()
         {
             var user = LocalUserManager.GetFirstLocalUser();
-            var user_canvas = user is null ? null : AchievementNotificationPanel.GetUserCanvas(user);
-            var transform = user_canvas ? user_canvas.transform.Find(TextName) : null;
+            var userCanvas = user is null ? null : AchievementNotificationPanel.GetUserCanvas(user);
+            var transform = userCanvas ? userCanvas.transform.Find(TextName) : null;
             if (!transform)
             {
                 // Used only when no user canvas holds the text.

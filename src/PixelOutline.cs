@@ -59,8 +59,8 @@ namespace SevenUI
 		{
 			vh.Clear();
 			var eye = Eye;
-			var rung = rectTransform.rect;
-			if (!ScreenBox(eye, out var min, out var max) || rung.width <= 0)
+			var rect = rectTransform.rect;
+			if (!ScreenBox(eye, out var min, out var max) || rect.width <= 0)
 				return;
 
 			// Recorded before the size check, so a rect too small to frame does not mark itself
@@ -69,7 +69,7 @@ namespace SevenUI
 			drawnMax = max;
 			// Edge in screen pixels, rounded and at least one. For example, Edge 2 on a rect 100
 			// units wide that covers 150 pixels gives 3 pixels.
-			var edge = Mathf.Max(1, Mathf.Round(Edge * (max.x - min.x) / rung.width));
+			var edge = Mathf.Max(1, Mathf.Round(Edge * (max.x - min.x) / rect.width));
 			float left = Mathf.Round(min.x), right = Mathf.Round(max.x);
 			float bottom = Mathf.Round(min.y), top = Mathf.Round(max.y);
 			// When the strips would meet or overlap, nothing is drawn, and DrawnPixels and

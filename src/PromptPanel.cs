@@ -299,20 +299,20 @@ internal sealed class PromptPanel
         string text = row.ShownText ?? "";
         var cost = Cost.Match(text);
         // With no cost the price stays empty, and Fit hides price and coin.
-        string coinCost = cost.Success ? cost.Groups["cost"].Value : "";
+        string costText = cost.Success ? cost.Groups["cost"].Value : "";
 
         row.Action.text = GameColors.Retag(cost.Success ? cost.Groups["action"].Value : text);
 
-        string price = LunarCoinSprite.Replace(coinCost, "");
+        string price = LunarCoinSprite.Replace(costText, "");
         row.Price.text = GameColors.Retag(price);
 
         // The strip colour comes from the cost's first colour tag, else the pickup's colour, else
         // the accent.
-        row.StripColor = GameColors.FirstTag(coinCost, out var coinColor) ? coinColor : PickupColor();
+        row.StripColor = GameColors.FirstTag(costText, out var coinColor) ? coinColor : PickupColor();
         row.Coin.color = row.StripColor;
 
         // Only a cost that carried the lunar coin sprite gets our coin.
-        row.PaysInCoins = price.Length != coinCost.Length;
+        row.PaysInCoins = price.Length != costText.Length;
     }
 
     // The colour of the pickup the player is interacting with, for a cost without a colour tag of its own.
@@ -366,7 +366,7 @@ internal sealed class PromptPanel
             return;
 
         // The actions line up after the widest key; the strip takes the first shown row's colour.
-        float keys = 0f;
+        float keyWidth = 0f;
         bool first = true;
         foreach (var row in rows)
         {
@@ -379,7 +379,7 @@ internal sealed class PromptPanel
             // Width is at least KeySize. A key 20 wide gives 20 + 2 × 7.17 ≈ 34.3, over KeySize ≈
             // 26.6.
             row.Box.sizeDelta = new Vector2(Mathf.Max(KeySize, row.Key.GetPreferredValues(row.Key.text).x + KeyPaddingX * 2f), KeySize);
-            keys = Mathf.Max(keys, row.Box.sizeDelta.x);
+            keyWidth = Mathf.Max(keyWidth, row.Box.sizeDelta.x);
             if (first)
             {
                 strip.color = row.StripColor;
@@ -387,9 +387,8 @@ internal sealed class PromptPanel
             }
         }
 
-        const float top = PaddingTop;
         // Rows stack downward from the top padding, so y runs negative.
-        float y = -top;
+        float y = -PaddingTop;
         float width = 0f;
         first = true;
         foreach (var row in rows)
@@ -401,7 +400,7 @@ internal sealed class PromptPanel
             first = false;
 
             row.Box.anchoredPosition = new Vector2(PaddingX, y);
-            float x = PaddingX + keys + Gap;
+            float x = PaddingX + keyWidth + Gap;
             x = Place(row.Action, x, y);
             if (row.Price.gameObject.activeSelf)
             {

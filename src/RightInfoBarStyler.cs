@@ -144,7 +144,7 @@ namespace SevenUI
             foreach (Transform child in bar)
             {
                 // Our own now-playing panel keeps its frame.
-                if (child.name == "SevenUINowPlayingPanel")
+                if (child.name == NowPlayingPanel.PanelName)
                     continue;
                 // Without an objective panel, the stats panel falls through to the plain
                 // flattening below.
@@ -252,8 +252,8 @@ namespace SevenUI
             // A strip that is already there was copied along with the objective
             // panel's look; restoring must then put the objective panel's original
             // values back instead of the copied ones.
-            bool extraStrip = strip;
-            if (extraStrip)
+            bool copiedStrip = strip;
+            if (copiedStrip)
                 recorder.Add(strip.gameObject);
             else
             {
@@ -264,7 +264,7 @@ namespace SevenUI
             var background = panel.GetComponent<Image>();
             if (background)
             {
-                if (extraStrip)
+                if (copiedStrip)
                     recorder.RecordAs(background, objectivePanel.GetComponent<Image>());
                 else
                     recorder.Record(background);
@@ -276,7 +276,7 @@ namespace SevenUI
             // A fresh strip means the padding is recorded and set here. A copied strip leaves the
             // padding untouched. Its restore uses the objective panel's recorded layout, and only
             // when that layout has a recorded look.
-            if (panelLayout && !extraStrip)
+            if (panelLayout && !copiedStrip)
             {
                 recorder.Record(panelLayout);
                 panelLayout.padding = new RectOffset(0, 0, 0, RowsPadding);
@@ -294,7 +294,7 @@ namespace SevenUI
 
             var objectiveTitleNode = objectivePanel.Find(TitleName);
             var objectiveTitle = objectiveTitleNode ? objectiveTitleNode.GetComponent<TMP_Text>() : null;
-            if (!extraStrip)
+            if (!copiedStrip)
                 recorder.Record(label);
             else if (objectiveTitle && recorder.TryGet(objectiveTitle, out StyleRecorder.LabelLook labelLook))
             {
@@ -315,7 +315,7 @@ namespace SevenUI
             // titleNode is never null here, because label was read from it.
             var titleLayout = titleNode.GetComponent<LayoutElement>();
             var objectiveTitleLayout = objectiveTitleNode ? objectiveTitleNode.GetComponent<LayoutElement>() : null;
-            if (extraStrip && titleLayout && objectiveTitleLayout
+            if (copiedStrip && titleLayout && objectiveTitleLayout
                 && recorder.TryGet(objectiveTitleLayout, out StyleRecorder.ElementLook titleLook))
             {
                 recorder.OnRestore(() =>
@@ -351,7 +351,7 @@ namespace SevenUI
             gridRect.anchorMin = Vector2.zero;
             gridRect.anchorMax = Vector2.one;
             gridRect.offsetMin = new Vector2(HeaderInset, StatsBottom);
-            gridRect.offsetMax = new Vector2(-HeaderInset, -22f);
+            gridRect.offsetMax = new Vector2(-HeaderInset, -(HeaderHeight + StatsTop));
 
             var grid = gridObject.AddComponent<StatsGrid>();
             grid.Source = source;

@@ -673,14 +673,12 @@ namespace SevenUI
 			{
 				return;
 			}
-			DifficultyReadout[] readouts = cluster.GetComponentsInChildren<DifficultyReadout>(true);
-			foreach (DifficultyReadout difficultyReadout in readouts)
+			foreach (DifficultyReadout difficultyReadout in cluster.GetComponentsInChildren<DifficultyReadout>(true))
 			{
 				// P0 prints the progress as a whole percentage, so 0.25 shows as 25 %.
 				output.AppendLine($"  difficulty readout: '{difficultyReadout.ShownName}' at {difficultyReadout.ShownProgress:P0}");
 			}
-			RunInfoText[] runTexts = cluster.GetComponentsInChildren<RunInfoText>(true);
-			foreach (RunInfoText runInfoText in runTexts)
+			foreach (RunInfoText runInfoText in cluster.GetComponentsInChildren<RunInfoText>(true))
 			{
 				output.AppendLine("  run text: '" + runInfoText.ShownDifficulty + "', '" + (runInfoText.StageAndLevel ? runInfoText.StageAndLevel.text : "") + "'");
 			}

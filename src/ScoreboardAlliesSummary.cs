@@ -38,7 +38,7 @@ internal sealed class ScoreboardAlliesSummary : MonoBehaviour {
     private const float Overlap = 7.16479f;
     private const float TextGap = 6.1412487f;
     private const float TextSize = 13.306039f;
-    private const float OutlineEdge = 1.0235415f;
+    private const float OutlineEdge = Canvas;
     private const int MaxStacked = 4;
 
     private const string AlliesWord = " allies";
@@ -149,7 +149,7 @@ internal sealed class ScoreboardAlliesSummary : MonoBehaviour {
         Stacked = any ? Mathf.Min(MaxStacked, allies.Kinds.Count) : 0;
 
         float x = PaddingLeft;
-        float height = 26.612078f;
+        float height = ScoreboardStyler.AlliesLineHeight;
         for (int i = 0; i < MaxStacked; i++) {
             bool shown = i < Stacked;
             if (cells[i].gameObject.activeSelf != shown) {
@@ -163,11 +163,11 @@ internal sealed class ScoreboardAlliesSummary : MonoBehaviour {
             StatsSection.TopLeft(cells[i], x, (height - Cell) / 2f, Cell, Cell);
             // Steps by 13.31 against a 20.47 cell, so each portrait overlaps the one before by
             // 7.16. Four start at 3.07, 16.38, 29.68 and 42.99.
-            x += TextSize;
+            x += Cell - Overlap;
         }
         // One more step leaves a 6.14 gap after the last portrait: with four, the count starts at
         // 69.60. With none, the text starts at 0.
-        x = Stacked > 0 ? x + TextSize : 0f;
+        x = Stacked > 0 ? x + (Cell - Overlap) : 0f;
 
         label.text = any
             ? "<color=#" + ColorUtility.ToHtmlStringRGB(Palette.Text) + "><b>" + total + "</b></color>" + (total == 1 ? AllyWord : AlliesWord)
@@ -180,6 +180,6 @@ internal sealed class ScoreboardAlliesSummary : MonoBehaviour {
         // text.
         float full = x + labelWidth + (any ? PaddingRight : 0f);
 
-        StatsSection.TopLeft((RectTransform)transform, 0f, 68.78199f, full, height);
+        StatsSection.TopLeft((RectTransform)transform, 0f, ScoreboardStyler.NameBlockHeight + ScoreboardStyler.AlliesLineGap, full, height);
     }
 }

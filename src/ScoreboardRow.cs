@@ -115,7 +115,7 @@ namespace SevenUI
         /// </summary>
         private static string CountsText(RoR2.Inventory inventory)
         {
-            var karma = KarmaItemCount(inventory);
+            var total = PermanentItemCount(inventory);
             Text.Clear().Append(Separator);
             foreach (var (tiers, color) in TierGroups.Main)
             {
@@ -126,7 +126,7 @@ namespace SevenUI
             }
             var tierCounts = Text.ToString().TrimEnd();
             Text.Clear().Append("<b><color=#").Append(ColorUtility.ToHtmlStringRGB(Palette.Text))
-                .Append('>').Append(karma)
+                .Append('>').Append(total)
                 .Append(Language.currentLanguageName == English ? ItemsWord : "")
                 .Append("</color></b>").Append(tierCounts);
             return Text.ToString();
@@ -135,7 +135,7 @@ namespace SevenUI
         /// <summary>
         /// Sums permanent stacks, skipping untiered, hidden and consumed items and ExcludedTier.
         /// </summary>
-        internal static int KarmaItemCount(RoR2.Inventory inventory)
+        internal static int PermanentItemCount(RoR2.Inventory inventory)
         {
             var count = 0;
             foreach (var index in inventory.itemAcquisitionOrder)

@@ -278,11 +278,11 @@ namespace SevenUI
                 // Taken out of layout so its width can't stretch the row.
                 TakeOutOfLayout(row.itemInventoryDisplay.transform);
             }
-            Transform emptyPlayerBag = bg.Find(PlayersName);
+            Transform playersBackground = bg.Find(PlayersName);
             // The ignorer is only added if the part has none, so repeated calls add one at most.
-            if (emptyPlayerBag && !emptyPlayerBag.GetComponent<LayoutIgnorer>())
+            if (playersBackground && !playersBackground.GetComponent<LayoutIgnorer>())
             {
-                recorder.Add(emptyPlayerBag.gameObject.AddComponent<LayoutIgnorer>());
+                recorder.Add(playersBackground.gameObject.AddComponent<LayoutIgnorer>());
             }
             Image inventoryBacking = row.itemInventoryDisplay ? row.itemInventoryDisplay.GetComponent<Image>() : null;
             Outline(inventoryBacking);
@@ -428,8 +428,7 @@ namespace SevenUI
             text.enableWordWrapping = false;
             text.overflowMode = TextOverflowModes.Ellipsis;
             text.raycastTarget = false;
-            TMP_Text result = text;
-            return result;
+            return text;
         }
 
         // Sets the inventory display's icon step and width for the fixed
