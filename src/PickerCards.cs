@@ -24,7 +24,7 @@ namespace SevenUI
         {
             PickerButton option = ui.StyleButton(button, entry, Palette.ScoreboardPanel);
 
-            RectTransform slotTop = ui.NewImage("SevenUIPickerSlot", button.transform, Palette.ItemSlot);
+            RectTransform slotTop = ui.NewImage(PickerPanel.SlotName, button.transform, Palette.ItemSlot);
             // First sibling, so the slot colour sits behind the icon and everything else on the
             // card.
             slotTop.SetAsFirstSibling();
@@ -37,7 +37,7 @@ namespace SevenUI
                 option.Icon.sizeDelta = new Vector2(PickerPanel.CardIconSize, PickerPanel.CardIconSize);
             }
 
-            RectTransform card = owner.NewObject("SevenUIPickerCard", button.transform);
+            RectTransform card = owner.NewObject(PickerPanel.CardName, button.transform);
             PickerPanel.Stretch(card);
             RectTransform band = owner.NewObject("Band", card);
             PickerUi.AcrossTop(band, PickerPanel.CardBandHeight);

@@ -52,7 +52,7 @@ namespace SevenUI
         /// <summary>A backdrop behind the options and a strip across the top.</summary>
         public void AddFrame()
         {
-            RectTransform backdrop = ui.NewImage("SevenUIPickerBackdrop", ui.Juice, Palette.ScoreboardPanel);
+            RectTransform backdrop = ui.NewImage(PickerPanel.BackdropName, ui.Juice, Palette.ScoreboardPanel);
             // The backdrop must go first so it draws behind the options. The strip is then moved
             // to index 1, just above it. Swapping these steps would push the strip to index 2.
             backdrop.SetAsFirstSibling();
@@ -79,7 +79,7 @@ namespace SevenUI
                 option.Icon.offsetMax = new Vector2(-PickerPanel.IconInset, -PickerPanel.IconInset);
             }
 
-            RectTransform holder = owner.NewObject("SevenUIPickerSlot", button.transform);
+            RectTransform holder = owner.NewObject(PickerPanel.SlotName, button.transform);
             PickerPanel.Stretch(holder);
             ui.AddTierStrip(holder, entry);
             option.Count       = ui.AddCount(holder);

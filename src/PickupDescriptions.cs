@@ -64,8 +64,7 @@ namespace SevenUI
         /// </summary>
         public static string For(PickupDef pickup, MPButton button, bool full, StackChange change, bool permanent)
         {
-            // Compared as object, so only a true null counts.
-            if ((object)pickup == null)
+            if (pickup == null)
             {
                 return "";
             }

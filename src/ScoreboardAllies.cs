@@ -401,7 +401,7 @@ namespace SevenUI
 
             // Without this child or a name label the row gets no summary, and the next update
             // tries again.
-            Transform rows = strip.transform.Find("LongBackground/NameObject/SevenUIRowTexts");
+            Transform rows = strip.transform.Find(ScoreboardStyler.RowTextsPath);
             if (!rows || !strip.nameLabel) return null;
             // The master is read from the strip at click time, not when the summary is made.
             summary = ScoreboardAlliesSummary.Add(rows, strip.nameLabel, delegate { Toggle(strip.master); });

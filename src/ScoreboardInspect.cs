@@ -160,7 +160,7 @@ namespace SevenUI
             this.descriptionToken = descriptionComponent as RoR2.UI.LanguageTextMeshController;
             this.panel = panel.transform;
             boardRoot = board;
-            boardFace = board.Find("Container/StripContainer") as RectTransform;
+            boardFace = board.Find(ScoreboardStyler.BoardPath) as RectTransform;
 
             FullWidth(panel.transform, container);
             var box = inspection.Find(BoxName);

@@ -64,7 +64,7 @@ namespace SevenUI
             this.Display = strip.itemInventoryDisplay;
             this.Cell = (RectTransform)Display.transform;
 
-            Transform background = strip.transform.Find("LongBackground");
+            Transform background = strip.transform.Find(ScoreboardStyler.RowBackgroundName);
             this.Background = background ? background.GetComponent<Image>() : null;
             this.Row = strip.GetComponentInChildren<ScoreboardRow>(true);
             this.recorder = recorder;

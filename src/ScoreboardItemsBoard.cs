@@ -442,7 +442,7 @@ namespace SevenUI
         static void ShowDivider(ScoreboardItemGrid grid, bool show)
         {
             Transform divider = grid.Background
-                ? grid.Background.transform.Find("SevenUIRowDivider") : null;
+                ? grid.Background.transform.Find(ScoreboardStyler.DividerName) : null;
             // SetActive is called only when the state differs.
             if (divider && divider.gameObject.activeSelf != show)
                 divider.gameObject.SetActive(show);

@@ -10,7 +10,7 @@ using UnityEngine;
 namespace SevenUI
 {
     [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
-    [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(RiskOfOptionsCompat.GUID, BepInDependency.DependencyFlags.SoftDependency)]
     public class SevenUIPlugin : BaseUnityPlugin
     {
         public const string PluginGUID = "lanrizo.SevenUI";
