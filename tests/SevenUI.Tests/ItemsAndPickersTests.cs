@@ -19,7 +19,7 @@ public class ItemsAndPickersTests
 
     private static SevenUIController Controller => Game.Hud.GetComponent<SevenUIController>();
 
-    private static AllyCardController[] Shown => Game.Hud.GetComponentsInChildren<AllyCardController>().ToArray();
+    private static AllyCardController[] Shown => Game.Hud.GetComponentsInChildren<AllyCardController>();
 
     [Fact]
     public void ItemIconsGetASlotWithTheTierStripAndAWhiteCount()

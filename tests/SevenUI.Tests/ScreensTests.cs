@@ -40,13 +40,13 @@ public class ScreensTests
         Transform texts = row.transform.Find(ScoreboardStyler.RowTextsPath);
         Assert.Equal("Commando · Lv 1", texts.Find("Survivor").GetComponent<TMP_Text>().text);
         Assert.Contains("3 items", texts.Find("Counts").GetComponent<TMP_Text>().text);
-        Rect board = Game.OnScreen((RectTransform)Board);
-        Assert.Equal(Game.OnScreen((RectTransform)Game.Named("SevenUIRunInfoPanel")).xMin - board.xMax, board.xMin, 1);
+        Rect board = Game.OnScreen(Board);
+        Assert.Equal(Game.OnScreen(Game.Named("SevenUIRunInfoPanel")).xMin - board.xMax, board.xMin, 1);
 
         Game.Set("Panels", "ScoreboardBesideRunInfo", "false");
 
         Assert.Equal(new Vector2(350f, 180f), ((RectTransform)Board).offsetMin);
-        Assert.Equal(960f, Game.OnScreen((RectTransform)Board).center.x, 1);
+        Assert.Equal(960f, Game.OnScreen(Board).center.x, 1);
     }
 
     [Fact]
@@ -64,7 +64,7 @@ public class ScreensTests
         RectTransform shape = itemsBoard.Tab.rectTransform;
         Vector2[] line = itemsBoard.Tab.lastMesh.vertices.Where(v => v.color.Equals((Color32)Palette.ScoreboardTabLine))
             .Select(v => (Vector2)shape.TransformPoint(v.position)).ToArray();
-        Rect open = Game.OnScreen((RectTransform)Board.GetComponentInChildren<ScoreboardStrip>().transform);
+        Rect open = Game.OnScreen(Board.GetComponentInChildren<ScoreboardStrip>().transform);
         Assert.Contains(line, p => (p - new Vector2(open.xMin, open.yMax)).magnitude < 0.5f);
         Assert.Contains(line, p => (p - new Vector2(open.xMin, open.yMin)).magnitude < 0.5f);
         Assert.Contains(line, p => Mathf.Abs(p.x - open.xMax) < 0.5f && p.y < open.yMin - 50f);
@@ -225,7 +225,7 @@ public class ScreensTests
 
         Transform band = Game.Named(DialogBoxStyler.BandName, GameHost.Screen("dialog"));
         Assert.Equal(Palette.DialogBand, band.GetComponent<Image>().color);
-        Rect across = Game.OnScreen((RectTransform)band), panel = Game.OnScreen((RectTransform)box.headerLabel.transform.parent);
+        Rect across = Game.OnScreen(band), panel = Game.OnScreen(box.headerLabel.transform.parent);
         Assert.Equal(1920f, across.width, 1);
         Assert.True(across.yMin < panel.yMin && across.yMax > panel.yMax);
         Assert.Equal(Palette.CountLegendary, box.headerLabel.color);

@@ -294,8 +294,7 @@ namespace RoR2
         public CharacterBody SpawnBody()
         {
             if (body) Destroy(body.gameObject);
-            var prefab = bodyPrefab.GetComponent<CharacterBody>();
-            body = BodySpawner.Build(prefab.spec, this);
+            body = BodySpawner.Build(bodyPrefab.GetComponent<CharacterBody>().spec, this);
             lostBodyToDeath = false;
             return body;
         }

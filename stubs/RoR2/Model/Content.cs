@@ -167,8 +167,8 @@ namespace RoR2
             items = ItemRows.Select((r, i) =>
             {
                 var def = Def<ItemDef>(r.name);
-                string up = "ITEM_" + r.name.ToUpperInvariant();
-                def.nameToken = En(up + "_NAME", r.en); def.pickupToken = En(up + "_PICKUP", r.pickup); def.descriptionToken = En(up + "_DESC", r.desc);
+                string prefix = "ITEM_" + r.name.ToUpperInvariant();
+                def.nameToken = En(prefix + "_NAME", r.en); def.pickupToken = En(prefix + "_PICKUP", r.pickup); def.descriptionToken = En(prefix + "_DESC", r.desc);
                 def.tier = r.tier; def.itemIndex = (ItemIndex)i;
                 def.hidden = Hidden.Contains(r.name); def.isConsumed = Consumed.Contains(r.name);
                 def.pickupIconSprite = Icon("tex" + r.name + "Icon", ColorOf(r.tier));
@@ -187,8 +187,8 @@ namespace RoR2
             equipment = EquipmentRows.Select((r, i) =>
             {
                 var def = Def<EquipmentDef>(r.name);
-                string up = "EQUIPMENT_" + r.name.ToUpperInvariant();
-                def.nameToken = En(up + "_NAME", r.en); def.pickupToken = En(up + "_PICKUP", r.pickup); def.descriptionToken = En(up + "_DESC", r.desc);
+                string prefix = "EQUIPMENT_" + r.name.ToUpperInvariant();
+                def.nameToken = En(prefix + "_NAME", r.en); def.pickupToken = En(prefix + "_PICKUP", r.pickup); def.descriptionToken = En(prefix + "_DESC", r.desc);
                 def.cooldown = r.cooldown; def.isLunar = r.lunar; def.isBoss = r.boss; def.equipmentIndex = (EquipmentIndex)i;
                 def.colorIndex = r.lunar ? ColorCatalog.ColorIndex.LunarItem : r.boss ? ColorCatalog.ColorIndex.BossItem : ColorCatalog.ColorIndex.Equipment;
                 def.pickupIconSprite = Icon("tex" + r.name + "Icon", def.colorIndex);
@@ -208,8 +208,8 @@ namespace RoR2
             keyItems = KeyItemRows.Select((r, i) =>
             {
                 var def = Def<KeyItemDef>(r.name);
-                string up = "KEYITEM_" + r.name.ToUpperInvariant();
-                def.nameToken = En(up + "_NAME", r.en); def.descriptionToken = En(up + "_DESC", r.desc);
+                string prefix = "KEYITEM_" + r.name.ToUpperInvariant();
+                def.nameToken = En(prefix + "_NAME", r.en); def.descriptionToken = En(prefix + "_DESC", r.desc);
                 def.keyItemIndex = (KeyItemIndex)i; def.colorIndex = ColorCatalog.ColorIndex.Interactable;
                 def.iconSprite = Icon("tex" + r.name + "Icon", def.colorIndex);
                 return def;
@@ -226,8 +226,8 @@ namespace RoR2
             skills = SkillRows.Select((r, i) =>
             {
                 var def = Def<SkillDef>(r.name);
-                string up = "SKILL_" + r.name.Replace("Command: ", "").ToUpperInvariant();
-                def.skillName = r.name; def.skillNameToken = En(up + "_NAME", r.en); def.skillDescriptionToken = En(up + "_DESC", r.desc);
+                string prefix = "SKILL_" + r.name.Replace("Command: ", "").ToUpperInvariant();
+                def.skillName = r.name; def.skillNameToken = En(prefix + "_NAME", r.en); def.skillDescriptionToken = En(prefix + "_DESC", r.desc);
                 def.baseRechargeInterval = r.cooldown; def.baseMaxStock = r.stock; def.rechargeStock = r.cooldown > 0f ? 1 : r.stock;
                 def.activationState = new EntityStates.SerializableEntityStateType(r.name == "SkullRevolver"
                     ? typeof(EntityStates.Bandit2.Weapon.PrepSidearmSkullRevolver) : typeof(SkillDef));
@@ -238,12 +238,12 @@ namespace RoR2
 
             bodyPrefabs = BodyRows.Select((r, i) =>
             {
-                string up = r.name.ToUpperInvariant().Replace("BODY", "_BODY");
-                En(up + "_NAME", r.en);
-                if (r.subtitle.Length > 0) En(up + "_SUBTITLE", r.subtitle);
+                string prefix = r.name.ToUpperInvariant().Replace("BODY", "_BODY");
+                En(prefix + "_NAME", r.en);
+                if (r.subtitle.Length > 0) En(prefix + "_SUBTITLE", r.subtitle);
                 return BodySpawner.Build(new BodySpawner.Spec
                 {
-                    name = r.name, index = (BodyIndex)i, nameToken = up + "_NAME", subtitleToken = r.subtitle.Length > 0 ? up + "_SUBTITLE" : null,
+                    name = r.name, index = (BodyIndex)i, nameToken = prefix + "_NAME", subtitleToken = r.subtitle.Length > 0 ? prefix + "_SUBTITLE" : null,
                     health = r.health, levelHealth = r.levelHealth, regen = r.regen, upgrade = r.upgrade,
                     skills = r.skills.Select(s => skills[Find(skills, s)]).ToArray(),
                     portrait = Icon("tex" + r.name.Replace("Body", "") + "Icon", ColorCatalog.ColorIndex.Tier1Item).texture,
@@ -254,10 +254,10 @@ namespace RoR2
             {
                 var body = bodyPrefabs[Find(bodyPrefabs, r.body)];
                 var def = Def<DroneDef>(r.body.Replace("Body", ""));
-                string up = "DRONE_" + def.name.ToUpperInvariant();
+                string prefix = "DRONE_" + def.name.ToUpperInvariant();
                 def.droneIndex = (DroneIndex)i; def.bodyPrefab = body.gameObject; def.canCombine = r.combine; def.tier = r.tier;
-                def.nameToken = body.baseNameToken; def.pickupToken = En(up + "_PICKUP", r.pickup); def.descriptionToken = En(up + "_DESC", r.pickup + " " + r.skill);
-                def.skillDescriptionToken = En(up + "_SKILL", r.skill); def.droneTechCommandToken = r.command.Length > 0 ? En(up + "_COMMAND", r.command) : "";
+                def.nameToken = body.baseNameToken; def.pickupToken = En(prefix + "_PICKUP", r.pickup); def.descriptionToken = En(prefix + "_DESC", r.pickup + " " + r.skill);
+                def.skillDescriptionToken = En(prefix + "_SKILL", r.skill); def.droneTechCommandToken = r.command.Length > 0 ? En(prefix + "_COMMAND", r.command) : "";
                 def.color = r.tier > 1 ? ColorCatalog.ColorIndex.Tier2Item : ColorCatalog.ColorIndex.Tier1Item;
                 def.iconSprite = Icon("tex" + def.name + "Icon", def.color);
                 return def;

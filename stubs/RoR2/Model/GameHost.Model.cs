@@ -275,8 +275,8 @@ namespace RoR2
         static void Application()
         {
             var app = new GameObject("RoR2Application").AddComponent<RoR2Application>();
-            var canvas = new GameObject("MainCanvas", typeof(RectTransform));
-            app.mainCanvas = canvas.AddComponent<Canvas>();
+            var canvasObject = new GameObject("MainCanvas", typeof(RectTransform));
+            app.mainCanvas = canvasObject.AddComponent<Canvas>();
             app.mainCanvas.renderMode = RenderMode.ScreenSpaceOverlay;
         }
 

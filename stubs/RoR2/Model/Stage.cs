@@ -47,9 +47,9 @@ namespace RoR2
             {
                 if (!master || !master.TryGetBody(out var body) || !body.healthComponent.alive) continue;
                 alive = true;
-                var component = body.healthComponent;
-                health += component.combinedHealth;
-                max += component.fullCombinedHealth + component.fullHealth * (body.cursePenalty - 1f);
+                var healthComponent = body.healthComponent;
+                health += healthComponent.combinedHealth;
+                max += healthComponent.fullCombinedHealth + healthComponent.fullHealth * (body.cursePenalty - 1f);
                 float priority = master.TryGetComponent(out BossNamePriority named) ? named.priority : 0f;
                 if (priority <= best) continue;
                 best = priority;
@@ -222,9 +222,9 @@ namespace RoR2
 
         void Refresh()
         {
-            var text = GetComponent<TMPro.TMP_Text>();
+            var label = GetComponent<TMPro.TMP_Text>();
             string key = actionName != null && Keys.TryGetValue(actionName, out var bound) ? bound : "";
-            if (text && text.text != key) text.text = key;
+            if (label && label.text != key) label.text = key;
         }
     }
 

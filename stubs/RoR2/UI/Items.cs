@@ -108,7 +108,7 @@ public partial class ItemIcon : MonoBehaviour
         tooltipProvider.titleToken = def ? def.nameToken : "";
         tooltipProvider.bodyToken = def ? def.descriptionToken : "";
         ItemTierDef tier = def ? ItemTierCatalog.GetItemTierDef(def.tier) : null;
-        tooltipProvider.titleColor = tier ? (Color)ColorCatalog.GetColor(tier.colorIndex) : Color.white;
+        tooltipProvider.titleColor = tier ? ColorCatalog.GetColor(tier.colorIndex) : Color.white;
     }
 }
 

@@ -36,7 +36,7 @@ public partial class TooltipController : MonoBehaviour
         // The card hangs below and right of the pointed object's top-left corner.
         var corners = new Vector3[4];
         ((RectTransform)provider.transform).GetWorldCorners(corners);
-        RectTransform offset = UiBuild.Node("TooltipOffset", root).Place(Vector2.zero, Vector2.zero, (Vector2)corners[1] / canvas.scaleFactor, Vector2.zero);
+        RectTransform offset = UiBuild.Node("TooltipOffset", root).Place(Vector2.zero, Vector2.zero, corners[1] / canvas.scaleFactor, Vector2.zero);
         offset.pivot = new Vector2(0f, 1f);
         RectTransform panel = UiBuild.Node("Panel", offset, typeof(VerticalLayoutGroup), typeof(ContentSizeFitter))
             .Place(new Vector2(0f, 1f), new Vector2(0f, 1f), Vector2.zero, new Vector2(400f, 100f));

@@ -142,8 +142,8 @@ public static class LayoutRebuilder
     // Sets the rect's size on one axis, keeping its anchors.
     internal static void SetSize(RectTransform rect, int axis, float size)
     {
-        var parent = rect.parent is RectTransform p ? Get(p.rect.size, axis) : 0;
-        rect.sizeDelta = With(rect.sizeDelta, axis, size - parent * (Get(rect.anchorMax, axis) - Get(rect.anchorMin, axis)));
+        var parentSize = rect.parent is RectTransform p ? Get(p.rect.size, axis) : 0;
+        rect.sizeDelta = With(rect.sizeDelta, axis, size - parentSize * (Get(rect.anchorMax, axis) - Get(rect.anchorMin, axis)));
     }
 }
 

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace SevenUI.Tests;
 
-public class PluginJobsTests
+public class PluginFeaturesTests
 {
     [Fact]
     public void RiskOfOptionsPageHoldsEverySettingAndTheIcon()
