@@ -36,8 +36,8 @@ namespace SevenUI
             // segment the bar is full.
             float progress = Mathf.Max(0f, (Run.instance.ambientLevel - 1f) / Bar.levelsPerSegment);
             int last = Bar.segmentDefs.Length - 1;
-            int level = Mathf.Min(Mathf.FloorToInt(progress), last);
-            float fill = level == last ? 1f : progress - level;
+            int segment = Mathf.Min(Mathf.FloorToInt(progress), last);
+            float fill = segment == last ? 1f : progress - segment;
             // shownProgress starts at -1, so the first frame always writes. After that, changes
             // within FillEpsilon are skipped.
             if (Mathf.Abs(fill - shownProgress) > FillEpsilon)
@@ -46,8 +46,8 @@ namespace SevenUI
                 Fill.anchorMax = new Vector2(fill, 1f);
             }
 
-            string name = Bar.labels != null && level < Bar.labels.Length && Bar.labels[level]
-                ? Bar.labels[level].text : null;
+            string name = Bar.labels != null && segment < Bar.labels.Length && Bar.labels[segment]
+                ? Bar.labels[segment].text : null;
             // A font change also refits, since the name's width depends on the font.
             if (name != shownName || Label.font != shownFont)
             {

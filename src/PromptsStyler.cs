@@ -301,7 +301,7 @@ namespace SevenUI
         /// An icon area holding the new tile, and (when a previous one is chained on) the tile it replaced with an
         /// arrow between them. The tiles are anchored at their centre.
         /// </summary>
-        private void StyleIconArea(Transform iconArea, GenericNotification notification, Color tier)
+        private void StyleIconArea(Transform iconArea, GenericNotification notification, Color tierColor)
         {
             RawImage icon = notification.iconImage;
             RawImage previous = notification.previousIconImage;
@@ -386,7 +386,7 @@ namespace SevenUI
             {
                 // Without a previous item or equipment, both ends use the new tier colour and the
                 // blend shows a single colour.
-                AddTransformationParts(iconArea, PreviousTierColor() ?? tier, tier);
+                AddTransformationParts(iconArea, PreviousTierColor() ?? tierColor, tierColor);
             }
         }
 

@@ -152,9 +152,9 @@ namespace SevenUI
 
         private static void Place(Image image, Vector3 position, Vector2 size, float radius)
         {
-            RectTransform tray = image.rectTransform;
-            tray.localPosition = position;
-            tray.sizeDelta = size;
+            RectTransform rect = image.rectTransform;
+            rect.localPosition = position;
+            rect.sizeDelta = size;
 
             // Scales the sprite's corner to the requested radius.
             image.pixelsPerUnitMultiplier = radius > 0f ? 6f / radius : 100f;
